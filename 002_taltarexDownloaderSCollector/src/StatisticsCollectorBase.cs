@@ -34,7 +34,9 @@ namespace taltarex.Downloader.SCollector
         FeatureState,
         ExperimentName,
         DistributionName,
-        Diagnostics
+        Diagnostics,
+        ApplicationException,
+        UserReportsBadSearch
     }
 
     public enum ExperimentCase

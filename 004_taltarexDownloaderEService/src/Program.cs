@@ -80,12 +80,12 @@ namespace taltarex.Downloader.EService
                     // Wait while client process will be cancelled
                     client.WaitForExit();
 
-                    // Log Kill event if not logged before
-                    if (statisticsCollector.LastEventType != EventType.Kill)
+                    // Log SessionEnd event if not logged before
+                    if (statisticsCollector.LastEventType != EventType.SessionEnd)
                     {
-                        // A Kill event already recorded means the parent ended on purpose, so none
+                        // A SessionEnd already recorded means the parent ended on purpose, so none
                         // is added.
-                        statisticsCollector.CollectEvent(EventType.Kill, "Interrupted");
+                        statisticsCollector.CollectEvent(EventType.SessionEnd, "Interrupted");
                     }
 
                     // Wait while all buffered events will be flushed

@@ -126,7 +126,7 @@ namespace taltarex.Downloader.UI
             statisticsInfoString += "&firstStart=" + this._defaultApplicationContext.StatisticsContext.IsFirstStart;
 
             IStatisticsCollector statisticsCollector = this._defaultApplicationContext.StatisticsContext.Collector;
-            statisticsCollector.CollectEvent(EventType.ApplicationStart, statisticsInfoString);
+            statisticsCollector.CollectEvent(EventType.SessionBegin, statisticsInfoString);
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace taltarex.Downloader.UI
         private void CollectExitEvent()
         {
             IStatisticsCollector statisticsCollector = this._defaultApplicationContext.StatisticsContext.Collector;
-            statisticsCollector.CollectEvent(EventType.ApplicationExit);
+            statisticsCollector.CollectEvent(EventType.SessionEnd);
             //wait until all collector's data is send
             statisticsCollector.WaitForFlush(15000);
         }

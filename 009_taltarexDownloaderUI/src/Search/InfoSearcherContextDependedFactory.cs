@@ -28,10 +28,10 @@ namespace taltarex.Downloader.UI.Search
             // not listed here throws.
             switch (_applicationContext.StatisticsContext.CurrentCase)
             {
-                case SCollector.ExperimentCase.OldPelriRen:
+                case SCollector.ExperimentCase.case0:
                     result = new AdvancedLastFmInfoSearcher();
                     break;
-                case SCollector.ExperimentCase.NewPelriRen:
+                case SCollector.ExperimentCase.case1:
                     result = new DeezerInfoSearcher();
                     break;
                 default:

@@ -667,7 +667,7 @@ namespace taltarex.Downloader.UI.ViewModels
 			// continues only if a valid key exists when it returns.
 			if (!licenseChecker.IsLicenseKeyValid && licenseChecker.IsFreeAlbumDownloadExpired) 
 			{
-				_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.AlbumDownloadBuyClicked);
+				_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.BuyAlbumShown);
 				_applicationContext.PaidFeaturesContext.BuyAlbumDownloadFeature();
 				if (!licenseChecker.IsLicenseKeyValid) 
 				{
@@ -692,7 +692,7 @@ namespace taltarex.Downloader.UI.ViewModels
 			// Queues a search for the album's remaining tracks; results come back through
 			// AddTrack.
 			FindAllTracks();
-			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.AlbumDownloadStarted, _albumDataString);
+			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadAlbumStart, _albumDataString);
 			foreach (var trackViewModel in Tracks)
 			{
 				StartDownloadTrack(trackViewModel);
@@ -950,7 +950,7 @@ namespace taltarex.Downloader.UI.ViewModels
 
 		private void MoreTracksExecute()
 		{
-			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SeeMoreSimilarTracksButton);
+			_applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchMoreTracks);
 			FindAllTracks();
 		}
 

@@ -161,7 +161,7 @@ namespace taltarex.Downloader.UI.ViewModels
         private void BuyCommandExecute()
         {
             // The click is recorded even if opening the page fails below.
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PurchaseButtonClicked);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.BuyAlbumClick);
             try
             {
                 var url = PaymentUrl;

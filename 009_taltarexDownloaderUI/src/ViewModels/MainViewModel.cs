@@ -538,7 +538,7 @@ namespace taltarex.Downloader.UI.ViewModels
             {
                 if (!_isNothingFoundSent)
                 {
-                    _appicationContext.StatisticsContext.Collector.CollectEvent(EventType.NothingFound);
+                    _appicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchNothingFound);
                     _isNothingFoundSent = true;
                 }
             }

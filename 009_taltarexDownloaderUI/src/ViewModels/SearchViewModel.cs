@@ -547,7 +547,7 @@ namespace taltarex.Downloader.UI.ViewModels
             }
             else
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.HistorySearch, SearchText);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchInHistory, SearchText);
             }
         }
 
@@ -644,7 +644,7 @@ namespace taltarex.Downloader.UI.ViewModels
 
                 SearchContext.InfoSearchController.Enqueue(_continueSearchRequest, true);
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.ContinueSearch);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.SearchContinued);
             }
         }
 

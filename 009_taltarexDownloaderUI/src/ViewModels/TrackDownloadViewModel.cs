@@ -416,7 +416,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     IsCancellation = false;
                 }
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.CONTENT_MANUAL_SEARCH_UNSUCCESSFUL,
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackNotAvailable,
                         _trackDataString);
             }
         }
@@ -444,7 +444,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     }
 
                     _applicationContext.StatisticsContext.Collector.CollectEvent(
-                        EventType.CONTENT_MANUAL_SEARCH_UNSUCCESSFUL,
+                        EventType.DownloadTrackNotAvailable,
                         _trackDataString);
                 } else {
                     IsContentUnavailable = false;
@@ -530,7 +530,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                         Progress = 0;
                         WriteCorrectId3Tags();
 
-                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DOWNLOAD_END_SUCCESSFUL, advancedData);
+                        _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackOk, advancedData);
                     } else if (_download.Downloader.State == ContentDownloaderState.Stopped) {
                         // Captured before DoStop for the same reason: DoStop nulls _download.
                         String advancedData = GetAdvancedDataString();
@@ -540,7 +540,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                         DoStop();
 
                         _applicationContext.StatisticsContext.Collector.CollectEvent(
-                            EventType.DOWNLOAD_END_UNSUCCESSFUL, advancedData);
+                            EventType.DownloadTrackFailed, advancedData);
                     } 
                 }
                 else if (args.PropertyName == "Rate") {
@@ -588,7 +588,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     return;
                 }
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DOWNLOAD_MANUAL_START,
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStart,
                         _trackDataString);
 
                 if (_track.ContentInfos == null || _track.ContentInfos.FirstOrDefault() == null) {
@@ -613,7 +613,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     return;
                 }
 
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DOWNLOAD_MANUAL_START,
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStart,
                         _trackDataString);
 
                 if (_track.ContentInfos == null || _track.ContentInfos.FirstOrDefault() == null)
@@ -723,7 +723,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                 }
 
                 String advancedString = GetAdvancedDataString();
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DOWNLOAD_CANCEL,
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackCancel,
                         advancedString);
 
                 if (_download != null) {
@@ -985,7 +985,7 @@ namespace taltarex.Downloader.UI.ViewModels {
         }
 
         private void CollectDownloadStartActualEvent() {
-            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DOWNLOAD_BEGIN_REAL, _trackDataString);
+            _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackStartActual, _trackDataString);
         }
 
         #endregion

@@ -370,16 +370,16 @@ namespace taltarex.Downloader.UI.ViewModels
                 if (playerException.Error == TrackPlayerException.ErrorKind.ContentUnavailable)
                 {
                     IsContentUnavailable = true;
-                    CollectPlaybackErrorEvent(EventType.contentPlaybackUnavailable);
+                    CollectPlaybackErrorEvent(EventType.PlaybackTrackNotAvailable);
                 }
                 else
                 {
-                    CollectPlaybackErrorEvent(EventType.contentPlaybackFailed);
+                    CollectPlaybackErrorEvent(EventType.PlaybackError);
                 }
             }
             else
             {
-                CollectPlaybackErrorEvent(EventType.contentPlaybackFailed);
+                CollectPlaybackErrorEvent(EventType.PlaybackError);
             }
 
             IsBusy = false;
@@ -413,11 +413,11 @@ namespace taltarex.Downloader.UI.ViewModels
             // are counted as content playback.
             if (_track.ContentInfos.FirstOrDefault() is LocalContentInfo)
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.devicePlaybackStart,_trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackStartLocal,_trackDataString);
             }
             else
             {
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.contentPlaybackStart, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackStartRemote, _trackDataString);
             }
 
             _acceptFinishedEvent = true;
@@ -434,9 +434,9 @@ namespace taltarex.Downloader.UI.ViewModels
                 return;
 
             if (position - _lastSeekPosition >= 50)
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.contentPlaybackFinished50, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackEnough, _trackDataString);
             else
-                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.contentPlaybackFinishedNot50, _trackDataString);
+                _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.PlaybackShort, _trackDataString);
 
             _acceptFinishedEvent = false;
         }

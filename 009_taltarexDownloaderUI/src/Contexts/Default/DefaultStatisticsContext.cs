@@ -31,12 +31,12 @@ namespace taltarex.Downloader.UI.Contexts.Default
         private const string CurrentExperimentName = "BuyAlbumActual";
 
         /// <summary>
-        /// The shares are laid end to end over [0, 1). With only Normal at 1.0, every draw lands in
-        /// Normal.
+        /// The shares are laid end to end over [0, 1). With only case1 at 1.0, every draw lands in
+        /// case1.
         /// </summary>
         private Dictionary<ExperimentCase, double> _casesDistribution = new Dictionary<ExperimentCase, double>
         {
-            { ExperimentCase.Normal, 1.0 },
+            { ExperimentCase.case1, 1.0 },
         };
 
         public DefaultStatisticsContext()

@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace taltarex.Downloader.Tests
+{
+    /// <summary>
+    /// Starts stubs/server.py once for all tests and makes it this process's proxy, so the
+    /// program's own URLs reach it; HTTPS is trusted only for the stub's own certificate.
+    /// </summary>
+    public sealed class StubServer : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        private readonly Process _process;
+        public readonly int Port;
+
+        public StubServer()
+        {
+            _process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "server.py") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            string[] line = _process.StandardOutput.ReadLine().Split(' ');
+            Port = int.Parse(line[1]);
+            var certificate = new X509Certificate2(line[3]);
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Port);
+            ServicePointManager.ServerCertificateValidationCallback =
+                (sender, cert, chain, errors) => cert != null && cert.GetCertHashString() == certificate.Thumbprint;
+        }
+
+        /// <summary>What the stub received for a host, as its JSON list.</summary>
+        public string Received(string host)
+        {
+            using (var client = new WebClient { Proxy = null })
+            {
+                return client.DownloadString("http://127.0.0.1:" + Port + "/__received?host=" + host);
+            }
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+        }
+
+        private static string FindRoot()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "server.py")))
+            {
+                dir = Path.GetDirectoryName(dir);
+            }
+            return dir;
+        }
+    }
+
+    [CollectionDefinition("stub")]
+    public class StubCollection : ICollectionFixture<StubServer>
+    {
+    }
+}
