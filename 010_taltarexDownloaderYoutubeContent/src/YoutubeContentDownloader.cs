@@ -74,7 +74,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
         public YoutubeContentDownloader(Download downloadInfo, YoutubeContentDownloadContext downloadContext)
         {
-            State = ContentDownloaderState.Idle;
+            State = ContentDownloaderState.Initial;
             _downloadInfo = downloadInfo;
 
             _downloadContext = downloadContext;
@@ -256,7 +256,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
         public void Pause()
         {
             _downloadContext.DownloadProcessingContext.Pause();
-            State = ContentDownloaderState.Pausing;
+            State = ContentDownloaderState.Paused;
         }
 
         public void Resume()
@@ -334,19 +334,19 @@ namespace taltarex.Downloader.YoutubeContentSearcher
                         catch (OperationCanceledException)
                         {
                             // On cancellation Finished is still raised, but before State turns
-                            // Stopped, so handlers see the earlier state.
+                            // Canceled, so handlers see the earlier state.
                             if (Finished != null)
                             {
                                 Finished(this);
                             }
 
-                            State = ContentDownloaderState.Stopped;
+                            State = ContentDownloaderState.Canceled;
                         }
                         catch (Exception error)
                         {
-                            // State is set to Errored before ErrorOccured fires, so handlers see
+                            // State is set to FinishedWithError before ErrorOccured fires, so handlers see
                             // it.
-                            State = ContentDownloaderState.Errored;
+                            State = ContentDownloaderState.FinishedWithError;
                             if (ErrorOccured != null)
                             {
                                 ErrorOccured(error);

@@ -63,7 +63,7 @@ namespace taltarex.Downloader.UI.History
 
             switch (downloader.State)
             {
-                case ContentDownloaderState.Completed:
+                case ContentDownloaderState.Finished:
                     try
                     {
                         // Add throws if the track is already in history. Any failure is swallowed,
@@ -85,8 +85,8 @@ namespace taltarex.Downloader.UI.History
 					break;
                 // Cancelled and failed downloads are only unsubscribed. No history record is
                 // written for them.
-                case ContentDownloaderState.Cancelled:
-                case ContentDownloaderState.Failed:
+                case ContentDownloaderState.Canceled:
+                case ContentDownloaderState.FinishedWithError:
 
                     ((INotifyPropertyChanged)download.Downloader).PropertyChanged
                              -= OnDownloaderStateChanged;

@@ -478,7 +478,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                 }
 
                 if (args.PropertyName == "State") {
-                    if (_download.Downloader.State == ContentDownloaderState.Downloading) {
+                    if (_download.Downloader.State == ContentDownloaderState.Working) {
                         // DOWNLOAD_BEGIN_REAL is sent here only when leaving the queue; a download
                         // that starts at once in StartDownloading sends it there instead, so each
                         // start is reported once.
@@ -494,7 +494,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                         IsPaused = true;
                         IsPausing = false;
                         IsDownloading = false;
-                    } else if (_download.Downloader.State == ContentDownloaderState.Error) {
+                    } else if (_download.Downloader.State == ContentDownloaderState.FinishedWithError) {
                         // On error the download is dropped; the content infos are kept, so a retry
                         // can start again.
                         _downloadManager.Remove(_download);
@@ -504,7 +504,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                         IsPaused = false;
                         IsPausing = false;
                         Progress = 0;
-                    } else if (_download.Downloader.State == ContentDownloaderState.Completed) {
+                    } else if (_download.Downloader.State == ContentDownloaderState.Finished) {
                         // Captured before Remove and DetachFromDownload because
                         // GetAdvancedDataString reads _download; once detached it returns only the
                         // artist/track string.
@@ -531,7 +531,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                         WriteCorrectId3Tags();
 
                         _applicationContext.StatisticsContext.Collector.CollectEvent(EventType.DownloadTrackOk, advancedData);
-                    } else if (_download.Downloader.State == ContentDownloaderState.Stopped) {
+                    } else if (_download.Downloader.State == ContentDownloaderState.Canceled) {
                         // Captured before DoStop for the same reason: DoStop nulls _download.
                         String advancedData = GetAdvancedDataString();
 
