@@ -10,7 +10,7 @@ using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.YoutubeContentSearcher.Entries;
 using SharpJSON;
-using SimMetricsApi;
+using SimMetrics.Net.API;
 
 namespace taltarex.Downloader.YoutubeContentSearcher
 {
@@ -26,7 +26,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
         private const string ITunesUserAgent = "iTunes/11.0.1 (Windows; Microsoft Windows 7 x64 Business Edition Service Pack 1 (Build 7601)) AppleWebKit/536.27.1";
 
-        private AbstractStringMetric _metric = new SimMetricsMetricUtilities.Levenstein();
+        private AbstractStringMetric _metric = new SimMetrics.Net.Metric.Levenstein();
 
         private readonly IInfrastructure _infrastructure;
 

@@ -1,6 +1,6 @@
 using System.IO;
 using taltarex.Downloader.AudioExtractor;
-using taltarex.Downloader.AudioExtractor.WebHelper;
+using static taltarex.Downloader.AudioExtractor.WebHelper;
 
 namespace taltarex.Downloader.YoutubeContentSearcher
 {

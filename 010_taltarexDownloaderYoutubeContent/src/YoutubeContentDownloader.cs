@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Aac;
-using Un4seen.Bass.AddOn.Enc;
 using Un4seen.Bass.Misc;
 
 namespace taltarex.Downloader.YoutubeContentSearcher

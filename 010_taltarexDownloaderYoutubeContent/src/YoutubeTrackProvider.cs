@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Net;
 using taltarex.Downloader.AudioExtractor;
-using taltarex.Downloader.PluginCommons.Loggers;
-using taltarex.Downloader.PluginCommons.StatusReporters;
 using taltarex.Downloader.YoutubeContentSearcher.Entries;
 using taltarex.Downloader.YoutubeContentSearcher.Fingerprints;
 using Un4seen.Bass.AddOn.Tags;

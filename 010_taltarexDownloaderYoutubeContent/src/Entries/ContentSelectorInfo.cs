@@ -10,5 +10,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Entries {
         Youtube3x3Failed,
         YoutubeFirstRecord,
         YoutubeUseFirstIfCanBuy,
+        MetadataEmpty,
+        PelriRenEntry,
     }
 }

@@ -1,0 +1,44 @@
+"""Service stub: the iTunes Search API (songs) and the preview files its results link to.
+A search lists the catalog tracks that share words with the term, most shared first; the preview
+of every track is stubs/media/track.mp4."""
+import os, re
+
+MEDIA = os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), "media", "track.mp4")
+PREVIEW_HOST = "audio.itunes.apple.com"
+
+
+def words(text):
+    return set(re.findall(r"\w+", text.lower()))
+
+
+def search(req, catalog):
+    if req.path != "/search":
+        return req.reply("not found", status=404)
+    term = words(req.query.get("term", ""))
+    found = []
+    for album in catalog["albums"]:
+        for track in album["tracks"]:
+            shared = len(term & words(album["artist"] + " " + track["title"]))
+            if shared:
+                found.append((shared, {
+                    "wrapperType": "track", "kind": "song", "trackId": track["id"], "collectionId": album["id"],
+                    "artistName": album["artist"], "collectionName": album["title"], "trackName": track["title"],
+                    "trackTimeMillis": track["duration"] * 1000,
+                    "previewUrl": "http://%s/preview/%d.m4a" % (PREVIEW_HOST, track["id"])}))
+    found.sort(key=lambda f: -f[0])
+    req.json({"resultCount": len(found), "results": [r for _, r in found]})
+
+
+def preview(req, catalog):
+    ids = {"/preview/%d.m4a" % t["id"] for a in catalog["albums"] for t in a["tracks"]}
+    if req.path in ids:
+        with open(MEDIA, "rb") as f:
+            req.reply(f.read(), "audio/mp4")
+    else:
+        req.reply("not found", status=404)
+
+
+HOSTS = {
+    "itunes.apple.com": search,
+    PREVIEW_HOST: preview,
+}
