@@ -7,7 +7,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Tools;
-using elnotor.Core.WebBrowser;
 using System.Threading.Tasks;
 
 namespace taltarex.Downloader.ContentSearch
