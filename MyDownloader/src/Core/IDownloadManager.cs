@@ -13,12 +13,14 @@ namespace MyDownloader.Core
         bool Add(Download download);
 
         /// <summary>
-        /// Drops a download that has ended.
+        /// Drops a download and leaves its downloader as it is; the program calls it once the
+        /// download has ended.
         /// </summary>
         void Remove(Download download);
 
         /// <summary>
-        /// Drops a download in any state; one that has not ended is stopped.
+        /// Drops a download in any state and stops it if it has not ended, so a queued one never
+        /// starts.
         /// </summary>
         void ForceRemove(Download download);
 
