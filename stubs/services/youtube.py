@@ -37,7 +37,7 @@ def search(req, catalog):
             found.append((shared, video_id, album, track))
     found.sort(key=lambda f: -f[0])
     items = "".join(ITEM % {
-        "id": video_id, "views": track["id"] * 97 % 10007, "time": "%d:%02d" % divmod(track["duration"], 60),
+        "id": video_id, "views": track["id"], "time": "%d:%02d" % divmod(track["duration"], 60),
         "title": html.escape(album["artist"] + " - " + track["title"]),
         "artist": html.escape(album["artist"]), "user": quote(album["artist"].replace(" ", ""))}
         for _, video_id, album, track in found)
