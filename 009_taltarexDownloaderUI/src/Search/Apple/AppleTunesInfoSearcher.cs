@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using taltarex.Downloader.AudioExtractor.WebHelper;
+using static taltarex.Downloader.AudioExtractor.WebHelper;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.UI.Contexts;
 using taltarex.Tools;
