@@ -180,6 +180,9 @@ namespace taltarex.Downloader.UI.Contexts.Default
                     proc.Exited += procOnExited;
                     eServiceSyncEvent.WaitOne();
                     proc.Exited -= procOnExited;
+                    // A service that ended without signalling hosts no collector to connect to.
+                    if (proc.HasExited)
+                        return null;
 
                     var channel = new IpcClientChannel();
                     ChannelServices.RegisterChannel(channel);
