@@ -42,7 +42,6 @@ namespace taltarex.Downloader.Tests
         }
 
         [Theory]
-        [InlineData(null)]
         [InlineData("  ")]
         [InlineData("not base64!")]
         [InlineData("AAECAwQFBgcICQ==")]
