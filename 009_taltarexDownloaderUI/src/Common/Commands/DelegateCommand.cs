@@ -19,9 +19,6 @@ namespace Common.Commands
 
         public DelegateCommand(Action execute, Func<bool> canExecute)
         {
-            if (execute == null)
-                throw new ArgumentNullException("execute");
-
             _execute = execute;
             _canExecute = canExecute;
         }
@@ -52,9 +49,6 @@ namespace Common.Commands
 
         public DelegateCommand(Action<T> execute)
         {
-            if (execute == null)
-                throw new ArgumentNullException("execute");
-
             _execute = execute;
         }
 
