@@ -86,7 +86,8 @@ namespace taltarex.Downloader.Tests
                     .Where(q => (string)q["user_id"] == user).ToList();
             }
             Assert.Equal(new[] { "SessionBegin", "SessionBegin" }, hits.Select(h => h["event"]));
-            Assert.Equal(new[] { "v=1.0.0.0&firstStart=True", "v=1.0.0.0&firstStart=False" }, hits.Select(h => h["data"]));
+            // Each start has its own collector, so the two may arrive in either order.
+            Assert.Equal(new[] { "v=1.0.0.0&firstStart=False", "v=1.0.0.0&firstStart=True" }, hits.Select(h => (string)h["data"]).OrderBy(d => d));
         }
 
         [Theory]
