@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using taltarex.Tools;
 namespace taltarex.Downloader.PluginCommons
 {
@@ -6,9 +7,10 @@ namespace taltarex.Downloader.PluginCommons
 	{
 		/// <summary>
 		/// The returned result's Results collection is observable so it can fill in after Start.
+		/// A previous result continues that search with its next page.
 		/// </summary>
-		ISearchResult Initialize(string query,int? nextSearchIndex = null);
-        ISearchResult Initialize(string artist, string album);
+		ISearchResult Initialize(string query, ISearchResult previous = null);
+        ISearchResult Initialize(string artist, string album, IEnumerable<ITrack> tracks);
         void Start();
 		void Stop();
 

@@ -5,14 +5,13 @@ namespace taltarex.Downloader.PluginCommons
     public class InfoSearcherCompletedEventArgs: EventArgs
     {
         /// <summary>
-        /// Index to pass as nextSearchIndex to Initialize for the following page; null when the
-        /// code gives no further page.
+        /// True when a further page exists, which Initialize with this result as previous gives.
         /// </summary>
-        public readonly int? NextSearchIndex;
+        public readonly bool HasMoreResults;
 
-        public InfoSearcherCompletedEventArgs(int? nextSearchIndex)
+        public InfoSearcherCompletedEventArgs(bool hasMoreResults)
         {
-            this.NextSearchIndex = nextSearchIndex;
+            this.HasMoreResults = hasMoreResults;
         }
     }
 }

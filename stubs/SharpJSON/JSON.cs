@@ -42,6 +42,29 @@ namespace SharpJSON
             return System.Convert.ToInt32(Get(key));
         }
 
+        /// <summary>
+        /// The value as text (a number too), or defaultValue when the key is missing or null.
+        /// </summary>
+        public string GetStringDefault(string key, string defaultValue = null)
+        {
+            JToken token;
+            if (!_value.TryGetValue(key, out token) || token.Type == JTokenType.Null)
+            {
+                return defaultValue;
+            }
+            return System.Convert.ToString(Wrap(token), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public JSONObject GetJSONObject(string key)
+        {
+            return (JSONObject)Get(key);
+        }
+
+        public JSONArray GetJSONArray(string key)
+        {
+            return (JSONArray)Get(key);
+        }
+
         internal static object Wrap(JToken token)
         {
             if (token is JObject)
@@ -60,6 +83,10 @@ namespace SharpJSON
     {
         private readonly JArray _value;
 
+        public JSONArray(string json) : this(JArray.Parse(json))
+        {
+        }
+
         internal JSONArray(JArray value)
         {
             _value = value;
@@ -73,6 +100,16 @@ namespace SharpJSON
         public object Get(int index)
         {
             return JSONObject.Wrap(_value[index]);
+        }
+
+        public string GetString(int index)
+        {
+            return (string)Get(index);
+        }
+
+        public JSONArray GetJSONArray(int index)
+        {
+            return (JSONArray)Get(index);
         }
     }
 }

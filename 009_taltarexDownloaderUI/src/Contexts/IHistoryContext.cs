@@ -1,4 +1,5 @@
 using taltarex.Downloader.UI.History;
+using taltarex.Downloader.UI.Search;
 
 namespace taltarex.Downloader.UI.Contexts
 {

@@ -9,6 +9,7 @@ using System.Threading;
 using taltarex.Downloader.InfoSearch;
 using taltarex.Downloader.UI.Models;
 using taltarex.Tools;
+using SearchResult = taltarex.Downloader.UI.Models.SearchResult;
 
 namespace taltarex.Downloader.UI.Tools
 {

@@ -4,8 +4,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.SCollector;
 using taltarex.Downloader.UI.Contexts;
@@ -16,7 +16,6 @@ using taltarex.Downloader.UI.Search.Requests;
 using taltarex.Models;
 using taltarex.Independent;
 using taltarex.Interface;
-using pelriren.CustomControls.Services;
 using Common.Commands;
 using Common.Mediator;
 using Common.ViewModels;
@@ -135,7 +134,7 @@ namespace taltarex.Downloader.UI.ViewModels
         private static NLog.Logger _logger               = NLog.LogManager.GetCurrentClassLogger();
 
         private LastfmSuggestor                 _suggestor               = new LastfmSuggestor((string)null);
-        private SimMetricsApi.AbstractStringMetric _levensteinMetric;
+        private AbstractStringMetric _levensteinMetric;
 
         private SearchQueryHistory              _searchQueryHistory;
         private DelegateCommand                 _previousSearchCommand;

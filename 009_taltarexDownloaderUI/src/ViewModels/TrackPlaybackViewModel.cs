@@ -10,7 +10,6 @@ using taltarex.Downloader.UI.Playback;
 using System.Windows.Input;
 using System.ComponentModel;
 using taltarex.Downloader.SCollector;
-using taltarex.Downloader.Theme.Support;
 using taltarex.Downloader.UI.ViewModels; 
 
 

@@ -42,7 +42,7 @@ namespace taltarex.Downloader.UI.Contexts.Default
 
             // Covers here are kept in memory only and at small size, unlike the main search
             // context.
-            var coverWrapper = new CoverProviderWrapper(new Models.CoverProvider(new Models.CoverStorage(Models.CoverStorage.CoverStorageMode.MemoryOnly), Models.CoverProvider.CoverSize.Small, true));
+            var coverWrapper = new CoverProviderWrapper(new taltarex.Models.CoverProvider(new taltarex.Models.CoverStorage(taltarex.Models.CoverStorage.CoverStorageMode.MemoryOnly), taltarex.Models.CoverProvider.CoverSize.Small, true));
             CoverValidator = new CoverValidator(coverWrapper);
 
             _historyController = new HistoryController(HistoryStorage, downloadContext.DownloadManager);
