@@ -5,12 +5,20 @@ namespace Un4seen.Bass.AddOn.Aac
     public static class BassAac
     {
         /// <summary>
+        /// AAC and MP4 are read by ffmpeg here, so the add-on has nothing to load.
+        /// </summary>
+        public static bool LoadMe()
+        {
+            return true;
+        }
+
+        /// <summary>
         /// Opens an AAC or MP4 file as a channel; the whole file is decoded (callers pass 0, 0 for
         /// offset and length). 0 when it cannot be opened.
         /// </summary>
         public static int BASS_AAC_StreamCreateFile(string file, long offset, long length, BASSFlag flags)
         {
-            Channel channel = Channel.Open(file, (flags & BASSFlag.BASS_SAMPLE_FLOAT) != 0);
+            Channel channel = Channel.Open(file, flags);
             return channel == null ? Bass.Fail(BASSError.BASS_ERROR_FILEOPEN) : Bass.Add(channel);
         }
     }

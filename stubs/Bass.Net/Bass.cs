@@ -1,12 +1,15 @@
 // Stand-in for BASS.NET (the Un4seen.Bass audio engine), which no package serves: the members
 // that the program calls. A decoding channel decodes its file with Debian's ffmpeg, and the
-// encoders hand on to lame and ffmpeg; there is no sound device here.
+// encoders hand on to lame and ffmpeg. There is no sound device here: a playing channel's position
+// runs with the clock and nothing is heard; a web stream is fetched into a temporary file.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Un4seen.Bass
 {
@@ -22,19 +25,191 @@ namespace Un4seen.Bass
     {
         BASS_OK,
         BASS_ERROR_FILEOPEN,
-        BASS_ERROR_HANDLE
+        BASS_ERROR_HANDLE,
+        BASS_ERROR_DEVICE
     }
 
     public enum BASSActive
     {
         BASS_ACTIVE_STOPPED,
-        BASS_ACTIVE_PLAYING
+        BASS_ACTIVE_PLAYING,
+        BASS_ACTIVE_PAUSED
+    }
+
+    public enum BASSInit
+    {
+        BASS_DEVICE_DEFAULT
+    }
+
+    public enum BASSConfig
+    {
+        BASS_CONFIG_NET_TIMEOUT,
+        BASS_CONFIG_MP4_VIDEO,
+        BASS_CONFIG_AAC_MP4
+    }
+
+    public enum BASSAttribute
+    {
+        BASS_ATTRIB_VOL
+    }
+
+    public enum BASSStreamFilePosition
+    {
+        BASS_FILEPOS_DOWNLOAD,
+        BASS_FILEPOS_END
+    }
+
+    public delegate void DOWNLOADPROC(IntPtr buffer, int length, IntPtr user);
+
+    public static class BassNet
+    {
+        /// <summary>
+        /// The registration only keeps the real library from showing its notice; nothing to do here.
+        /// </summary>
+        public static void Registration(string email, string registrationKey)
+        {
+        }
+
+        public static bool UseBrokenLatin1Behavior { get; set; }
     }
 
     public static class Bass
     {
         private static readonly Dictionary<int, Channel> Channels = new Dictionary<int, Channel>();
+        private static readonly Dictionary<BASSConfig, int> Config = new Dictionary<BASSConfig, int>();
         private static int _lastHandle;
+
+        /// <summary>
+        /// There is no sound device here: the default one (-1) cannot be opened, device 0 (no
+        /// sound) can.
+        /// </summary>
+        public static bool BASS_Init(int device, int freq, BASSInit flags, IntPtr win)
+        {
+            if (device != 0)
+            {
+                Fail(BASSError.BASS_ERROR_DEVICE);
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Kept; the fetch of web streams reads BASS_CONFIG_NET_TIMEOUT (milliseconds).
+        /// </summary>
+        public static bool BASS_SetConfig(BASSConfig option, int newValue)
+        {
+            lock (Config)
+            {
+                Config[option] = newValue;
+            }
+            return true;
+        }
+
+        public static bool BASS_SetConfig(BASSConfig option, bool newValue)
+        {
+            return BASS_SetConfig(option, newValue ? 1 : 0);
+        }
+
+        /// <summary>
+        /// A channel to play a local file (callers pass 0, 0 for the whole file); 0 when it cannot
+        /// be opened.
+        /// </summary>
+        public static int BASS_StreamCreateFile(string file, long offset, long length, BASSFlag flags)
+        {
+            Channel channel = Channel.Open(file, flags);
+            return channel == null ? Fail(BASSError.BASS_ERROR_FILEOPEN) : Add(channel);
+        }
+
+        /// <summary>
+        /// A channel to play a web file, through the process's proxy. Returns once the part fetched
+        /// so far gives the stream's format and length, and fetches the rest in the background
+        /// (BASS_StreamGetFilePosition tells how far); 0 when it cannot be fetched or read. The
+        /// program passes no proc, so none is called.
+        /// </summary>
+        public static int BASS_StreamCreateURL(string url, int offset, BASSFlag flags, DOWNLOADPROC proc, IntPtr user)
+        {
+            int timeout;
+            lock (Config)
+            {
+                Config.TryGetValue(BASSConfig.BASS_CONFIG_NET_TIMEOUT, out timeout);
+            }
+            Channel channel = Channel.Fetch(url, flags, timeout);
+            return channel == null ? Fail(BASSError.BASS_ERROR_FILEOPEN) : Add(channel);
+        }
+
+        /// <summary>
+        /// Bytes fetched so far, or the file's whole size, of a web stream; -1 for other channels.
+        /// </summary>
+        public static long BASS_StreamGetFilePosition(int handle, BASSStreamFilePosition mode)
+        {
+            Channel channel = Get(handle);
+            if (channel == null)
+            {
+                return -1;
+            }
+            return mode == BASSStreamFilePosition.BASS_FILEPOS_DOWNLOAD ? channel.Downloaded : channel.Total;
+        }
+
+        /// <summary>
+        /// Starts or resumes the clock of a channel; restart plays it from the start.
+        /// </summary>
+        public static bool BASS_ChannelPlay(int handle, bool restart)
+        {
+            Channel channel = Get(handle);
+            return channel != null && channel.Play(restart);
+        }
+
+        public static bool BASS_ChannelPause(int handle)
+        {
+            Channel channel = Get(handle);
+            return channel != null && channel.Pause(true);
+        }
+
+        public static bool BASS_ChannelStop(int handle)
+        {
+            Channel channel = Get(handle);
+            return channel != null && channel.Pause(false);
+        }
+
+        /// <summary>
+        /// Position in bytes of samples, as the length.
+        /// </summary>
+        public static long BASS_ChannelGetPosition(int handle)
+        {
+            Channel channel = Get(handle);
+            return channel == null ? -1 : channel.Seconds2Bytes(channel.Position);
+        }
+
+        public static bool BASS_ChannelSetPosition(int handle, double seconds)
+        {
+            Channel channel = Get(handle);
+            if (channel == null)
+            {
+                return false;
+            }
+            channel.Position = seconds;
+            return true;
+        }
+
+        public static double BASS_ChannelBytes2Seconds(int handle, long position)
+        {
+            Channel channel = Get(handle);
+            return channel == null ? -1 : (double)position / channel.Seconds2Bytes(1);
+        }
+
+        /// <summary>
+        /// Kept on the channel; nothing is heard here.
+        /// </summary>
+        public static bool BASS_ChannelSetAttribute(int handle, BASSAttribute attribute, float value)
+        {
+            Channel channel = Get(handle);
+            if (channel == null)
+            {
+                return false;
+            }
+            channel.Volume = value;
+            return true;
+        }
 
         [ThreadStatic]
         private static BASSError _error;
@@ -59,7 +234,7 @@ namespace Un4seen.Bass
         public static BASSActive BASS_ChannelIsActive(int handle)
         {
             Channel channel = Get(handle);
-            return channel != null && !channel.Ended ? BASSActive.BASS_ACTIVE_PLAYING : BASSActive.BASS_ACTIVE_STOPPED;
+            return channel == null ? BASSActive.BASS_ACTIVE_STOPPED : channel.Active;
         }
 
         /// <summary>
@@ -118,29 +293,49 @@ namespace Un4seen.Bass
     }
 
     /// <summary>
-    /// A decoding channel over a file: ffmpeg decodes it to raw samples (32-bit float or 16-bit)
-    /// at the file's own rate and channel count, and each block read is also handed to the
-    /// encoders that listen.
+    /// A channel over a file. A decoding one: ffmpeg decodes it to raw samples (32-bit float or
+    /// 16-bit) at the file's own rate and channel count, and each block read is also handed to the
+    /// encoders that listen. A playing one: no device takes its samples, so its position runs with
+    /// the clock while it plays, up to its length.
     /// </summary>
     internal class Channel : IDisposable
     {
+        private const int FetchBlock = 65536;
+
         private readonly string _file;
+        private readonly bool _fetched;
         private Process _decoder;
+        private readonly Stopwatch _clock = new Stopwatch();
+        private double _start;
+        private bool _paused;
+        private bool _disposed;
 
         public readonly bool Float;
+        public readonly bool Decode;
         public readonly int SampleRate;
         public readonly int Channels;
         public readonly long Length;
+        public readonly double Duration;
         public bool Ended { get; private set; }
         public event Action<byte[], int> Decoded;
 
-        private Channel(string file, bool floatSamples, Ffmpeg.Info info)
+        /// <summary>
+        /// Bytes of a web stream fetched so far and its whole size; -1 for a local file.
+        /// </summary>
+        public long Downloaded = -1;
+        public long Total = -1;
+        public float Volume = 1;
+
+        private Channel(string file, BASSFlag flags, Ffmpeg.Info info, bool fetched)
         {
             _file = file;
-            Float = floatSamples;
+            _fetched = fetched;
+            Float = (flags & BASSFlag.BASS_SAMPLE_FLOAT) != 0;
+            Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0;
             SampleRate = info.SampleRate;
             Channels = info.Channels;
-            Length = (long)(info.Duration * SampleRate) * FrameSize;
+            Duration = info.Duration;
+            Length = Seconds2Bytes(info.Duration);
         }
 
         public int FrameSize
@@ -148,13 +343,174 @@ namespace Un4seen.Bass
             get { return Channels * (Float ? 4 : 2); }
         }
 
+        public long Seconds2Bytes(double seconds)
+        {
+            return (long)(seconds * SampleRate) * FrameSize;
+        }
+
         /// <summary>
         /// Null when the file cannot be opened or holds no audio.
         /// </summary>
-        public static Channel Open(string file, bool floatSamples)
+        public static Channel Open(string file, BASSFlag flags)
         {
             Ffmpeg.Info info = Ffmpeg.Probe(file);
-            return info == null || info.Channels == 0 ? null : new Channel(file, floatSamples, info);
+            return info == null || info.Channels == 0 ? null : new Channel(file, flags, info, false);
+        }
+
+        /// <summary>
+        /// Fetches the url into a temporary file block by block until ffprobe can read what has
+        /// come (an MP3 at once, an MP4 whose index is at its end only when whole), then fetches
+        /// the rest on a thread of its own. Null when it cannot be fetched or holds no audio.
+        /// </summary>
+        public static Channel Fetch(string url, BASSFlag flags, int timeout)
+        {
+            string file = Path.GetTempFileName();
+            WebResponse response = null;
+            Stream target = null;
+            try
+            {
+                WebRequest request = WebRequest.Create(url);
+                if (timeout > 0)
+                {
+                    request.Timeout = timeout;
+                }
+                response = request.GetResponse();
+                Stream source = response.GetResponseStream();
+                target = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                var buffer = new byte[FetchBlock];
+                long fetched = 0;
+                Ffmpeg.Info info = null;
+                int read;
+                while (info == null && (read = ReadBlock(source, buffer)) > 0)
+                {
+                    target.Write(buffer, 0, read);
+                    target.Flush();
+                    fetched += read;
+                    info = Ffmpeg.Probe(file);
+                }
+                if (info == null || info.Channels == 0)
+                {
+                    throw new IOException("No audio in " + url);
+                }
+                var channel = new Channel(file, flags, info, true) { Downloaded = fetched, Total = response.ContentLength };
+                var rest = new Thread(() => channel.FetchRest(response, source, target, buffer)) { IsBackground = true };
+                rest.Start();
+                return channel;
+            }
+            catch (Exception e) when (e is WebException || e is IOException)
+            {
+                target?.Dispose();
+                response?.Close();
+                File.Delete(file);
+                return null;
+            }
+        }
+
+        private void FetchRest(WebResponse response, Stream source, Stream target, byte[] buffer)
+        {
+            try
+            {
+                int read;
+                while (!_disposed && (read = ReadBlock(source, buffer)) > 0)
+                {
+                    target.Write(buffer, 0, read);
+                    target.Flush();
+                    Downloaded += read;
+                }
+                if (Total < 0)
+                {
+                    Total = Downloaded;
+                }
+            }
+            catch (Exception e) when (e is WebException || e is IOException)
+            {
+                // The stream keeps what came, as BASS does when a download breaks off.
+            }
+            finally
+            {
+                target.Dispose();
+                response.Close();
+            }
+        }
+
+        private static int ReadBlock(Stream source, byte[] buffer)
+        {
+            int total = 0;
+            int read;
+            while (total < buffer.Length && (read = source.Read(buffer, total, buffer.Length - total)) > 0)
+            {
+                total += read;
+            }
+            return total;
+        }
+
+        /// <summary>
+        /// Seconds played; set while playing, the clock goes on from there.
+        /// </summary>
+        public double Position
+        {
+            get
+            {
+                lock (_clock)
+                {
+                    return Math.Min(_start + _clock.Elapsed.TotalSeconds, Duration);
+                }
+            }
+            set
+            {
+                lock (_clock)
+                {
+                    _start = Math.Max(0, Math.Min(value, Duration));
+                    if (_clock.IsRunning)
+                    {
+                        _clock.Restart();
+                    }
+                }
+            }
+        }
+
+        public BASSActive Active
+        {
+            get
+            {
+                if (Decode)
+                {
+                    return Ended ? BASSActive.BASS_ACTIVE_STOPPED : BASSActive.BASS_ACTIVE_PLAYING;
+                }
+                lock (_clock)
+                {
+                    if (_paused)
+                    {
+                        return BASSActive.BASS_ACTIVE_PAUSED;
+                    }
+                    return _clock.IsRunning && Position < Duration ? BASSActive.BASS_ACTIVE_PLAYING : BASSActive.BASS_ACTIVE_STOPPED;
+                }
+            }
+        }
+
+        public bool Play(bool restart)
+        {
+            lock (_clock)
+            {
+                _start = restart ? 0 : Position;
+                _paused = false;
+                _clock.Restart();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Stops the clock where it is: paused, or stopped.
+        /// </summary>
+        public bool Pause(bool paused)
+        {
+            lock (_clock)
+            {
+                _start = Position;
+                _clock.Reset();
+                _paused = paused;
+                return true;
+            }
         }
 
         public int Read(IntPtr buffer, int length)
@@ -182,6 +538,7 @@ namespace Un4seen.Bass
 
         public void Dispose()
         {
+            _disposed = true;
             if (_decoder != null)
             {
                 if (!_decoder.HasExited)
@@ -189,6 +546,10 @@ namespace Un4seen.Bass
                     _decoder.Kill();
                 }
                 _decoder.Dispose();
+            }
+            if (_fetched)
+            {
+                File.Delete(_file);
             }
         }
     }
