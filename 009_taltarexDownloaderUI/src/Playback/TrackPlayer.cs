@@ -115,6 +115,8 @@ namespace taltarex.Downloader.UI.Playback
 
         /// <summary>
         /// A new track frees the content of the one before; its own content is opened on Play.
+        /// The change is announced first, so the track before is seen leaving with its position,
+        /// and the reset state that follows belongs to the new track.
         /// </summary>
         public Track CurrentTrack
         {
@@ -126,6 +128,10 @@ namespace taltarex.Downloader.UI.Playback
                     return;
                 }
 
+                _currentTrack = value;
+                PlaylistIterator.CurrentTrack = value;
+                NotifyPropertyChanged("CurrentTrack");
+
                 _playWhenInitialized = false;
                 SetLoadingTrack(null);
                 if (_contentPlayer != null)
@@ -133,9 +139,6 @@ namespace taltarex.Downloader.UI.Playback
                     _contentPlayer.Reset();
                     _contentPlayer = null;
                 }
-                _currentTrack = value;
-                PlaylistIterator.CurrentTrack = value;
-                NotifyPropertyChanged("CurrentTrack");
             }
         }
 
