@@ -794,7 +794,7 @@ namespace taltarex.Downloader.UI.ViewModels
 
             var filtered = FilterSuggestions(suggestions, query);
 
-            UiThreadDispatcher.BeginInvoke(new Action(() =>
+            UiThreadDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
                 Suggestions.Clear();
 

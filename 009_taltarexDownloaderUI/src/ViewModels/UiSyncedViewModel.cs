@@ -26,11 +26,12 @@ namespace taltarex.Downloader.UI.ViewModels
         /// <summary>
         /// Can be called from any thread. It only queues the notification on the dispatcher and
         /// returns before handlers run. The handler list is read when the queued action runs, not
-        /// at the call.
+        /// at the call. The priority is named (Normal, the default) because Mono's dispatcher has
+        /// only that form of BeginInvoke.
         /// </summary>
         protected void NotifyPropertyChanged(string propertyName)
         {
-            this.UiThreadDispatcher.BeginInvoke(new Action(() =>
+            this.UiThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     var handler = this.PropertyChanged;
                     if (handler != null)
