@@ -11,22 +11,12 @@ using Common.Commands;
 using taltarex.Downloader.InfoSearch;
 using taltarex.Downloader.SCollector;
 using taltarex.Downloader.UI.Contexts;
-using taltarex.Downloader.UI.DataProviders;
-using taltarex.Downloader.UI.Dialogs;
-using taltarex.Downloader.UI.Helpers;
-using taltarex.Downloader.UI.Infrastructure;
 using taltarex.Downloader.UI.Playback;
-using taltarex.Downloader.UI.Schedulers;
-using taltarex.Downloader.UI.Storages;
 using taltarex.Downloader.UI.Tools;
 using taltarex.Downloader.UI.Views;
 using MyDownloader.Core;
-using MyDownloader.Core.DownloadHandler;
-using MyDownloader.Core.DownloadFlow;
 using taltarex.Downloader.UI.Settings;
 using System.Windows;
-using taltarex.Downloader.UI.Tools.Dialog;
-using taltarex.Downloader.UI.DataProviders.Commands;
 
 namespace taltarex.Downloader.UI.ViewModels
 {
