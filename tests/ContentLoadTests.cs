@@ -44,5 +44,35 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal(sources.OrderByDescending(s => s.Rank), sources);
             }
         }
+    
+        /// <summary>
+        /// VK finds nothing for an unknown track and YouTube fails on it: the track still loads,
+        /// with no sources, and frees the one search place for the track queued after it.
+        /// </summary>
+        [Fact]
+        public void ATrackThatOneSourceFailsOnLoadsEmptyAndTheNextTrackGetsItsTurn()
+        {
+            using (var program = new ProgramThread())
+            {
+                var controller = program.DownloadContext.ContentLoadController;
+                var unknown = new Track { ArtistName = "Zzyzx", TrackName = "Qwxv", Duration = TimeSpan.FromSeconds(6) };
+                var known = new Track { ArtistName = "The Lanterns", TrackName = "Harbour Lights", AlbumName = "Harbour", Duration = TimeSpan.FromSeconds(6) };
+                var loaded = new Dictionary<ITrack, IEnumerable<IContentInfo>>();
+                var bothLoaded = new CountdownEvent(2);
+                controller.ContentInfoLoaded += (t, found) =>
+                {
+                    loaded[t] = found;
+                    bothLoaded.Signal();
+                };
+                controller.TrackLoadingErrorOccurred += (t, e) => bothLoaded.Signal();
+
+                controller.Enqueue(unknown);
+                controller.Enqueue(known);
+
+                Assert.True(bothLoaded.Wait(60000));
+                Assert.Empty(loaded[unknown]);
+                Assert.NotEmpty(loaded[known]);
+            }
+        }
     }
 }

@@ -127,5 +127,24 @@ namespace taltarex.Downloader.Tests
                 Assert.False(program.Invoke(() => search.HasNextSearch));
             }
         }
+    
+        /// <summary>
+        /// Users kept in the older experiment case search last.fm, whose XML goes through the
+        /// fixing reader; each track found is completed with its album and length.
+        /// </summary>
+        [Fact]
+        public void TheOlderExperimentCaseSearchesLastFm()
+        {
+            using (var program = new ProgramThread("case0"))
+            {
+                var search = WebSearch(program);
+                var result = Search(program, search, "Paper Moon");
+
+                program.WaitUntil(() => result.Albums.Count == 1 && result.Albums[0].Tracks.Count == 1);
+                Assert.Equal("Northern Lights: Paper Moon", Albums(program, result)[0]);
+                Assert.Equal(TimeSpan.FromSeconds(6), program.Invoke(() => result.Albums[0].Tracks[0].Duration));
+                Assert.Contains("track.getinfo", _stub.Received("ws.audioscrobbler.com"));
+            }
+        }
     }
 }
