@@ -55,6 +55,8 @@ namespace taltarex.Downloader.Tests
                 int count = program.HistoryContext.HistoryStorage.Tracks.Count;
                 program.WaitUntil(() => all.Albums.Sum(a => a.Tracks.Count) == count);
             }
+            // The program's history is shared with every other run: without its file the entry goes.
+            Directory.Delete(folder, true);
         }
     
         /// <summary>

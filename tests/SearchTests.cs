@@ -62,6 +62,8 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal("Aster Quartet", program.Invoke(() => result.Albums[0].ArtistName));
                 Assert.Equal("Miniature No. 50", program.Invoke(() => result.Albums[0].Tracks[49].Name));
                 Assert.True(program.Invoke(() => result.CanContinueSearch));
+                // The search context's cover validator finds the album's cover.
+                program.WaitUntil(() => result.Albums[0].AlbumCover != null);
 
                 // The view asks for more when the list is scrolled to its end.
                 program.Invoke(() => result.IsNeedContinueSearching = true);
