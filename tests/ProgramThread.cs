@@ -4,9 +4,11 @@ using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
+using Common.Mediator;
 using Microsoft.Win32;
 using taltarex.Downloader.UI.Contexts;
 using taltarex.Downloader.UI.Contexts.Default;
+using taltarex.Downloader.UI.Enums;
 using taltarex.Downloader.UI.Licensing;
 using Xunit;
 using SCollectorResources = taltarex.Downloader.SCollector.Properties.Resources;
@@ -133,8 +135,13 @@ namespace taltarex.Downloader.Tests
             }
         }
 
+        /// <summary>
+        /// What App does at exit: ApplicationClosing (cover validation and content loads stop),
+        /// then the context goes.
+        /// </summary>
         public void Dispose()
         {
+            Invoke(() => Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.ApplicationClosing));
             PlaybackContext.Dispose();
             Invoke(() => _frame.Continue = false);
         }
