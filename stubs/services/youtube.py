@@ -1,6 +1,7 @@
 """Service stub: YouTube's search results page, its watch pages and the video files they link to.
-Every catalog track is one video, id "yt" + track id, titled "artist - title"; a search lists the
-tracks that share words with the query, most shared first. A watch page holds the player's stream
+Every catalog track is one video, id "yt" + track id, titled "artist - title", but one that nobody
+uploaded ("uploads": [], as in vk.py); a search lists the tracks that share words with the query,
+most shared first. A watch page holds the player's stream
 map (url_encoded_fmt_stream_map) pointing at the media host, and the click-to-buy description when
 the track's album is on sale ("onSale" in the catalog). The media is stubs/media/track.mp4 for
 every video, with Range."""
@@ -25,7 +26,8 @@ def words(text):
 def videos(catalog):
     for album in catalog["albums"]:
         for track in album["tracks"]:
-            yield "yt%d" % track["id"], album, track
+            if track.get("uploads", True) != []:
+                yield "yt%d" % track["id"], album, track
 
 
 def search(req, catalog):
