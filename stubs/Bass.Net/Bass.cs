@@ -397,8 +397,9 @@ namespace Un4seen.Bass
                 rest.Start();
                 return channel;
             }
-            catch (Exception e) when (e is WebException || e is IOException)
+            catch (Exception)
             {
+                // BASS answers 0 for any address it cannot read, never an exception.
                 target?.Dispose();
                 response?.Close();
                 File.Delete(file);
@@ -422,7 +423,7 @@ namespace Un4seen.Bass
                     Total = Downloaded;
                 }
             }
-            catch (Exception e) when (e is WebException || e is IOException)
+            catch (Exception)
             {
                 // The stream keeps what came, as BASS does when a download breaks off.
             }
