@@ -226,7 +226,8 @@ namespace taltarex.Downloader.UI.Playback
         }
 
         /// <summary>
-        /// The first content, in the given order, whose provider has a player is opened.
+        /// The first content, in the given order, whose provider has a player is opened; with
+        /// none, the content is unavailable.
         /// </summary>
         private void InitializeContentPlayer(IEnumerable<IContentInfo> contentInfos)
         {
@@ -267,14 +268,9 @@ namespace taltarex.Downloader.UI.Playback
             }
 
             ContentInfoFound.Raise(this, contentInfos);
-            if (contentInfos == null || contentInfos.FirstOrDefault() == null)
-            {
-                SetLoadingTrack(null);
-                ErrorOccured.Raise(this, new TrackPlayerException(TrackPlayerException.ErrorKind.ContentUnavailable));
-                return;
-            }
-            // The content player takes over IsInitialization before the lookup ends.
-            InitializeContentPlayer(contentInfos.OrderByDescending(info => info.Rank));
+            // The content player takes over IsInitialization before the lookup ends. Nothing
+            // found is content unavailable.
+            InitializeContentPlayer((contentInfos ?? Enumerable.Empty<IContentInfo>()).OrderByDescending(info => info.Rank));
             SetLoadingTrack(null);
         }
 
