@@ -15,18 +15,18 @@ namespace taltarex.Downloader.UI.Tools
     {
         public static void SyncAdd<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, T item)
         {
-            dispatcher.BeginInvoke((Action)(() => collection.Add(item)));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection.Add(item)));
         }
 
         public static void SyncClear<T>(this ObservableCollection<T> collection, Dispatcher dispatcher)
         {
-            dispatcher.BeginInvoke((Action)(() => collection.Clear()));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection.Clear()));
         }
         public static void SyncInsert<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, int index, T item)
         {
             // The index is checked when the queued action runs, not when it is queued. Earlier
             // queued removals may have shortened the list by then.
-            dispatcher.BeginInvoke((Action)(() => 
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => 
             {
                 // An index past the end becomes an append. For example, index 7 on a 5-item list
                 // inserts at 5.
@@ -41,21 +41,21 @@ namespace taltarex.Downloader.UI.Tools
         {
             // Indices are used as they are when the action runs, so earlier queued changes shift
             // what they point to.
-            dispatcher.BeginInvoke((Action)(() => collection.Move(oldIndex, newIndex)));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection.Move(oldIndex, newIndex)));
         }
 
         public static void SyncRemove<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, T item)
         {
-            dispatcher.BeginInvoke((Action)(() => collection.Remove(item)));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection.Remove(item)));
         }
 
         public static void SyncRemoveAt<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, int index)
         {
-            dispatcher.BeginInvoke((Action)(() => collection.RemoveAt(index)));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection.RemoveAt(index)));
         }
         public static void SyncReplaceItem<T>(this ObservableCollection<T> collection, Dispatcher dispatcher, int index, T item)
         {
-            dispatcher.BeginInvoke((Action)(() => collection[index] = item));
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => collection[index] = item));
            
         }
     }

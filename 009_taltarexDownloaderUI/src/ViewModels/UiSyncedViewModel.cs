@@ -30,7 +30,7 @@ namespace taltarex.Downloader.UI.ViewModels
         /// </summary>
         protected void NotifyPropertyChanged(string propertyName)
         {
-            this.UiThreadDispatcher.BeginInvoke(new Action(() =>
+            this.UiThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     var handler = this.PropertyChanged;
                     if (handler != null)

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using taltarex.Downloader.UI.ViewModels;
+using Xunit;
+
+namespace taltarex.Downloader.Tests
+{
+    /// <summary>
+    /// Track downloads through the view models as the program joins them: a search's track, its
+    /// download view model and the download context's manager, content search and history.
+    /// </summary>
+    [Collection("stub")]
+    public class TrackDownloadTests : IDisposable
+    {
+        private static readonly string Mp3 = Path.Combine(StubServer.Root, "stubs", "media", "track.mp3");
+        private readonly ProgramContext _context = new ProgramContext();
+
+        public TrackDownloadTests(StubServer stub)
+        {
+        }
+
+        public void Dispose()
+        {
+            _context.Dispose();
+        }
+
+        private TrackViewModel GlassRiver()
+        {
+            var album = _context.Album(_context.Search("Mara Lind"), "Northern Lights");
+            return album.Tracks.Single(t => t.Track.Name == "Glass River");
+        }
+
+        /// <summary>
+        /// Waits for the finish; a command then waits for the view model's lock, which the finish
+        /// holds until the tags are written, and is ignored by a finished track.
+        /// </summary>
+        private static void Finished(TrackDownloadViewModel download)
+        {
+            ProgramContext.Until(() => download.IsFinished);
+            download.RetryDownload.Execute(null);
+        }
+
+        /// <summary>The audio frames of an MP3, without its tags.</summary>
+        private static byte[] Audio(string path)
+        {
+            long start, end;
+            using (var file = TagLib.File.Create(path))
+            {
+                start = file.InvariantStartPosition;
+                end = file.InvariantEndPosition;
+            }
+            return File.ReadAllBytes(path).Skip((int)start).Take((int)(end - start)).ToArray();
+        }
+
+        [Fact]
+        public void ATrackDownloadEndsAsAnMp3WithTheTracksTagsInTheAutomaticFolderAndInTheHistory()
+        {
+            var track = GlassRiver();
+            var download = track.TrackDownloadViewModel;
+            Assert.Empty(track.Track.ContentInfos);
+
+            download.StartDownload.Execute(null);
+            Finished(download);
+
+            string path = Path.Combine(_context.Folder, "Glass River.mp3");
+            Assert.Equal(path, download.DownloadingFilePath);
+            Assert.Equal(Audio(Mp3), Audio(path));
+            using (var file = TagLib.File.Create(path))
+            {
+                var tag = (TagLib.Id3v2.Tag)file.GetTag(TagLib.TagTypes.Id3v2);
+                Assert.Equal(3, tag.Version);
+                Assert.Equal(new[] { "Mara Lind" }, tag.Performers);
+                Assert.Equal("Northern Lights", tag.Album);
+                Assert.Equal(2004u, tag.Year);
+                Assert.Equal("Glass River", tag.Title);
+                Assert.Equal(TagLib.TagTypes.Id3v2, file.TagTypesOnDisk);
+            }
+            var stored = _context.HistoryContext.HistoryStorage.Find(track.Track.NativeTrack);
+            Assert.Equal(path, stored.Path);
+            Assert.False(download.IsDownloading);
+            Assert.Equal(0, download.Progress);
+        }
+
+        [Fact]
+        public void APausedDownloadKeepsItsPartAndResumesToTheWholeFile()
+        {
+            var download = GlassRiver().TrackDownloadViewModel;
+            _context.OnFirstBytes(d => download.PauseDownload.Execute(null));
+
+            download.StartDownload.Execute(null);
+            ProgramContext.Until(() => download.IsPaused);
+            Assert.False(download.IsDownloading);
+            Assert.InRange(new FileInfo(download.DownloadingFilePath).Length, 1, new FileInfo(Mp3).Length - 1);
+
+            download.ResumeDownload.Execute(null);
+            Finished(download);
+            Assert.False(download.IsPaused);
+            Assert.Equal(Audio(Mp3), Audio(download.DownloadingFilePath));
+        }
+
+        [Fact]
+        public void StopRemovesThePartialFile()
+        {
+            var track = GlassRiver();
+            var download = track.TrackDownloadViewModel;
+            bool stopped = false;
+            _context.OnFirstBytes(d =>
+            {
+                download.StopDownload.Execute(null);
+                stopped = true;
+            });
+
+            download.StartDownload.Execute(null);
+            ProgramContext.Until(() => stopped && !File.Exists(download.DownloadingFilePath));
+            // Long enough for the stopped transfer to have written on, had it not stopped.
+            System.Threading.Thread.Sleep(1000);
+            Assert.Empty(Directory.GetFiles(_context.Folder));
+            Assert.False(download.IsDownloading || download.IsPaused || download.IsFinished);
+            Assert.Equal(0, download.Progress);
+            Assert.Null(_context.HistoryContext.HistoryStorage.Find(track.Track.NativeTrack));
+        }
+    }
+}
