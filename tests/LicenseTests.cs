@@ -6,6 +6,8 @@ using Xunit;
 
 namespace taltarex.Downloader.Tests
 {
+    // With the album download tests, which start from the same licence key.
+    [Collection("stub")]
     public class LicenseTests
     {
         // The key and IV as DefaultPaidFeaturesContext holds them in this source.

@@ -81,7 +81,8 @@ namespace taltarex.Downloader.Tests
         public AlbumViewModel Album(SearchResultViewModel result, string name)
         {
             AlbumViewModel album = null;
-            Until(() => (album = result.Albums.FirstOrDefault(a => a.AlbumName == name)) != null && album.Tracks.Count > 0);
+            Until(() => (album = result.Albums.FirstOrDefault(a => a.AlbumName == name)) != null
+                && album.Tracks.Count > 0 && album.Tracks.Count == album.AlbumModel.Tracks.Count);
             return album;
         }
 

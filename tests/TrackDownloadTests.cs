@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -100,6 +101,27 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
+        public void APausedYoutubeDownloadResumesInPlace()
+        {
+            var track = GlassRiver();
+            // A source from YouTube's searcher, as playback leaves it on the track.
+            track.Track.AppendContentInfo(new[] { YoutubeContentTests.Search(track.Track.NativeTrack) });
+            var download = track.TrackDownloadViewModel;
+            _context.OnFirstBytes(d => download.PauseDownload.Execute(null));
+
+            download.StartDownload.Execute(null);
+            ProgramContext.Until(() => download.IsPaused);
+            download.ResumeDownload.Execute(null);
+            Finished(download);
+
+            Assert.Equal(new[] { "Glass River.mp3" }, Directory.GetFiles(_context.Folder).Select(Path.GetFileName));
+            using (var file = TagLib.File.Create(download.DownloadingFilePath))
+            {
+                Assert.InRange(file.Properties.Duration.TotalSeconds, 5.5, 6.5);
+            }
+        }
+
+        [Fact]
         public void StopRemovesThePartialFile()
         {
             var track = GlassRiver();
@@ -114,11 +136,47 @@ namespace taltarex.Downloader.Tests
             download.StartDownload.Execute(null);
             ProgramContext.Until(() => stopped && !File.Exists(download.DownloadingFilePath));
             // Long enough for the stopped transfer to have written on, had it not stopped.
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
             Assert.Empty(Directory.GetFiles(_context.Folder));
             Assert.False(download.IsDownloading || download.IsPaused || download.IsFinished);
             Assert.Equal(0, download.Progress);
             Assert.Null(_context.HistoryContext.HistoryStorage.Find(track.Track.NativeTrack));
+        }
+
+        [Fact]
+        public void PauseAllAndCancelAllReachEveryTrack()
+        {
+            var downloads = new DownloadsViewModel(_context);
+            // Two tracks: all hosts reach the stub through one proxy, to which .NET keeps two
+            // connections, and the waiting transfers hold them.
+            var album = _context.Album(_context.Search("Mara Lind"), "City Hours");
+            var tracks = album.Tracks.Select(t => t.TrackDownloadViewModel).ToList();
+            Assert.Equal(2, tracks.Count);
+            // Each transfer waits after its first bytes until every track has asked for a pause.
+            var paused = new ManualResetEventSlim();
+            int started = 0;
+            _context.OnFirstBytes(d =>
+            {
+                Interlocked.Increment(ref started);
+                paused.Wait();
+            });
+
+            tracks.ForEach(t => t.StartDownload.Execute(null));
+            ProgramContext.Until(() => started == tracks.Count);
+            Assert.True(downloads.IsWorking);
+            Assert.Equal(_context.DownloadContext.DownloadManager.Progress * 100, downloads.DownloadsProgress);
+            Assert.InRange(downloads.DownloadsProgress, 1, 99);
+
+            downloads.PauseDownloadsCommand.Execute(null);
+            paused.Set();
+            ProgramContext.Until(() => tracks.All(t => t.IsPaused) && downloads.IsPaused);
+            var files = tracks.Select(t => t.DownloadingFilePath).ToList();
+            Assert.All(files, f => Assert.InRange(new FileInfo(f).Length, 1, new FileInfo(Mp3).Length - 1));
+
+            downloads.CancelDownloadsCommand.Execute(null);
+            ProgramContext.Until(() => !downloads.IsWorking && files.All(f => !File.Exists(f)));
+            Assert.All(tracks, t => Assert.False(t.IsPaused || t.IsDownloading || t.IsFinished));
+            Assert.Empty(Directory.GetFiles(_context.Folder));
         }
     }
 }

@@ -45,7 +45,7 @@ namespace taltarex.Downloader.Tests
             return new Track { ArtistName = "Mara Lind", TrackName = "Glass River", AlbumName = "Northern Lights", Duration = TimeSpan.FromSeconds(6) };
         }
 
-        private static YoutubeContentInfo Search(ITrack track)
+        internal static YoutubeContentInfo Search(ITrack track)
         {
             var searcher = new YoutubeContentSearcher.YoutubeContentSearcher(YoutubeContentSearchContext.CreateDefault(typeof(YoutubeSortedVideoEntriesProvider)));
             var done = new ManualResetEventSlim();

@@ -677,11 +677,11 @@ namespace taltarex.Downloader.UI.ViewModels {
                     return;
                 }
 
-                // A download paused by its downloader is restarted in place, and the flags change
-                // when it reports Downloading. Without a download, the pause happened before one
+                // A download paused by its downloader is resumed in place, and the flags change
+                // when it reports Working. Without a download, the pause happened before one
                 // existed, so the search or download starts anew.
                 if (_download != null) {
-                    _download.Downloader.Start();
+                    _download.Downloader.Resume();
                 } else if (_track.ContentInfos == null || _track.ContentInfos.FirstOrDefault() == null) {
                     IsPaused = false;
                     StartContentSearching();
