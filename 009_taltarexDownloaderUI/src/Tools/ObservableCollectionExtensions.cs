@@ -9,7 +9,8 @@ namespace taltarex.Downloader.UI.Tools
 {
     /// <summary>
     /// Each method queues its change on the dispatcher and returns before the change is applied.
-    /// Changes queued from one thread run in the order they were queued.
+    /// Changes queued from one thread run in the order they were queued. They are queued at Normal,
+    /// the default priority, named because Mono's dispatcher has only that form of BeginInvoke.
     /// </summary>
     public static class ObservableCollectionExtensions
     {
