@@ -15,20 +15,25 @@ namespace taltarex.Downloader.Tests
     [Collection("stub")]
     public class AlbumDownloadTests : IDisposable
     {
-        public const string LicenceKey = @"SOFTWARE\Classes\CLSID\{130F8154-E804-4BD5-A07B-35BE69039715}";
-        private readonly ProgramContext _context;
+        private const string LicenceKey = @"SOFTWARE\Classes\CLSID\{130F8154-E804-4BD5-A07B-35BE69039715}";
+        private readonly DownloadSession _session;
 
         public AlbumDownloadTests(StubServer stub)
         {
             Registry.CurrentUser.DeleteSubKeyTree(LicenceKey, false);
-            _context = new ProgramContext();
+            _session = new DownloadSession();
             // As App does at start.
-            _context.LicenseChecker.UpdateLicense();
+            Program.PaidFeaturesContext.LicenseChecker.UpdateLicense();
         }
 
         public void Dispose()
         {
-            _context.Dispose();
+            _session.Dispose();
+        }
+
+        private ProgramThread Program
+        {
+            get { return _session.Program; }
         }
 
         [Fact]
@@ -36,44 +41,49 @@ namespace taltarex.Downloader.Tests
         {
             // The search shows the album with the one track found; the album's own search brings
             // the others while it downloads.
-            var album = _context.Album(_context.Search("Glass River"), "Northern Lights");
-            Assert.Equal(new[] { "Glass River" }, album.Tracks.Select(t => t.Track.Name));
+            var album = _session.Album("Glass River", "Northern Lights");
+            Assert.Equal(new[] { "Glass River" }, Program.Invoke(() => album.Tracks.Select(t => t.Track.Name).ToArray()));
             Assert.False(album.IsFreeDownloadExpired);
 
-            album.DownloadCommand.Execute(null);
+            Program.Invoke(() => album.DownloadCommand.Execute(null));
 
-            string folder = Path.Combine(_context.Folder, "Mara Lind - 2004 Northern Lights");
-            ProgramContext.Until(() => album.IsDownloaded && album.DownloadedCount == 3 && File.Exists(Path.Combine(folder, "cover.jpg")));
+            string folder = Path.Combine(_session.Folder, "Mara Lind - 2004 Northern Lights");
+            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3 && File.Exists(Path.Combine(folder, "cover.jpg")));
             Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3", "cover.jpg" },
                 Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
-            Assert.Equal(0, _context.BuyDialogsShown);
+            Assert.Equal(0, Program.BuyDialogsShown);
             Assert.True(album.IsFreeDownloadExpired);
             Assert.False(album.IsDownloading);
         }
 
         /// <summary>
         /// Starts Northern Lights' download with its first transfer held after its first bytes
-        /// until the returned event is set; the other tracks are still searching or transferring.
+        /// until release is set; the other tracks are still searching or transferring.
         /// </summary>
         private AlbumViewModel StartHeld(ManualResetEventSlim release)
         {
-            var album = _context.Album(_context.Search("Mara Lind"), "Northern Lights");
+            var album = _session.Album("Mara Lind", "Northern Lights");
             int started = 0;
-            _context.OnFirstBytes(d =>
+            _session.OnFirstBytes(d =>
             {
                 if (Interlocked.Increment(ref started) == 1)
                 {
                     release.Wait();
                 }
             });
-            album.DownloadCommand.Execute(null);
-            ProgramContext.Until(() => started > 0 && album.CanAcceptCommands);
+            Program.Invoke(() => album.DownloadCommand.Execute(null));
+            Program.WaitUntil(() => started > 0 && album.CanAcceptCommands);
             return album;
+        }
+
+        private TrackDownloadViewModel[] Tracks(AlbumViewModel album)
+        {
+            return Program.Invoke(() => album.Tracks.Select(t => t.TrackDownloadViewModel).ToArray());
         }
 
         private string[] Mp3s(AlbumViewModel album)
         {
-            string folder = Path.Combine(_context.Folder, "Mara Lind - 2004 Northern Lights");
+            string folder = Path.Combine(_session.Folder, "Mara Lind - 2004 Northern Lights");
             return Directory.GetFiles(folder, "*.mp3").Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
         }
 
@@ -83,13 +93,13 @@ namespace taltarex.Downloader.Tests
             var release = new ManualResetEventSlim();
             var album = StartHeld(release);
 
-            album.PauseCommand.Execute(null);
+            Program.Invoke(() => album.PauseCommand.Execute(null));
             release.Set();
-            ProgramContext.Until(() => album.IsPaused);
-            Assert.All(album.Tracks, t => Assert.True(t.TrackDownloadViewModel.IsPaused || t.TrackDownloadViewModel.IsFinished));
+            Program.WaitUntil(() => album.IsPaused);
+            Assert.All(Tracks(album), t => Assert.True(t.IsPaused || t.IsFinished));
 
-            album.ResumeCommand.Execute(null);
-            ProgramContext.Until(() => album.IsDownloaded && album.DownloadedCount == 3);
+            Program.Invoke(() => album.ResumeCommand.Execute(null));
+            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3);
             Assert.False(album.IsPaused);
             Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3" }, Mp3s(album));
         }
@@ -100,14 +110,13 @@ namespace taltarex.Downloader.Tests
             var release = new ManualResetEventSlim();
             var album = StartHeld(release);
 
-            album.CancelCommand.Execute(null);
+            Program.Invoke(() => album.CancelCommand.Execute(null));
             release.Set();
-            ProgramContext.Until(() => !album.IsDownloading && album.CanAcceptCommands && Mp3s(album).Length == 0);
+            Program.WaitUntil(() => !album.IsDownloading && album.CanAcceptCommands && Mp3s(album).Length == 0);
             // Long enough for a transfer that had not stopped to write on.
             Thread.Sleep(1000);
             Assert.Empty(Mp3s(album));
-            Assert.All(album.Tracks, t => Assert.False(t.TrackDownloadViewModel.IsDownloading || t.TrackDownloadViewModel.IsSearching
-                || t.TrackDownloadViewModel.IsPaused || t.TrackDownloadViewModel.IsFinished));
+            Assert.All(Tracks(album), t => Assert.False(t.IsDownloading || t.IsSearching || t.IsPaused || t.IsFinished));
             Assert.False(album.IsDownloaded);
         }
 
@@ -115,38 +124,41 @@ namespace taltarex.Downloader.Tests
         public void TheNextAlbumDownloadStopsAtTheLicenceGateAndDownloadsNothing()
         {
             // The free album was taken on an earlier start.
-            _context.LicenseChecker.DecreaseFreeAlbumsCount();
+            Program.PaidFeaturesContext.LicenseChecker.DecreaseFreeAlbumsCount();
             int added = 0;
-            _context.DownloadContext.DownloadManager.DownloadAdded += download => added++;
-            var album = _context.Album(_context.Search("Mara Lind"), "City Hours");
+            Program.DownloadContext.DownloadManager.DownloadAdded += download => added++;
+            var album = _session.Album("Mara Lind", "City Hours");
             Assert.True(album.IsFreeDownloadExpired);
 
             // The buy dialog closes without a key.
-            album.DownloadCommand.Execute(null);
+            Program.Invoke(() => album.DownloadCommand.Execute(null));
 
-            Assert.Equal(1, _context.BuyDialogsShown);
+            Assert.Equal(1, Program.BuyDialogsShown);
             Assert.False(album.IsDownloading);
-            Assert.All(album.Tracks, t => Assert.False(t.TrackDownloadViewModel.IsSearching));
+            Assert.All(Tracks(album), t => Assert.False(t.IsSearching));
             Assert.Equal(0, added);
-            Assert.Empty(Directory.GetFileSystemEntries(_context.Folder));
+            Assert.Empty(Directory.GetFileSystemEntries(_session.Folder));
         }
 
         [Fact]
         public void AMadeUpKeyIsRefusedByTheBuyDialogAndStaysRefusedOnceAccepted()
         {
             const string key = "Q0hBUkxJRS1UQU5HTy0yMDI0LTAwMDE=";
-            var dialog = new BuyAlbumDownloadFeatureViewModel(_context);
+            var dialog = Program.Invoke(() => new BuyAlbumDownloadFeatureViewModel(Program));
             Assert.True(dialog.IsKeyEmpty);
 
-            dialog.SwitchKeyWaitingCommand.Execute(null);
-            dialog.Key = key;
+            Program.Invoke(() =>
+            {
+                dialog.SwitchKeyWaitingCommand.Execute(null);
+                dialog.Key = key;
+            });
             Assert.True(dialog.IsKeyInputWaiting);
             Assert.False(dialog.IsKeyEmpty);
             Assert.False(dialog.IsKeyValid);
 
-            dialog.AcceptCommand.Execute(null);
-            Assert.Equal(key, _context.GlobalContext.SystemSettings.DownloadAlbumLicenseKey);
-            Assert.False(_context.LicenseChecker.IsLicenseKeyValid);
+            Program.Invoke(() => dialog.AcceptCommand.Execute(null));
+            Assert.Equal(key, Program.GlobalContext.SystemSettings.DownloadAlbumLicenseKey);
+            Assert.False(Program.PaidFeaturesContext.LicenseChecker.IsLicenseKeyValid);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
@@ -14,15 +15,25 @@ using SCollectorResources = taltarex.Downloader.SCollector.Properties.Resources;
 namespace taltarex.Downloader.Tests
 {
     /// <summary>
-    /// The program's contexts, built as DefaultApplicationContext builds them, on a thread of their
-    /// own that runs the dispatcher as the UI thread does. DefaultApplicationContext itself waits
-    /// for the views its paid-features context opens; until then the licence checker is the
-    /// program's own, behind an unpaid purchase dialog.
+    /// The program's contexts, as DefaultApplicationContext builds them, on a thread of their own
+    /// that runs the dispatcher as the UI thread does. Only the buy dialog, a WPF window, is the
+    /// test's: it counts its showings and closes with no key.
     /// </summary>
     public sealed class ProgramThread : IApplicationContext, IDisposable
     {
         private readonly DispatcherFrame _frame = new DispatcherFrame();
         private Dispatcher _dispatcher;
+        private DefaultApplicationContext _context;
+
+        static ProgramThread()
+        {
+            // The YouTube downloader looks for its tools beside the program's exe; the EService's
+            // Main gives the test host's domain one and returns at once.
+            if (Assembly.GetEntryAssembly() == null)
+            {
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "taltarex.Downloader.EService.exe"));
+            }
+        }
 
         /// <summary>
         /// Web searches go to the searcher of the given experiment case.
@@ -42,13 +53,14 @@ namespace taltarex.Downloader.Tests
                 try
                 {
                     _dispatcher = Dispatcher.CurrentDispatcher;
-                    GlobalContext = new DefaultGlobalContext();
-                    StatisticsContext = new DefaultStatisticsContext();
-                    SearchContext = new DefaultSearchContext(this);
-                    DownloadContext = new DefaultDownloadContext(this);
-                    PlaybackContext = new DefaultPlaybackContext(DownloadContext.ContentLoadController);
-                    HistoryContext = new DefaultHistoryContext(DownloadContext);
-                    PaidFeaturesContext = new UnpaidFeatures(GlobalContext);
+                    _context = new DefaultApplicationContext();
+                    GlobalContext = _context.GlobalContext;
+                    StatisticsContext = _context.StatisticsContext;
+                    SearchContext = _context.SearchContext;
+                    DownloadContext = _context.DownloadContext;
+                    PlaybackContext = _context.PlaybackContext;
+                    HistoryContext = _context.HistoryContext;
+                    PaidFeaturesContext = new UnpaidFeatures(_context.PaidFeaturesContext.LicenseChecker);
                 }
                 catch (Exception e)
                 {
@@ -84,6 +96,11 @@ namespace taltarex.Downloader.Tests
         public IStatisticsContext StatisticsContext { get; private set; }
 
         public IPaidFeaturesContext PaidFeaturesContext { get; private set; }
+
+        public int BuyDialogsShown
+        {
+            get { return ((UnpaidFeatures)PaidFeaturesContext).Shown; }
+        }
 
         /// <summary>Runs on the UI thread, as a view's binding or command would.</summary>
         public T Invoke<T>(Func<T> action)
@@ -135,21 +152,24 @@ namespace taltarex.Downloader.Tests
 
         public void Dispose()
         {
-            PlaybackContext.Dispose();
+            _context.Dispose();
             Invoke(() => _frame.Continue = false);
         }
 
         private class UnpaidFeatures : IPaidFeaturesContext
         {
-            public UnpaidFeatures(IGlobalContext globalContext)
+            public UnpaidFeatures(LicenseChecker licenseChecker)
             {
-                LicenseChecker = new LicenseChecker(new byte[32], new byte[16], globalContext);
+                LicenseChecker = licenseChecker;
             }
 
             public LicenseChecker LicenseChecker { get; private set; }
 
+            public int Shown { get; private set; }
+
             public void BuyAlbumDownloadFeature()
             {
+                Shown++;
             }
         }
     }

@@ -19,6 +19,9 @@ namespace taltarex.Downloader.Tests
 
         public StubServer()
         {
+            // The program keeps its downloads history in the user's application data: the tests
+            // keep theirs apart, so that no other run's files count as downloaded.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "taltarexTests", Guid.NewGuid().ToString()));
             _process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "server.py") + "\"")
             {
                 UseShellExecute = false,
@@ -28,6 +31,9 @@ namespace taltarex.Downloader.Tests
             Port = int.Parse(line[1]);
             var certificate = new X509Certificate2(line[3]);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Port);
+            // Every host is reached through this one proxy: .NET's two connections a server would
+            // be shared by all of them, and a transfer held by a test would starve the others.
+            ServicePointManager.DefaultConnectionLimit = 32;
             ServicePointManager.ServerCertificateValidationCallback =
                 (sender, cert, chain, errors) => cert != null && cert.GetCertHashString() == certificate.Thumbprint;
         }
