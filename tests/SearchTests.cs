@@ -62,6 +62,8 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal("Aster Quartet", program.Invoke(() => result.Albums[0].ArtistName));
                 Assert.Equal("Miniature No. 50", program.Invoke(() => result.Albums[0].Tracks[49].Name));
                 Assert.True(program.Invoke(() => result.CanContinueSearch));
+                // The search context's cover validator finds the album's cover.
+                program.WaitUntil(() => result.Albums[0].AlbumCover != null);
 
                 // The view asks for more when the list is scrolled to its end.
                 program.Invoke(() => result.IsNeedContinueSearching = true);
@@ -125,6 +127,25 @@ namespace taltarex.Downloader.Tests
                 program.WaitUntil(() => forward.Albums.Count == 1);
                 Assert.Equal("Harbour: Harbour Lights, Seventh Wave", Albums(program, forward)[0]);
                 Assert.False(program.Invoke(() => search.HasNextSearch));
+            }
+        }
+    
+        /// <summary>
+        /// Users kept in the older experiment case search last.fm, whose XML goes through the
+        /// fixing reader; each track found is completed with its album and length.
+        /// </summary>
+        [Fact]
+        public void TheOlderExperimentCaseSearchesLastFm()
+        {
+            using (var program = new ProgramThread("case0"))
+            {
+                var search = WebSearch(program);
+                var result = Search(program, search, "Paper Moon");
+
+                program.WaitUntil(() => result.Albums.Count == 1 && result.Albums[0].Tracks.Count == 1);
+                Assert.Equal("Northern Lights: Paper Moon", Albums(program, result)[0]);
+                Assert.Equal(TimeSpan.FromSeconds(6), program.Invoke(() => result.Albums[0].Tracks[0].Duration));
+                Assert.Contains("track.getinfo", _stub.Received("ws.audioscrobbler.com"));
             }
         }
     }
