@@ -150,6 +150,19 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
+        public void ATrackThatNoSourceHasEndsUnavailableAndLeavesNothing()
+        {
+            var album = _session.Album("Hollow Pines", "Unreleased");
+            var download = Program.Invoke(() => album.Tracks.Single().TrackDownloadViewModel);
+
+            Program.Invoke(() => download.StartDownload.Execute(null));
+            Program.WaitUntil(() => download.IsContentUnavailable);
+
+            Assert.False(download.IsSearching || download.IsDownloading || download.IsFinished);
+            Assert.Empty(Directory.GetFiles(_session.Folder));
+        }
+
+        [Fact]
         public void PauseAllAndCancelAllReachEveryTrack()
         {
             var downloads = Program.Invoke(() => new DownloadsViewModel(Program));
