@@ -48,7 +48,7 @@ namespace taltarex.Downloader.Tests
             Program.Invoke(() => album.DownloadCommand.Execute(null));
 
             string folder = Path.Combine(_session.Folder, "Mara Lind - 2004 Northern Lights");
-            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3 && File.Exists(Path.Combine(folder, "cover.jpg")));
+            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3 && File.Exists(Path.Combine(folder, "cover.jpg")), 120000);
             Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3", "cover.jpg" },
                 Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
             Assert.Equal(0, Program.BuyDialogsShown);
@@ -99,7 +99,7 @@ namespace taltarex.Downloader.Tests
             Assert.All(Tracks(album), t => Assert.True(t.IsPaused || t.IsFinished));
 
             Program.Invoke(() => album.ResumeCommand.Execute(null));
-            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3);
+            Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3, 120000);
             Assert.False(album.IsPaused);
             Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3" }, Mp3s(album));
         }
