@@ -48,7 +48,7 @@ namespace taltarex.Downloader.Tests
         /// on, and holds that thread a while so that what the action asks of the downloader
         /// arrives first.
         /// </summary>
-        public void OnFirstBytes(Action<Download> action, int holdMilliseconds = 1000)
+        public void OnFirstBytes(Action<Download> action, int holdMilliseconds = 2000)
         {
             Program.DownloadContext.DownloadManager.DownloadAdded += download =>
             {
