@@ -81,7 +81,7 @@ namespace taltarex.Downloader.Tests
             return Program.Invoke(() => album.Tracks.Select(t => t.TrackDownloadViewModel).ToArray());
         }
 
-        private string[] Mp3s(AlbumViewModel album)
+        private string[] Mp3s()
         {
             string folder = Path.Combine(_session.Folder, "Mara Lind - 2004 Northern Lights");
             return Directory.GetFiles(folder, "*.mp3").Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
@@ -101,7 +101,7 @@ namespace taltarex.Downloader.Tests
             Program.Invoke(() => album.ResumeCommand.Execute(null));
             Program.WaitUntil(() => album.IsDownloaded && album.DownloadedCount == 3, 120000);
             Assert.False(album.IsPaused);
-            Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3" }, Mp3s(album));
+            Assert.Equal(new[] { "Glass River.mp3", "Paper Moon.mp3", "Slow Tide.mp3" }, Mp3s());
         }
 
         [Fact]
@@ -112,10 +112,10 @@ namespace taltarex.Downloader.Tests
 
             Program.Invoke(() => album.CancelCommand.Execute(null));
             release.Set();
-            Program.WaitUntil(() => !album.IsDownloading && album.CanAcceptCommands && Mp3s(album).Length == 0);
+            Program.WaitUntil(() => !album.IsDownloading && album.CanAcceptCommands && Mp3s().Length == 0);
             // Long enough for a transfer that had not stopped to write on.
             Thread.Sleep(1000);
-            Assert.Empty(Mp3s(album));
+            Assert.Empty(Mp3s());
             Assert.All(Tracks(album), t => Assert.False(t.IsDownloading || t.IsSearching || t.IsPaused || t.IsFinished));
             Assert.False(album.IsDownloaded);
         }

@@ -48,7 +48,7 @@ namespace taltarex.Downloader.Tests
         /// on, and holds that thread a while so that what the action asks of the downloader
         /// arrives first.
         /// </summary>
-        public void OnFirstBytes(Action<Download> action, int holdMilliseconds = 2000)
+        public void OnFirstBytes(Action<Download> action)
         {
             Program.DownloadContext.DownloadManager.DownloadAdded += download =>
             {
@@ -60,7 +60,7 @@ namespace taltarex.Downloader.Tests
                     {
                         download.Downloader.PropertyChanged -= handler;
                         action(download);
-                        Thread.Sleep(holdMilliseconds);
+                        Thread.Sleep(2000);
                     }
                 };
                 download.Downloader.PropertyChanged += handler;
