@@ -413,9 +413,10 @@ namespace taltarex.Downloader.UI.ViewModels
 
         private void SwitchToSettingsCommandExecute()
         {
-            // Opens a new non-modal window on every run. Several can be open at once, all bound to
-            // the same SettingsViewModel.
-            var settingsView = new SaveSettingsView();
+            // Opens a new non-modal settings window on every run, bound to the same
+            // SettingsViewModel; like the one the settings button opens, it closes once it loses
+            // focus.
+            var settingsView = new SettingsView();
             settingsView.MinWidth = 700;
             settingsView.MinHeight = 350;
             settingsView.DataContext = _settingsViewModel;

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.Theme;
-using MyDownloader.Extension.Processing;
-using MyDownloader.Extension.Video;
 using taltarex.Downloader.YoutubeContentSearcher;
 using taltarex.Tools;
 using System.Collections.Concurrent;
