@@ -28,6 +28,18 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
+        public void TheUpdateBannerShowsWhenTheUpdateServiceHasANewerVersion()
+        {
+            // The program is 1.0.0.0; the stub's newest release is 1.1.0.0.
+            using (var program = new ProgramThread())
+            {
+                var main = program.Invoke(() => new MainViewModel(program));
+
+                program.WaitUntil(() => main.HasNewVersion);
+            }
+        }
+
+        [Fact]
         public void TheHistoryTabRunsItsSearchWhenFirstShownAndTheTabsTakeTurnsBeingActive()
         {
             using (var program = new ProgramThread())

@@ -9,22 +9,20 @@ using Microsoft.Win32;
 using taltarex.Downloader.UI.Contexts;
 using taltarex.Downloader.UI.Contexts.Default;
 using taltarex.Downloader.UI.Enums;
-using taltarex.Downloader.UI.Licensing;
 using Xunit;
 using SCollectorResources = taltarex.Downloader.SCollector.Properties.Resources;
 
 namespace taltarex.Downloader.Tests
 {
     /// <summary>
-    /// The program's contexts, built as DefaultApplicationContext builds them, on a thread of their
-    /// own that runs the dispatcher as the UI thread does. DefaultApplicationContext itself waits
-    /// for the views its paid-features context opens; until then the licence checker is the
-    /// program's own, behind an unpaid purchase dialog.
+    /// The program's DefaultApplicationContext, built on a thread of its own that runs the
+    /// dispatcher as the UI thread does. Its purchase dialog is a WPF window: no test here opens it.
     /// </summary>
     public sealed class ProgramThread : IApplicationContext, IDisposable
     {
         private readonly DispatcherFrame _frame = new DispatcherFrame();
         private Dispatcher _dispatcher;
+        private DefaultApplicationContext _context;
 
         /// <summary>
         /// Web searches go to the searcher of the given experiment case.
@@ -44,13 +42,7 @@ namespace taltarex.Downloader.Tests
                 try
                 {
                     _dispatcher = Dispatcher.CurrentDispatcher;
-                    GlobalContext = new DefaultGlobalContext();
-                    StatisticsContext = new DefaultStatisticsContext();
-                    SearchContext = new DefaultSearchContext(this);
-                    DownloadContext = new DefaultDownloadContext(this);
-                    PlaybackContext = new DefaultPlaybackContext(DownloadContext.ContentLoadController);
-                    HistoryContext = new DefaultHistoryContext(DownloadContext);
-                    PaidFeaturesContext = new UnpaidFeatures(GlobalContext);
+                    _context = new DefaultApplicationContext();
                 }
                 catch (Exception e)
                 {
@@ -73,19 +65,13 @@ namespace taltarex.Downloader.Tests
             }
         }
 
-        public IGlobalContext GlobalContext { get; private set; }
-
-        public ISearchContext SearchContext { get; private set; }
-
-        public IDownloadContext DownloadContext { get; private set; }
-
-        public IPlaybackContext PlaybackContext { get; private set; }
-
-        public IHistoryContext HistoryContext { get; private set; }
-
-        public IStatisticsContext StatisticsContext { get; private set; }
-
-        public IPaidFeaturesContext PaidFeaturesContext { get; private set; }
+        public IGlobalContext GlobalContext { get { return _context.GlobalContext; } }
+        public ISearchContext SearchContext { get { return _context.SearchContext; } }
+        public IDownloadContext DownloadContext { get { return _context.DownloadContext; } }
+        public IPlaybackContext PlaybackContext { get { return _context.PlaybackContext; } }
+        public IHistoryContext HistoryContext { get { return _context.HistoryContext; } }
+        public IStatisticsContext StatisticsContext { get { return _context.StatisticsContext; } }
+        public IPaidFeaturesContext PaidFeaturesContext { get { return _context.PaidFeaturesContext; } }
 
         /// <summary>Runs on the UI thread, as a view's binding or command would.</summary>
         public T Invoke<T>(Func<T> action)
@@ -142,22 +128,8 @@ namespace taltarex.Downloader.Tests
         public void Dispose()
         {
             Invoke(() => Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.ApplicationClosing));
-            PlaybackContext.Dispose();
+            _context.Dispose();
             Invoke(() => _frame.Continue = false);
-        }
-
-        private class UnpaidFeatures : IPaidFeaturesContext
-        {
-            public UnpaidFeatures(IGlobalContext globalContext)
-            {
-                LicenseChecker = new LicenseChecker(new byte[32], new byte[16], globalContext);
-            }
-
-            public LicenseChecker LicenseChecker { get; private set; }
-
-            public void BuyAlbumDownloadFeature()
-            {
-            }
         }
     }
 }
