@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
@@ -9,20 +10,32 @@ using Microsoft.Win32;
 using taltarex.Downloader.UI.Contexts;
 using taltarex.Downloader.UI.Contexts.Default;
 using taltarex.Downloader.UI.Enums;
+using taltarex.Downloader.UI.Licensing;
 using Xunit;
 using SCollectorResources = taltarex.Downloader.SCollector.Properties.Resources;
 
 namespace taltarex.Downloader.Tests
 {
     /// <summary>
-    /// The program's DefaultApplicationContext, built on a thread of its own that runs the
-    /// dispatcher as the UI thread does. Its purchase dialog is a WPF window: no test here opens it.
+    /// The program's contexts, as DefaultApplicationContext builds them, on a thread of their own
+    /// that runs the dispatcher as the UI thread does. Only the buy dialog, a WPF window, is the
+    /// test's: it counts its showings and closes with no key.
     /// </summary>
     public sealed class ProgramThread : IApplicationContext, IDisposable
     {
         private readonly DispatcherFrame _frame = new DispatcherFrame();
         private Dispatcher _dispatcher;
         private DefaultApplicationContext _context;
+
+        static ProgramThread()
+        {
+            // The YouTube downloader looks for its tools beside the program's exe; the EService's
+            // Main gives the test host's domain one and returns at once.
+            if (Assembly.GetEntryAssembly() == null)
+            {
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "taltarex.Downloader.EService.exe"));
+            }
+        }
 
         /// <summary>
         /// Web searches go to the searcher of the given experiment case.
@@ -43,6 +56,13 @@ namespace taltarex.Downloader.Tests
                 {
                     _dispatcher = Dispatcher.CurrentDispatcher;
                     _context = new DefaultApplicationContext();
+                    GlobalContext = _context.GlobalContext;
+                    StatisticsContext = _context.StatisticsContext;
+                    SearchContext = _context.SearchContext;
+                    DownloadContext = _context.DownloadContext;
+                    PlaybackContext = _context.PlaybackContext;
+                    HistoryContext = _context.HistoryContext;
+                    PaidFeaturesContext = new UnpaidFeatures(_context.PaidFeaturesContext.LicenseChecker);
                 }
                 catch (Exception e)
                 {
@@ -65,13 +85,24 @@ namespace taltarex.Downloader.Tests
             }
         }
 
-        public IGlobalContext GlobalContext { get { return _context.GlobalContext; } }
-        public ISearchContext SearchContext { get { return _context.SearchContext; } }
-        public IDownloadContext DownloadContext { get { return _context.DownloadContext; } }
-        public IPlaybackContext PlaybackContext { get { return _context.PlaybackContext; } }
-        public IHistoryContext HistoryContext { get { return _context.HistoryContext; } }
-        public IStatisticsContext StatisticsContext { get { return _context.StatisticsContext; } }
-        public IPaidFeaturesContext PaidFeaturesContext { get { return _context.PaidFeaturesContext; } }
+        public IGlobalContext GlobalContext { get; private set; }
+
+        public ISearchContext SearchContext { get; private set; }
+
+        public IDownloadContext DownloadContext { get; private set; }
+
+        public IPlaybackContext PlaybackContext { get; private set; }
+
+        public IHistoryContext HistoryContext { get; private set; }
+
+        public IStatisticsContext StatisticsContext { get; private set; }
+
+        public IPaidFeaturesContext PaidFeaturesContext { get; private set; }
+
+        public int BuyDialogsShown
+        {
+            get { return ((UnpaidFeatures)PaidFeaturesContext).Shown; }
+        }
 
         /// <summary>Runs on the UI thread, as a view's binding or command would.</summary>
         public T Invoke<T>(Func<T> action)
@@ -130,6 +161,23 @@ namespace taltarex.Downloader.Tests
             Invoke(() => Mediator<ApplicationGlobalMessage>.Instance.NotifyColleagues(ApplicationGlobalMessage.ApplicationClosing));
             _context.Dispose();
             Invoke(() => _frame.Continue = false);
+        }
+
+        private class UnpaidFeatures : IPaidFeaturesContext
+        {
+            public UnpaidFeatures(LicenseChecker licenseChecker)
+            {
+                LicenseChecker = licenseChecker;
+            }
+
+            public LicenseChecker LicenseChecker { get; private set; }
+
+            public int Shown { get; private set; }
+
+            public void BuyAlbumDownloadFeature()
+            {
+                Shown++;
+            }
         }
     }
 }
