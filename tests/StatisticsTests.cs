@@ -113,7 +113,7 @@ namespace taltarex.Downloader.Tests
             Assert.Equal(4, reports.Count);
             for (int i = 0; i < 4; i++)
             {
-                Assert.Matches("^i=" + i + "&(rc=200&rt=\\d+&ct=\\d+|exception=ProtocolError)$", reports[i]);
+                Assert.Matches("^i=" + i + "&rc=200&rt=\\d+&ct=\\d+$", reports[i]);
             }
         }
 
