@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Xunit;
 
 namespace taltarex.Downloader.Tests
@@ -34,6 +35,9 @@ namespace taltarex.Downloader.Tests
             // Every host is reached through this one proxy: .NET's two connections a server would
             // be shared by all of them, and a transfer held by a test would starve the others.
             ServicePointManager.DefaultConnectionLimit = 32;
+            // Each statistics collector the tests build keeps a pool thread waiting for its queue,
+            // where the program builds one: without room, the pool's slow growth stalls the rest.
+            ThreadPool.SetMinThreads(200, 200);
             ServicePointManager.ServerCertificateValidationCallback =
                 (sender, cert, chain, errors) => cert != null && cert.GetCertHashString() == certificate.Thumbprint;
         }
