@@ -51,6 +51,8 @@ namespace taltarex.Downloader.Tests
 
                 program.WaitUntil(() => main.HistorySearchViewModel.SearchResultViewModel != null && main.HistorySearchViewModel.IsActive);
                 Assert.False(program.Invoke(() => main.WebSearchViewModel.IsActive));
+                // The history context's own cover validator watches the tab's result.
+                Assert.NotNull(program.Invoke(() => program.HistoryContext.CoverValidator.SearchResult));
                 int downloaded = program.HistoryContext.HistoryStorage.Tracks.Count;
                 program.WaitUntil(() => main.HistorySearchViewModel.SearchResultViewModel.Albums.Sum(a => a.Tracks.Count) == downloaded);
 

@@ -104,6 +104,7 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal(new[] { "Mara Lind", "Mara Lind - Glass River", "Mara Lind - Paper Moon", "Mara Lind - Slow Tide", "Mara Lind - Night Bus" },
                     program.Invoke(() => search.Suggestions.Select(s => s.Text).ToArray()));
                 Assert.Contains("Mara Lind - ", _stub.Received("suggestqueries.google.com"));
+                Assert.Equal(new[] { "Mara" }, program.Invoke(() => search.Suggestions[0].Highlights.ToArray()));
             }
         }
 

@@ -52,16 +52,19 @@ namespace taltarex.Downloader.UI.History
 
         public void Add(ITrack track, IContentInfo contentInfo, string path)
         {
-            // Duplicates are rejected: adding a track with the same album, artist and track name
-            // again throws.
-            if (Find(track) != null)
+            lock (_thisLock)
             {
-                throw new InvalidOperationException("track exists!");
+                // Duplicates are rejected: adding a track with the same album, artist and track name
+                // again throws.
+                if (Find(track) != null)
+                {
+                    throw new InvalidOperationException("track exists!");
+                }
+
+                var newItem = new HistoryTrack(track, contentInfo, path);
+
+                Tracks.Add(newItem);
             }
-
-            var newItem = new HistoryTrack(track, contentInfo, path);
-
-            Tracks.Add(newItem);
         }
 
         public void Remove(ITrack track)

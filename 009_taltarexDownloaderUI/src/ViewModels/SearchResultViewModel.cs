@@ -75,9 +75,9 @@ namespace taltarex.Downloader.UI.ViewModels
 
             _searchResult.Albums.CollectionChanged +=OnAlbumsCollectionChanged;
 
-            _coverValidator = _applicationContext.SearchContext.CoverValidator;
-            // The validator comes from the shared search context and is pointed at this result. A
-            // later SearchResultViewModel repoints it.
+            _coverValidator = _isHistorySearch ? _applicationContext.HistoryContext.CoverValidator : _applicationContext.SearchContext.CoverValidator;
+            // The validator comes from the shared history or web search context and is pointed at
+            // this result. A later SearchResultViewModel of the same tab repoints it.
             _coverValidator.SearchResult = _searchResult;
 
             // Cover validation stops when the application announces that it is closing.

@@ -797,6 +797,7 @@ namespace taltarex.Downloader.UI.ViewModels
             UiThreadDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
                 Suggestions.Clear();
+                _suggestionsToHighlight = new ObservableCollection<string>(ExtractWordsToHighlight(query).Cast<string>());
 
                 foreach (var suggestion in filtered)
                 {
