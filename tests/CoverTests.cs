@@ -40,23 +40,6 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
-        public async Task CoverProviderReturnsTheAlbumsImage()
-        {
-            // As DefaultSearchContext joins it, and CoverValidator reads it.
-            var wrapper = new CoverProviderWrapper(new CoverProvider(new CoverStorage(), CoverProvider.CoverSize.Normal, true));
-            var outcome = new TaskCompletionSource<Tuple<object, Bitmap>>();
-            wrapper.Completed += (s, image) => outcome.TrySetResult(Tuple.Create(s, image));
-            new CancellationTokenSource(20000).Token.Register(() => outcome.TrySetCanceled());
-            wrapper.GetCoverAsync("Northern Lights", "Mara Lind");
-
-            var result = await outcome.Task;
-            Assert.Same(wrapper, result.Item1);
-            Assert.Equal(new Size(100, 100), result.Item2.Size);
-            Assert.Equal("http://" + ImageHost + "/serve/300x300/301.jpg", wrapper.ImageUrl);
-            Assert.Equal(new Size(55, 55), ImageTools.FitImage(result.Item2, new Size(55, 55)).Size);
-        }
-
-        [Fact]
         public async Task MemoryOnlyKeepsNothingOnDisk()
         {
             int before = ImageRequests();

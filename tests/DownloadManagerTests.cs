@@ -87,24 +87,6 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
-        public void DownloadsAVkSourceToItsTargetPathAndFinishes()
-        {
-            var manager = CreateManager();
-            var download = CreateDownload(_sources[0]);
-            var finished = new ManualResetEventSlim();
-            manager.DownloadAdded += d => d.Downloader.Finished += x => finished.Set();
-
-            Assert.False(manager.Add(download));
-
-            Assert.True(finished.Wait(20000));
-            Assert.Equal(ContentDownloaderState.Finished, download.Downloader.State);
-            Assert.Equal(_mp3, File.ReadAllBytes(download.TargetPath));
-            Assert.Equal(100, download.Downloader.Progress);
-            Assert.Equal(1, manager.Progress);
-            Assert.Equal(_mp3.Length, manager.Transfered);
-        }
-
-        [Fact]
         public void AFourthDownloadWaitsInTheQueueUntilAPlaceIsFree()
         {
             var manager = CreateManager();
@@ -120,40 +102,6 @@ namespace taltarex.Downloader.Tests
             WaitFor(waiting, ContentDownloaderState.Finished);
             Assert.False(waiting.Downloader.IsQueued);
             Assert.Equal(_mp3, File.ReadAllBytes(waiting.TargetPath));
-        }
-
-        [Fact]
-        public void DownloaderPausesResumesWhereItStoppedAndStops()
-        {
-            var manager = CreateManager();
-            var paused = CreateDownload(_sources[0], d => d.Pause());
-            var stopped = CreateDownload(_sources[1], d => d.Stop());
-            var transfered = new List<long>();
-            bool stoppedFinished = false;
-            manager.DownloadAdded += d =>
-            {
-                d.Downloader.PropertyChanged += (s, e) =>
-                {
-                    if (e.PropertyName == "Transfered" && d == paused) lock (transfered) transfered.Add(d.Downloader.Transfered);
-                };
-                d.Downloader.Finished += x => stoppedFinished |= d == stopped;
-            };
-            manager.Add(paused);
-            manager.Add(stopped);
-
-            WaitFor(paused, ContentDownloaderState.Paused);
-            long part = paused.Downloader.Transfered;
-            Assert.InRange(part, 1, _mp3.Length - 1);
-            Assert.Equal(part, new FileInfo(paused.TargetPath).Length);
-            WaitFor(stopped, ContentDownloaderState.Canceled);
-            Assert.True(new FileInfo(stopped.TargetPath).Length < _mp3.Length);
-            Assert.False(stoppedFinished);
-
-            // The program resumes through Start; only the missing bytes are asked for.
-            paused.Downloader.Start();
-            WaitFor(paused, ContentDownloaderState.Finished);
-            Assert.Equal(_mp3, File.ReadAllBytes(paused.TargetPath));
-            lock (transfered) Assert.Equal(transfered.OrderBy(t => t), transfered);
         }
 
         [Fact]

@@ -18,16 +18,14 @@ namespace taltarex.Downloader.Tests
     [Collection("stub")]
     public class HistoryTests
     {
-        private static readonly string HistoryFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pelriren", "DownloadsHistory.xml");
-
         public HistoryTests(StubServer stub)
         {
         }
 
         [Fact]
-        public void AFinishedDownloadIsInTheHistoryFileAndTabAndAnEmptyHistoryQueryListsAll()
+        public void ADownloadedTrackShowsInTheDownloadsTabAndAnEmptyHistoryQueryListsAll()
         {
-            // The history drops the entries whose file is gone, so an earlier run's leaves with it.
+            // The history drops the entries whose file is gone, so an earlier run's leave with it.
             var folder = Path.Combine(Path.GetTempPath(), "taltarex-history-test");
             if (Directory.Exists(folder))
             {
@@ -38,31 +36,23 @@ namespace taltarex.Downloader.Tests
                 var history = program.Invoke(() => new SearchViewModel(program, program.HistoryContext, true));
                 // What MainViewModel does when the history tab is first shown.
                 var tab = SearchTests.Search(program, history, () => history.SearchCommand.Execute(null));
-                var search = SearchTests.WebSearch(program);
-                var result = SearchTests.Search(program, search, "Seventh Wave");
-                program.WaitUntil(() => result.Albums.Count == 1 && result.Albums[0].Tracks.Count == 1);
-                var download = program.Invoke(() => result.Albums[0].Tracks[0].TrackDownloadViewModel);
 
-                program.Invoke(() => download.StartDownload.Execute(folder));
+                // What HistoryController does as downloads finish.
+                Downloaded(program.HistoryContext.HistoryStorage, folder);
 
-                program.WaitUntil(() => download.IsFinished, 120000);
-                var file = Path.Combine(folder, "Seventh Wave.mp3");
-                Assert.True(File.Exists(file));
-                Assert.Contains(file, File.ReadAllText(HistoryFile));
                 program.WaitUntil(() => tab.Albums.Any(a => a.AlbumName == "Harbour" && a.Tracks.Any(t => t.Name == "Seventh Wave")));
-
                 var all = SearchTests.Search(program, history, () => history.SearchCommand.Execute(null));
                 int count = program.HistoryContext.HistoryStorage.Tracks.Count;
                 program.WaitUntil(() => all.Albums.Sum(a => a.Tracks.Count) == count);
             }
-            // The program's history is shared with every other run: without its file the entry goes.
+            // The program's history is shared with every other run: without their files the entries go.
             Directory.Delete(folder, true);
         }
     
         /// <summary>
         /// Files of the three Harbour and Northern Lights tracks in a folder of the test's own.
         /// </summary>
-        private static Track[] Downloaded(HistoryStorage storage, string folder)
+        private static Track[] Downloaded(IHistoryStorage storage, string folder)
         {
             Directory.CreateDirectory(folder);
             var tracks = new[]

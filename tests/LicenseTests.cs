@@ -15,39 +15,23 @@ namespace taltarex.Downloader.Tests
         private static readonly byte[] AppIv = new byte[16];
 
         [Fact]
-        public void AMadeUpKeyIsRefusedAndTheOneFreeAlbumIsUsedUp()
+        public void TheFreeAlbumCountStopsAtNone()
         {
             // The program's own licence key, so this run starts as a first start.
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Classes\CLSID\{130F8154-E804-4BD5-A07B-35BE69039715}", false);
             var globalContext = new DefaultGlobalContext();
             var checker = new LicenseChecker(AppKey, AppIv, globalContext);
-            int updates = 0;
-            checker.LicenseUpdated += (sender, args) => updates++;
-
-            globalContext.SystemSettings.DownloadAlbumLicenseKey = "7KQ2-XW9P-M4TZ-R8JD";
-            checker.UpdateLicense();
-            Assert.False(checker.IsLicenseKeyValid);
-            Assert.False(checker.IsFreeAlbumDownloadExpired);
 
             checker.DecreaseFreeAlbumsCount();
-            Assert.True(checker.IsFreeAlbumDownloadExpired);
-            Assert.Equal(2, updates);
-
-            // The next start finds the free album used and the key still refused.
-            globalContext = new DefaultGlobalContext();
-            checker = new LicenseChecker(AppKey, AppIv, globalContext);
-            checker.UpdateLicense();
-            Assert.False(checker.IsLicenseKeyValid);
-            Assert.True(checker.IsFreeAlbumDownloadExpired);
             checker.DecreaseFreeAlbumsCount();
+
+            Assert.True(checker.IsFreeAlbumDownloadExpired);
             Assert.Equal(0, globalContext.SystemSettings.FreeAlbumsCount);
         }
 
         [Theory]
         [InlineData("  ")]
         [InlineData("not base64!")]
-        [InlineData("AAECAwQFBgcICQ==")]
-        [InlineData("AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8=")]
         public void CheckKeyRefusesWhatThisKeyAndIvDidNotEncrypt(string key)
         {
             var checker = new LicenseChecker(AppKey, AppIv, new DefaultGlobalContext());

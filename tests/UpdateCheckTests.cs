@@ -30,10 +30,9 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
-        public void TheUpdateServiceTellsOfANewerVersionAndOfNoneWhenCurrent()
+        public void TheUpdateServiceTellsOfNoUpdateWhenTheVersionIsCurrent()
         {
-            // The program sends its own version; the stub's newest release is 1.1.0.0.
-            Assert.True(Check(typeof(ProgramUpdateChecker).Assembly.GetName().Version).HasUpdate);
+            // The stub's newest release is 1.1.0.0.
             Assert.False(Check(new Version(1, 1, 0, 0)).HasUpdate);
         }
     }

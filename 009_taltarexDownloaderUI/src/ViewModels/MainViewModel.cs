@@ -518,7 +518,7 @@ namespace taltarex.Downloader.UI.ViewModels
         }
 
         /// <summary>
-        /// Sends at most one NothingFound event per stretch in which a finished, non-empty search
+        /// Sends at most one SearchNothingFound event per stretch in which a finished, non-empty search
         /// shows no albums, and leaving that state re-arms it. For example, a search with no result
         /// sends one event. Starting the next search resets the flag, and a second empty result
         /// sends another.

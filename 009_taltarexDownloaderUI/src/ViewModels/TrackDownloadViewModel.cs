@@ -479,7 +479,7 @@ namespace taltarex.Downloader.UI.ViewModels {
 
                 if (args.PropertyName == "State") {
                     if (_download.Downloader.State == ContentDownloaderState.Working) {
-                        // DOWNLOAD_BEGIN_REAL is sent here only when leaving the queue; a download
+                        // DownloadTrackStartActual is sent here only when leaving the queue; a download
                         // that starts at once in StartDownloading sends it there instead, so each
                         // start is reported once.
                         if (IsQueued) {
