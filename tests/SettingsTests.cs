@@ -5,6 +5,9 @@ using Xunit;
 
 namespace taltarex.Downloader.Tests
 {
+    // After the stub's fixture has moved the application data folder: Mono keeps its DPAPI key
+    // there, so a test that straddles the move cannot read back the licence values it wrote.
+    [Collection("stub")]
     public class SettingsTests : IDisposable
     {
         // Own keys under HKCU for each test, as the registry is shared with other runs.
