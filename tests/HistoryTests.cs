@@ -25,7 +25,7 @@ namespace taltarex.Downloader.Tests
         [Fact]
         public void ADownloadedTrackShowsInTheDownloadsTabAndAnEmptyHistoryQueryListsAll()
         {
-            // The history drops the entries whose file is gone, so an earlier run's leave with it.
+            // The history drops the entries whose file is gone, so an earlier test's entries go with it.
             var folder = Path.Combine(Path.GetTempPath(), "taltarex-history-test");
             if (Directory.Exists(folder))
             {
@@ -45,7 +45,7 @@ namespace taltarex.Downloader.Tests
                 int count = program.HistoryContext.HistoryStorage.Tracks.Count;
                 program.WaitUntil(() => all.Albums.Sum(a => a.Tracks.Count) == count);
             }
-            // The program's history is shared with every other run: without their files the entries go.
+            // The program's history is shared with the other tests: without their files the entries go.
             Directory.Delete(folder, true);
         }
     
