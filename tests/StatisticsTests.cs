@@ -66,6 +66,45 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
+        public void ASessionOpenedByAnotherEventBeginsWithSessionBegin()
+        {
+            var user = Guid.NewGuid();
+            var collector = new RemoteStatisticsCollector(user, Resources.StatisticsHost, "Exp", ExperimentCase.case1);
+            collector.CollectEvent(EventType.Search, "glass river");
+
+            Assert.True(collector.WaitForFlush(10000));
+            Assert.Equal(new[] { "SessionBegin", "Search" }, Hits("stats.tunesite.example", "user_id", user, 2).Select(h => h["event"]));
+        }
+
+        /// <summary>A statistics host that is out of reach for its first ten tries.</summary>
+        private class LateStatisticsCollector : RemoteStatisticsCollector
+        {
+            private int _failures = 10;
+
+            public LateStatisticsCollector(Guid user) : base(user, Resources.StatisticsHost, "Exp", ExperimentCase.case1)
+            {
+            }
+
+            public override bool SendEvent(Tuple<EventType, TimeSpan, string> eventInfo)
+            {
+                return Interlocked.Decrement(ref _failures) < 0 && base.SendEvent(eventInfo);
+            }
+        }
+
+        [Fact]
+        public void EventsQueuedWhileTheHostWasOutOfReachGoWithTheNextEvent()
+        {
+            var user = Guid.NewGuid();
+            var collector = new LateStatisticsCollector(user);
+            collector.CollectEvent(EventType.SessionBegin, "first");
+            Thread.Sleep(6000);
+            collector.CollectEvent(EventType.Search, "second");
+
+            Assert.True(collector.WaitForFlush(10000));
+            Assert.Equal(new[] { "first", "second" }, Hits("stats.tunesite.example", "user_id", user, 2).Select(h => h["data"]));
+        }
+
+        [Fact]
         public void FailedEventStaysQueuedSoWaitForFlushTimesOut()
         {
             // The host answers without "ok" for another path, so the event is never dequeued.

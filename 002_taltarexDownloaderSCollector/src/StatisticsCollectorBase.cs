@@ -131,11 +131,11 @@ namespace taltarex.Downloader.SCollector
                     _sessionId = Guid.NewGuid();
                     _sessionStartTime = DateTime.Now;
                     _sessionInitialized = true;
-                    // A session not opened by SessionBegin gets a data-less copy of its first
-                    // event queued ahead of the real one, so it is sent twice.
+                    // A session not opened by SessionBegin gets a data-less SessionBegin queued
+                    // ahead of its first event.
                     if (eventType != EventType.SessionBegin)
                     {
-                        _eventsQueue.Enqueue(Tuple.Create<EventType, TimeSpan, string>(eventType, DateTime.Now - _sessionStartTime, null));
+                        _eventsQueue.Enqueue(Tuple.Create<EventType, TimeSpan, string>(EventType.SessionBegin, DateTime.Now - _sessionStartTime, null));
                     }
                 }
                 _eventsQueue.Enqueue(Tuple.Create<EventType, TimeSpan, string>(eventType, DateTime.Now - _sessionStartTime, data));
@@ -168,7 +168,7 @@ namespace taltarex.Downloader.SCollector
                     _queueWaitEvent.WaitOne();
 
                     // Up to 10 failures per wake-up, with 500 ms pauses, so roughly 5 seconds
-                    // before giving up.
+                    // before waiting for the next event to try again.
                     tryCount = 10;
                     while (tryCount > 0)
                     {
@@ -179,11 +179,14 @@ namespace taltarex.Downloader.SCollector
                             {
                                 eventInfo = _eventsQueue.Peek();
                             }
+                            else
+                            {
+                                _queueEmptyEvent.Set();
+                            }
                         }
 
                         if (eventInfo == null)
                         { 
-                            _queueEmptyEvent.Set();
                             break;
                         }
 
@@ -204,7 +207,7 @@ namespace taltarex.Downloader.SCollector
                         Thread.Sleep(500);
                     }
                 }
-                while (tryCount != 0);
+                while (true);
             }
             catch (Exception)
             {
