@@ -116,7 +116,8 @@ namespace taltarex.Downloader.AudioExtractor
 
         /// <summary>
         /// Writes nine fixed-point values in row order, with 1 on the diagonal and 0 elsewhere, so
-        /// the track is drawn without scaling, rotation or offset.
+        /// the track is drawn without scaling, rotation or offset. The last column is 2.30 fixed
+        /// point, so its 1 is 0x40000000.
         /// </summary>
         public static void WriteGeometryMatrix(Stream stream)
         {
@@ -130,7 +131,7 @@ namespace taltarex.Downloader.AudioExtractor
             WriteFixedPoint32(stream, 0, 0);
             WriteFixedPoint32(stream, 0, 0);
 
-            WriteFixedPoint32(stream, 1, 0);
+            WriteFixedPoint32(stream, 0x4000, 0);
         }
     }
 }
