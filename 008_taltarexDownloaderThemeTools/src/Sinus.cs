@@ -122,8 +122,9 @@ namespace taltarex.Downloader.Theme.Tools
 			double bezFactor = BezierFactor;
 
 			double height = Math.Max(0, RenderSize.Height);
-			// Below one pixel of height, an empty geometry is returned and nothing is drawn.
-			if (height < 1) return new StreamGeometry();
+			// Below one pixel of height, or with no frequency, an empty geometry is returned and
+			// nothing is drawn.
+			if (height < 1 || freq == 0) return new StreamGeometry();
 			double width = Math.Max(0, RenderSize.Width);
 
 			// One full wave spans height / Frequency horizontally, so the wave count is relative
