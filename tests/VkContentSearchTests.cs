@@ -80,5 +80,31 @@ namespace taltarex.Downloader.Tests
             Assert.Equal(11, searches.Count);
             Assert.Equal(11, searches.Select(q => q["access_token"]).Distinct().Count());
         }
+
+        [Fact]
+        public void CopiesAreDuplicatesOnlyWithTheSameNamesAndLength()
+        {
+            var comparer = new VkEntryComparer();
+            var copy = new VkEntry { ArtistName = "Mara Lind", TrackName = "Glass River", Duration = 6 };
+            var shouted = new VkEntry { ArtistName = "MARA LIND", TrackName = "GLASS RIVER", Duration = 6 };
+
+            Assert.False(comparer.Equals(copy, new VkEntry { ArtistName = "Mara Lind", TrackName = "Paper Moon", Duration = 6 }));
+            Assert.True(comparer.Equals(copy, shouted));
+            Assert.Equal(comparer.GetHashCode(copy), comparer.GetHashCode(shouted));
+        }
+
+        [Fact]
+        public void ZvukoffSearchSendsTheWholeNameInItsQuery()
+        {
+            var failed = new TaskCompletionSource<Exception>();
+            var searcher = new ZvukoffContentSearcher();
+            searcher.ErrorOccured += (s, e, t) => failed.TrySetResult(e);
+            searcher.Start(new Track { ArtistName = "Salt & Cedar", TrackName = "Low Road" });
+
+            // The stub has no service for the site: the search fails after its first request.
+            Assert.True(failed.Task.Wait(30000));
+            var request = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("m.zaycev.net")).Single();
+            Assert.Equal("Salt & Cedar Low Road", ((Dictionary<string, object>)request["query"])["query_search"]);
+        }
     }
 }

@@ -49,16 +49,16 @@ namespace taltarex.Downloader.ContentSearch
 		 if (Object.ReferenceEquals(x, y)) {
 			return true;
 		 }
-       // Entries of equal length count as duplicates whatever their names; otherwise artist and
-       // title must both match, ignoring case. Null names throw here.
-       if (x.Duration == y.Duration || x.ArtistName.ToUpper() == y.ArtistName.ToUpper() && x.TrackName.ToUpper() == y.TrackName.ToUpper())
+       // Entries count as duplicates when their lengths are equal and artist and title both
+       // match, ignoring case. Null names throw here.
+       if (x.Duration == y.Duration && x.ArtistName.ToUpper() == y.ArtistName.ToUpper() && x.TrackName.ToUpper() == y.TrackName.ToUpper())
           return true;
 
        return false;
 	  }
 	  public int GetHashCode(VkEntry obj) {
        // Null names throw here as well.
-       return obj.TrackName.GetHashCode() ^ obj.ArtistName.GetHashCode() ^ obj.Duration.GetHashCode();
+       return obj.TrackName.ToUpper().GetHashCode() ^ obj.ArtistName.ToUpper().GetHashCode() ^ obj.Duration.GetHashCode();
 	  }
 	  #endregion
    }

@@ -29,10 +29,13 @@ namespace taltarex.Downloader.ContentSearch
         
         public void Start(ITrack track)
         {
-            // Each start replaces the result list under the lock; a search still running from an
-            // earlier call adds to the list it reads at that moment, which may be the new one.
+            // A start while a search runs is refused; each search reports a list of its own.
             lock (_thisLock)
             {
+                if (_isSearching)
+                    throw new InvalidOperationException("Cannot start new search because previous one hasn't completed yet");
+
+                _isSearching = true;
                 contentInfos = new List<IContentInfo>();
 
                 // The search runs on a pool thread, so Completed and ErrorOccured are raised on
@@ -121,11 +124,6 @@ namespace taltarex.Downloader.ContentSearch
             var track = state as ITrack;
             try
             {
-                lock (_thisLock)
-                {
-                    _isSearching = true;
-                }
-
                 var vpleerTrack = ObtainTrackUrl(track);
                 if (vpleerTrack != null)
                 {
@@ -232,9 +230,8 @@ namespace taltarex.Downloader.ContentSearch
                 var artist = match.Groups[3].ToString();
                 var trackName = match.Groups[4].ToString();
                 var pageDuration = match.Groups[5].ToString();
-                // The "m\:ss" format throws on hour-long durations, so one such row fails the
-                // whole search through the catch in ObtainTrackId.
-                var duration = TimeSpan.ParseExact(pageDuration, "m\\:ss", CultureInfo.InvariantCulture);
+                // Rows of an hour or more show the hours as well.
+                var duration = TimeSpan.ParseExact(pageDuration, new[] { "m\\:ss", "h\\:mm\\:ss" }, CultureInfo.InvariantCulture);
                 var timeDelta = Math.Abs((duration - track.Duration).TotalSeconds);
 
                 var trackArtistName = track.ArtistName;
@@ -326,7 +323,7 @@ namespace taltarex.Downloader.ContentSearch
 
         private string BuildKeywordByTrack(ITrack track)
         {
-            return track.ArtistName + " " + track.TrackName;
+            return Uri.EscapeDataString(track.ArtistName + " " + track.TrackName);
         }
 
         private string CheckForRedirection(string url)

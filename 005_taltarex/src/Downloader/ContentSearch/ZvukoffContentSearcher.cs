@@ -34,6 +34,11 @@ namespace taltarex.Downloader.ContentSearch
                 if (_isSearching)
                     throw new InvalidOperationException("Cannot start new search because previous one hasn't completed yet");
 
+                // Set here, under the lock, so a second Start before the task runs is refused; each
+                // search reports a list of its own.
+                _isSearching = true;
+                contentInfos = new List<IContentInfo>();
+
                 // The search runs on a task, so Start returns at once and results arrive only
                 // through the events.
                 Task.Factory.StartNew(this.StartInternal, track);
@@ -104,11 +109,6 @@ namespace taltarex.Downloader.ContentSearch
             var track = state as ITrack;
             try
             {
-                lock (_thisLock)
-                {
-                    _isSearching = true;
-                }
-
                 var trackUrl = ObtainTrackUrl(track);
 
                 FillContentInfo(trackUrl, track);
@@ -215,8 +215,8 @@ namespace taltarex.Downloader.ContentSearch
 
         private string BuildKeywordByTrack(ITrack track)
         {
-            // Artist and title are joined by one space and put into the URL templates as they are.
-            return track.ArtistName + " " + track.TrackName;
+            // Artist and title are joined by one space and escaped for the URL templates.
+            return Uri.EscapeDataString(track.ArtistName + " " + track.TrackName);
         }
 
         public event GenericEventHandler<IContentSearcher, ITrack, IEnumerable<IContentInfo>> Completed;
