@@ -1,16 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using MyDownloader.Core;
 using taltarex.Downloader.AudioExtractor;
+using taltarex.Downloader.Infrastructure.Implementation;
 using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.YoutubeContentSearcher;
+using taltarex.Downloader.YoutubeContentSearcher.Entries;
 using taltarex.Downloader.YoutubeContentSearcher.YoutubeSorted;
 using Xunit;
 
@@ -36,8 +41,11 @@ namespace taltarex.Downloader.Tests
             }
         }
 
+        private readonly StubServer _stub;
+
         public YoutubeContentTests(StubServer stub)
         {
+            _stub = stub;
         }
 
         private static Track GlassRiver()
@@ -73,9 +81,26 @@ namespace taltarex.Downloader.Tests
             }
         }
 
-        private static YoutubeContentDownloader StartDownload(Download download)
+        /// <summary>A selector that finds no entry to take.</summary>
+        private class NoEntrySelector : ISelector
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public int EntriesAnalyzed
+            {
+                get { return 0; }
+            }
+
+            public YoutubeVideoEntry Select(IStandardEntry standardEntry, YoutubeVideoEntry[] youtubeVideoEntries)
+            {
+                return null;
+            }
+        }
+
+        private static YoutubeContentDownloader StartDownload(Download download, ISelector selector = null)
         {
             var context = YoutubeContentDownloadContext.Create(typeof(RemoteMp4AudioExtractor), typeof(FirstTrackSelector), false, 5);
+            context.Selector = selector ?? context.Selector;
             var downloader = new YoutubeContentDownloader(download, context);
             downloader.Start();
             return downloader;
@@ -108,8 +133,40 @@ namespace taltarex.Downloader.Tests
         [Fact]
         public void SearcherReportsAnErrorForATrackWithNoVideos()
         {
-            var track = new Track { ArtistName = "Nobody", TrackName = "Nothing", Duration = TimeSpan.FromSeconds(6) };
-            Assert.IsType<YoutubeContentSearcherException>(Record.Exception(() => Search(track)));
+            // The second's title, which the results page repeats, holds the result list's id.
+            foreach (string title in new[] { "Nothing", "Lost in search-results" })
+            {
+                var track = new Track { ArtistName = "Nobody", TrackName = title, Duration = TimeSpan.FromSeconds(6) };
+                Assert.IsType<YoutubeContentSearcherException>(Record.Exception(() => Search(track)));
+            }
+        }
+
+        [Fact]
+        public void SearcherStoppedBeforeItsTaskRunsEndsCancelled()
+        {
+            var searcher = new YoutubeContentSearcher.YoutubeContentSearcher(YoutubeContentSearchContext.CreateDefault());
+            var cancelled = new ManualResetEventSlim();
+            searcher.Cancelled += (sender, e) => cancelled.Set();
+            // The exclusive scheduler runs the search's task only after this one, so Stop comes first.
+            Task.Factory.StartNew(() => { searcher.Start(GlassRiver()); searcher.Stop(); }, CancellationToken.None,
+                TaskCreationOptions.None, new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler).Wait();
+
+            Assert.True(cancelled.Wait(10000));
+            Assert.False(searcher.IsSearching);
+        }
+
+        [Fact]
+        public void ItunesSearchesSendTheWholeArtistAndTitle()
+        {
+            // "ft" inside a word marks no guest, and '&' belongs to the title.
+            var track = new Track { ArtistName = "Swift Current", TrackName = "Night & Day" };
+            var infrastructure = new Infrastructure.Implementation.Infrastructure(new ProcessInfrastructure(), new NetworkInfrastructure());
+            new ItunesStandardEntryProvider(infrastructure).GetEntry(track);
+            new ItunesStandardEntriesProvider(infrastructure).GetEntry(track);
+
+            var terms = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("itunes.apple.com"))
+                .Select(r => (string)((Dictionary<string, object>)r["query"])["term"]).ToList();
+            Assert.Equal(new[] { "Swift Current Night & Day", "Swift Current Night & Day" }, terms.Skip(terms.Count - 2));
         }
 
         [Fact]
@@ -138,6 +195,18 @@ namespace taltarex.Downloader.Tests
                 Assert.InRange(double.Parse(probe[1], CultureInfo.InvariantCulture), 5.9, 6.15);
             }
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void DownloaderReportsAnErrorWhenNoEntryIsSelected()
+        {
+            string target = Path.Combine(Path.GetTempPath(), "youtube-" + Guid.NewGuid(), "none.mp3");
+            var info = new YoutubeContentInfo("youtube.com", 0.4, 0, TimeSpan.Zero, null, new YoutubeVideoEntry[0]);
+
+            YoutubeContentDownloader downloader = StartDownload(new Download { Info = info, Track = GlassRiver(), TargetPath = target }, new NoEntrySelector());
+            WaitForEnd(downloader);
+
+            Assert.Equal(ContentDownloaderState.FinishedWithError, downloader.State);
         }
 
         [Fact]

@@ -119,13 +119,13 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
         private string GetResponseResult(ITrack track)
         {
-            // Artist and title are joined with '+' and are not URL-encoded, so spaces and symbols
-            // reach the request as typed.
+            // Artist and title are escaped each and joined with '+', so symbols such as '&', '#'
+            // and '+' stay part of the term.
             var searchUri = string.Format(
                 "{0}{1}+{2}",
                 BaseITunesUrl,
-                track.ArtistName.Trim(' '),
-                track.TrackName.Trim(' '));
+                Uri.EscapeDataString(track.ArtistName.Trim(' ')),
+                Uri.EscapeDataString(track.TrackName.Trim(' ')));
 
             var request = _infrastructure.NetworkInfrastructure.Create(searchUri);
             // Ten seconds, in milliseconds as HttpWebRequest.Timeout expects.

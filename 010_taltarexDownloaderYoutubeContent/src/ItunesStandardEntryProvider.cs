@@ -126,14 +126,14 @@ namespace taltarex.Downloader.YoutubeContentSearcher
             string artistName;
             string trackName;
             // The search term uses the normalised names, so the query and the scoring both see the
-            // same text.
+            // same text; each is escaped, so symbols such as '&', '#' and '+' stay part of the term.
             PrepareTrackInfo(track, out artistName, out trackName);
 
             var searchUri = string.Format(
                 "{0}{1}+{2}",
                 BaseITunesUrl,
-                artistName,
-                trackName);
+                Uri.EscapeDataString(artistName),
+                Uri.EscapeDataString(trackName));
 
             var request = _infrastructure.NetworkInfrastructure.Create(searchUri);
             request.Timeout = WaitingTimeout;
@@ -157,8 +157,9 @@ namespace taltarex.Downloader.YoutubeContentSearcher
             artistName = track.ArtistName.Trim();
             trackName = track.TrackName.Trim();
             // Everything from the first featuring marker to the end is treated as guest artists.
-            // For example, "A ft B" gives the artist "A " and the title "T (feat. B)".
-            const string pattern = @"(f/|ft|f\.|&|/).*";
+            // For example, "A ft B" gives the artist "A " and the title "T (feat. B)". The letter
+            // markers must begin a word, and "ft" must be one, so "Daft Punk" stays whole.
+            const string pattern = @"(\bf/|\bft\b|\bf\.|&|/).*";
             var matches = Regex.Matches(artistName, pattern, RegexOptions.IgnoreCase);
 
             if (matches.Count == 1)

@@ -284,6 +284,13 @@ namespace taltarex.Downloader.YoutubeContentSearcher
                                 _contentInfo.StandardEntry,
                                 _contentInfo.YoutubeEntries);
 
+                            // Without a selected entry there is nothing to save, with or without
+                            // conversion.
+                            if (_result == null)
+                            {
+                                throw new Exception("No video entry has been selected");
+                            }
+
                             // The folder must exist before the moved or encoded file is written
                             // into it.
                             var outputFolder = Path.GetDirectoryName(_downloadInfo.TargetPath);
@@ -294,8 +301,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
                             if (_downloadContext.ConvertToMp3)
                             {
-                                if(_result!=null)
-                                    ConvertOutputToMp3(_result.LocalEntry.TrackPath, _downloadInfo.TargetPath);
+                                ConvertOutputToMp3(_result.LocalEntry.TrackPath, _downloadInfo.TargetPath);
                             }
                             else
                             {
@@ -397,7 +403,10 @@ namespace taltarex.Downloader.YoutubeContentSearcher
                     encoderLame.OutputFile = destinationPath;
 
                     // start encoding as specified of the above options 
-                    encoderLame.Start(null, IntPtr.Zero, false);
+                    if (!encoderLame.Start(null, IntPtr.Zero, false))
+                    {
+                        throw new Exception("LAME encoder starting has been finished with error: " + Bass.BASS_ErrorGetCode());
+                    }
 
                     // loop until the whole stream has been decoded
                     long length = Bass.BASS_ChannelGetLength(stream);

@@ -10,7 +10,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 {
     /// <summary>
     /// Searches the video site for one track at a time and reports the outcome through Completed or
-    /// ErrorOccured; Cancelled is never raised by this class.
+    /// ErrorOccured, or through Cancelled when Stop comes before the search has begun.
     /// </summary>
     public class YoutubeContentSearcher : IContentSearcher
     {
@@ -57,9 +57,10 @@ namespace taltarex.Downloader.YoutubeContentSearcher
             IsSearching = true;
             _track = track;
 
-            // The token only keeps a task that has not started yet from running; once
-            // ObtainContentInfo runs, cancelling does not stop it.
-            Task.Factory.StartNew(ObtainContentInfo, _cancellationTokenSource.Token);
+            // The token only keeps a task that has not started yet from running, which then ends the
+            // search as cancelled; once ObtainContentInfo runs, cancelling does not stop it.
+            Task.Factory.StartNew(ObtainContentInfo, _cancellationTokenSource.Token)
+                .ContinueWith(task => { IsSearching = false; NotifyCancelled(this); }, TaskContinuationOptions.OnlyOnCanceled);
         }
 
         private void ObtainContentInfo()

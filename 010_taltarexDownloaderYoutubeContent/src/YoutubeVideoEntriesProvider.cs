@@ -97,7 +97,8 @@ namespace taltarex.Downloader.YoutubeContentSearcher
             {
                 return null;
             }
-            searchResultPageContent = doc.GetElementbyId("search-results").InnerHtml;
+            // The text may hold the phrase with no element of that id, which counts as no results.
+            searchResultPageContent = doc.GetElementbyId("search-results")?.InnerHtml;
             
             if (string.IsNullOrEmpty(searchResultPageContent))
             {
