@@ -25,6 +25,8 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
 		private double _threshold = 0.01;
 
+		private readonly object _progressLock = new object();
+
 		private int WaitingTimeout = 10000;
 
 		private int MaxAttempts = 10;
@@ -187,7 +189,11 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 						throw lastException;
 					}
 					rangeStream.Write(chunkBuffer, 0, chunkBuffer.Length);
-					Progress += 1.0 / (double)chunksMap.Length;
+					// Ranges run on parallel tasks, so each chunk adds its share under the lock.
+					lock (_progressLock)
+					{
+						Progress += 1.0 / (double)chunksMap.Length;
+					}
 				}
 			}
 		}

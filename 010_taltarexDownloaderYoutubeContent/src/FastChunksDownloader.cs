@@ -21,6 +21,8 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
         private double _threshold = 0.01;
 
+        private readonly object _progressLock = new object();
+
         public int MaxTasks { get; private set; }
 
         public double Progress
@@ -113,7 +115,11 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
                 if (size != chunk.Size) throw new InvalidDataException("Unable to receive all chunk bytes");
 
-                Progress += progressIncrement;
+                // Chunks finish on parallel tasks, so each adds its share under the lock.
+                lock (_progressLock)
+                {
+                    Progress += progressIncrement;
+                }
                 directLinks.Enqueue(directLink);
             }
             catch (Exception e)

@@ -81,6 +81,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
                 // The first accepted candidate ends the loop, so array order is preference order
                 // and later entries are never fingerprinted.
                 var selected = fingerprintsAccumulator.CheckAndAccumulate(youtubeEntry, youtubeFingerprint);
+                EntriesAnalyzed++;
                 if (selected != null)
                 {
                     return selected as YoutubeVideoEntry;

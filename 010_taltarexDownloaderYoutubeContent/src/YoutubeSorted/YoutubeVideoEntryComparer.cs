@@ -41,8 +41,8 @@ namespace taltarex.Downloader.YoutubeContentSearcher.YoutubeSorted
             double searchRelevanceSecond = GetSearchRelevance(second);
             double totalSimilaritySecond = TitleSimilarityWeight * titleSimilaritySeond + DurationSimilarityWeight * durationSimilaritySecond + CanBuyContentWeight * canBuyContentPresenceSecond + SearchRelevanceWeight * searchRelevanceSecond;
 
-            // Scores within 0.05 compare equal, so the order among close entries is left to the
-            // sort.
+            // Scores that round to the same multiple of 0.05 compare equal, so the order among close
+            // entries is left to the sort while equality stays transitive.
             if (IsInEpsilonNeighborhood(totalSimilarityFirst, totalSimilaritySecond, TotalSimilarityEpsilon))
             {
                 return 0;
@@ -56,7 +56,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher.YoutubeSorted
 
         private static bool IsInEpsilonNeighborhood(double x, double y, double epsilon)
         {
-            return Math.Abs(x - y) <= epsilon;
+            return Math.Round(x / epsilon) == Math.Round(y / epsilon);
         }
 
         private double GetTitleSimilarity(YoutubeVideoEntry entry)
