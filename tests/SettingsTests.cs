@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Win32;
 using taltarex.Downloader.UI.Settings;
+using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
 namespace taltarex.Downloader.Tests
@@ -90,6 +91,39 @@ namespace taltarex.Downloader.Tests
             system = new SystemSettings(SystemPath, LicensePath);
             Assert.Equal(0, system.FreeAlbumsCount);
             Assert.Equal("", system.DownloadAlbumLicenseKey);
+        }
+
+        [Fact]
+        public void TheSettingsWindowKeepsTheStoredChoicesStoresItsOwnAndChecksForUpdatesInALanguageWithNoTranslation()
+        {
+            using (var program = new ProgramThread())
+            {
+                var user = program.GlobalContext.UserSettings;
+                bool structure = user.IsCreateDirectoryStructureForAlbum;
+                int limit = user.LimitOfSpeedDownload;
+                string culture = user.Culture;
+                try
+                {
+                    user.IsCreateDirectoryStructureForAlbum = false;
+                    user.LimitOfSpeedDownload = 250;
+                    user.Culture = "ru-RU";
+
+                    var settings = program.Invoke(() => new SettingsViewModel(program));
+                    Assert.False(user.IsCreateDirectoryStructureForAlbum);
+                    program.Invoke(() => settings.LimitOfSpeedDownload = 0);
+                    Assert.Equal(0, user.LimitOfSpeedDownload);
+
+                    // The program is 1.0.0.0; the stub's newest release is 1.1.0.0.
+                    program.Invoke(() => settings.CheckForUpdateCommand.Execute(null));
+                    program.WaitUntil(() => settings.HasUpdate);
+                }
+                finally
+                {
+                    user.IsCreateDirectoryStructureForAlbum = structure;
+                    user.LimitOfSpeedDownload = limit;
+                    user.Culture = culture;
+                }
+            }
         }
     }
 }

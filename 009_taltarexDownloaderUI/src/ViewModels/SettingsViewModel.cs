@@ -83,9 +83,8 @@ namespace taltarex.Downloader.UI.ViewModels
 
             _userSettings = _applicationContext.GlobalContext.UserSettings;
             _systemSettings = _applicationContext.GlobalContext.SystemSettings;
-            // This stores true in the user settings each time the view model is created, replacing
-            // the stored choice.
-            IsCreateDirectoryStructureForAlbum = true;
+            // The stored choice is kept.
+            _isCreateDirectoryStructureForAlbum = _userSettings.IsCreateDirectoryStructureForAlbum;
             SupportedLanguages = new ObservableCollection<LanguageDescription>();
             _hasChecked = false;
             // This replaces SupportedLanguages and applies the stored culture through
@@ -192,7 +191,7 @@ namespace taltarex.Downloader.UI.ViewModels
             }
             set
             {
-                if (_limitOfSpeedDownload == value)
+                if (_userSettings.LimitOfSpeedDownload == value)
                     return;
                 _limitOfSpeedDownload = value;
                 _userSettings.LimitOfSpeedDownload = _limitOfSpeedDownload;
@@ -414,13 +413,13 @@ namespace taltarex.Downloader.UI.ViewModels
         }
 
         /// <summary>
-        /// Only the entry assembly's file name is started, without its folder, and then the current
-        /// instance shuts down.
+        /// The entry assembly's file is started by its full path, and then the current instance
+        /// shuts down.
         /// </summary>
         private static void RestartApplicationCommandExecute()
         {
 
-            var stringt = Path.GetFileName(Assembly.GetEntryAssembly().GetName().CodeBase);
+            var stringt = Assembly.GetEntryAssembly().Location;
             if (stringt != null)
                 Process.Start(stringt);
             System.Windows.Application.Current.Shutdown();
@@ -444,8 +443,8 @@ namespace taltarex.Downloader.UI.ViewModels
 
                 _programUpdateChecker.PropertyChanged += OnProgramUpdateCheckerPropertyChanged;
                 var version = Assembly.GetExecutingAssembly().GetName().Version;
-                // CurrentLanguage must be set here, because its culture name is resolved.
-                var language =CultureInfo.GetCultureInfoByIetfLanguageTag(CurrentLanguage.CultureName);
+                // The stored culture, which CurrentLanguage holds when it matches a supported one.
+                var language =CultureInfo.GetCultureInfoByIetfLanguageTag(_userSettings.Culture);
                 _programUpdateChecker.CheckForUpdates(version, language);
                     
             }
