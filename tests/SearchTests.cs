@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using taltarex.Downloader.UI.ViewModels;
@@ -88,6 +89,28 @@ namespace taltarex.Downloader.Tests
 
                 program.WaitUntil(() => album.Tracks.Count == 3);
                 Assert.Equal(new[] { "Northern Lights: Glass River, Paper Moon, Slow Tide", "City Hours: Glass River" }, Albums(program, result));
+            }
+        }
+
+        [Fact]
+        public void AResultsFirstAlbumsAreSetUpAsAddedOnesAndShareOneSelection()
+        {
+            using (var program = new ProgramThread())
+            {
+                var found = new UI.Models.SearchResult();
+                found.AppendTrack(new InfoSearch.Models.Track { ArtistName = "Mara Lind", AlbumName = "Northern Lights", TrackName = "Glass River" });
+                found.AppendTrack(new InfoSearch.Models.Track { ArtistName = "Mara Lind", AlbumName = "City Hours", TrackName = "Glass River" });
+                var words = new ObservableCollection<string> { "Glass" };
+
+                var result = program.Invoke(() => new SearchResultViewModel(program, found, words, true));
+                program.WaitUntil(() => result.Albums.Count == 2 && result.Albums.All(a => a.Tracks.Count == 1));
+                Assert.All(program.Invoke(() => result.Albums.ToArray()), a => Assert.True(a.WordsToHighlight == words && a.IsTracksInfoDownloaded));
+
+                var tracks = program.Invoke(() => result.Albums.Select(a => a.Tracks[0]).ToArray());
+                program.Invoke(() => result.Albums[0].SelectedTrack = tracks[0]);
+                program.Invoke(() => result.Albums[1].SelectedTrack = tracks[1]);
+                Assert.Same(tracks[1], program.Invoke(() => result.SelectedTrack));
+                Assert.Null(program.Invoke(() => result.Albums[0].SelectedTrack));
             }
         }
 

@@ -59,19 +59,21 @@ namespace taltarex.Downloader.UI.ViewModels
 
             #endregion
 
+            // A null highlight list becomes an empty collection, so albums are never handed null.
+            _wordsToHighlight = wordsToHighlight ?? new ObservableCollection<string>();
+            _isHistorySearch = isHistorySearch;
+
             // Existing albums are wrapped before the CollectionChanged subscription below, so the
-            // handler never inserts them a second time.
+            // handler never inserts them a second time; they are set up as added albums are.
             _albumViewModels = new ObservableCollection<AlbumViewModel>();
 
             foreach (var album in _searchResult.Albums)
             {
-                var albumViewModel = new AlbumViewModel(applicationContext, album, false);
+                var albumViewModel = new AlbumViewModel(applicationContext, album, _isHistorySearch);
+                albumViewModel.WordsToHighlight = _wordsToHighlight;
+                albumViewModel.PropertyChanged += OnAlbumViewModelPropertyChanged;
                 Albums.Add(albumViewModel);
             }
-
-            // A null highlight list becomes an empty collection, so albums are never handed null.
-            _wordsToHighlight = wordsToHighlight ?? new ObservableCollection<string>();
-            _isHistorySearch = isHistorySearch;
 
             _searchResult.Albums.CollectionChanged +=OnAlbumsCollectionChanged;
 

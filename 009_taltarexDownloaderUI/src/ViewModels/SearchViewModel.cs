@@ -88,7 +88,7 @@ namespace taltarex.Downloader.UI.ViewModels
                         return;
                     }
                     _text = value;
-                    OnPropertyChanged("Name");
+                    OnPropertyChanged("Text");
                 }
             }
 
