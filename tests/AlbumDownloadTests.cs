@@ -121,6 +121,26 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
+        public void AnAlbumWhoseTrackListIsRefilledCountsItsRelevantTrackOnce()
+        {
+            var found = new UI.Models.SearchResult();
+            found.AppendTrack(new InfoSearch.Models.Track { ArtistName = "Mara Lind", AlbumName = "Northern Lights", TrackName = "Glass River" }, true);
+            found.AppendTrack(new InfoSearch.Models.Track { ArtistName = "Mara Lind", AlbumName = "Northern Lights", TrackName = "Paper Moon" });
+            var model = found.Albums.Single();
+            var album = Program.Invoke(() => new AlbumViewModel(Program, model));
+
+            Program.Invoke(() =>
+            {
+                var tracks = model.Tracks.ToList();
+                model.Tracks.Clear();
+                tracks.ForEach(model.Tracks.Add);
+            });
+
+            Program.WaitUntil(() => album.Tracks.Count == 2);
+            Assert.Equal(1, Program.Invoke(() => album.RelevantTracksCount));
+        }
+
+        [Fact]
         public void TheNextAlbumDownloadStopsAtTheLicenceGateAndDownloadsNothing()
         {
             // The free album was taken on an earlier start.

@@ -540,6 +540,12 @@ namespace taltarex.Downloader.UI.ViewModels
 					}
 					break;
 				case NotifyCollectionChangedAction.Reset:
+					foreach (var trackViewModel in Tracks.ToList())
+					{
+						trackViewModel.Track.PropertyChanged -= OnTrackPropertyChanged;
+						trackViewModel.TrackDownloadViewModel.PropertyChanged -= OnTrackDownloadViewModelPropertyChanged;
+					}
+					RelevantTracksCount = 0;
 					Tracks.SyncClear(UiThreadDispatcher);
 					FillTracks();
 					break;
@@ -731,6 +737,7 @@ namespace taltarex.Downloader.UI.ViewModels
 							if (responseStream != null)
 							{
 								coverImage = Image.FromStream(responseStream);
+								coverImage.Save(pathToDownload, System.Drawing.Imaging.ImageFormat.Jpeg);
 								responseStream.Close();
 							}
 							coverResponse.Close();
@@ -741,10 +748,6 @@ namespace taltarex.Downloader.UI.ViewModels
 			catch (Exception)
 			{
 				return;
-			}
-			if (coverImage != null)
-			{
-				coverImage.Save(pathToDownload, System.Drawing.Imaging.ImageFormat.Jpeg);
 			}
 		}
 
