@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
+using taltarex.Downloader.UI.Tools;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -17,9 +21,11 @@ namespace taltarex.Downloader.Tests
     {
         private static readonly string Mp3 = Path.Combine(StubServer.Root, "stubs", "media", "track.mp3");
         private readonly DownloadSession _session = new DownloadSession();
+        private readonly StubServer _stub;
 
         public TrackDownloadTests(StubServer stub)
         {
+            _stub = stub;
         }
 
         public void Dispose()
@@ -58,6 +64,15 @@ namespace taltarex.Downloader.Tests
                 end = file.InvariantEndPosition;
             }
             return File.ReadAllBytes(path).Skip((int)start).Take((int)(end - start)).ToArray();
+        }
+
+        /// <summary>The statistics data of Glass River's finished downloads from a video.</summary>
+        private string[] VideoDownloadsReported()
+        {
+            return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("stats.tunesite.example"))
+                .Select(h => (Dictionary<string, object>)h["query"])
+                .Where(q => (string)q["event"] == "DownloadTrackOk").Select(q => (string)q["data"])
+                .Where(data => Regex.IsMatch(data, @"^adat=\w+,.*&artist=Mara Lind&track=Glass River$")).ToArray();
         }
 
         [Fact]
@@ -106,7 +121,7 @@ namespace taltarex.Downloader.Tests
         }
 
         [Fact]
-        public void APausedYoutubeDownloadResumesInPlace()
+        public void APausedYoutubeDownloadResumesInPlaceAndItsVideosFiguresAreReported()
         {
             var track = GlassRiver();
             // A source from YouTube's searcher, as playback leaves it on the track.
@@ -125,6 +140,9 @@ namespace taltarex.Downloader.Tests
             {
                 Assert.InRange(file.Properties.Duration.TotalSeconds, 5.5, 6.5);
             }
+            // Whether the video can be bought, its title's similarity and its length's difference.
+            Program.WaitUntil(() => VideoDownloadsReported().Any());
+            Assert.All(VideoDownloadsReported(), data => Assert.Matches(@"^adat=\w+,(True|False),\d+[.,]\d\d,-?\d+&", data));
         }
 
         [Fact]
@@ -160,6 +178,20 @@ namespace taltarex.Downloader.Tests
 
             Assert.False(download.IsSearching || download.IsDownloading || download.IsFinished);
             Assert.Empty(Directory.GetFiles(_session.Folder));
+        }
+
+        [Fact]
+        public void TheDownloadsBarCountsTheHoursInTheTimeLeft()
+        {
+            var downloads = Program.Invoke(() => new DownloadsViewModel(Program));
+            var manager = Program.DownloadContext.DownloadManager;
+            Program.Invoke(() => Program.DownloadContext.DownloadStateController.RegisterDownloadState(
+                DownloadStateController.DownloadState.Idle, DownloadStateController.DownloadState.Dowloading));
+
+            // What the manager works out for transfers that take 1 h 2 min 5 s more.
+            manager.GetType().GetProperty("Left").SetValue(manager, new TimeSpan(1, 2, 5));
+
+            Assert.Equal("62 min 5 sec", downloads.Left);
         }
 
         [Fact]

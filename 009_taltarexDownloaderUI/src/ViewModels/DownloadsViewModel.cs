@@ -359,9 +359,9 @@ namespace taltarex.Downloader.UI.ViewModels
                         // string.
                         if (_downloadManager.Left != TimeSpan.MaxValue)
                         {
-                            // %m and %s are only the minute and second components, so hours are
-                            // dropped. For example, 1 h 2 min 5 s shows as "2 min 5 sec".
-                            Left = String.Format("{0:%m} min {0:%s} sec", _downloadManager.Left);
+                            // Whole minutes include the hours. For example, 1 h 2 min 5 s shows as
+                            // "62 min 5 sec".
+                            Left = String.Format("{0} min {1:%s} sec", (int)_downloadManager.Left.TotalMinutes, _downloadManager.Left);
                         }
                         else
                         {

@@ -313,7 +313,7 @@ namespace taltarex.Downloader.UI.ViewModels {
             if (String.IsNullOrEmpty(folder)) {
                 var entry = _historyStorage.Find(_track.NativeTrack);
                 if (entry != null) {
-                    folder = Path.GetDirectoryName(entry.Path);
+                    folder = entry.Path;
                 }
                 else { return null; }
             }
@@ -704,7 +704,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     String fileArg = DownloadingFilePath;
                     String folderArg = folder;
                     if (File.Exists(fileArg)) {
-                        fileArg = "\"" + fileArg;
+                        fileArg = "\"" + fileArg + "\"";
                         folderArg = "/select, " + fileArg;
                     }
                     try { Process.Start("explorer.exe", folderArg); }
@@ -939,7 +939,7 @@ namespace taltarex.Downloader.UI.ViewModels {
                     buffer.Append(ContentSelectorInfo.MetadataEmpty);
                 } else {
                     buffer.Append(youtubeVideoEntry.ContentSelectorInfo);
-                    buffer.AppendFormat(",{0},{1:2F},{2}", youtubeVideoEntry.CanBuyContent, youtubeVideoEntry.TitleSimilarity,
+                    buffer.AppendFormat(",{0},{1:F2},{2}", youtubeVideoEntry.CanBuyContent, youtubeVideoEntry.TitleSimilarity,
                         youtubeVideoEntry.DurationDifference);
                 }
             } else {
