@@ -439,13 +439,16 @@ namespace taltarex.Downloader.UI.ViewModels
             if (e.PropertyName == "SelectedTabIndex")
             {
                 // Only indexes 0 and 1 are handled; any other index changes nothing. Switching
-                // tabs recomputes the flags from the newly shown search but does not move the
-                // Albums subscription.
+                // tabs moves the Albums subscription to the newly shown search and recomputes the
+                // flags from it.
                 switch (SelectedTabIndex)
                 {
                     case 0:
                         WebSearchViewModel.IsActive = true;
                         HistorySearchViewModel.IsActive = false;
+                        _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
+                        _currentSearchResultViewModel = WebSearchViewModel.SearchResultViewModel;
+                        _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
 
                         var hasSearchResult = WebSearchViewModel.SearchResultViewModel.Albums.Count > 0;
                         HasSearchResult = hasSearchResult;
@@ -462,6 +465,9 @@ namespace taltarex.Downloader.UI.ViewModels
                     case 1:
                         WebSearchViewModel.IsActive = false;
                         HistorySearchViewModel.IsActive = true;
+                        _currentSearchResultViewModel.Albums.CollectionChanged -= OnAlbumsCollectionChanged;
+                        _currentSearchResultViewModel = HistorySearchViewModel.SearchResultViewModel;
+                        _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
 
                         HasSearchResult = HistorySearchViewModel.SearchResultViewModel.Albums.Count > 0;
                         if (!HistorySearchViewModel.IsSearching && (!String.IsNullOrEmpty(HistorySearchViewModel.SearchText)))

@@ -43,10 +43,11 @@ namespace taltarex.Downloader.UI.ViewModels
             _trackPlayer = _applicationContext.PlaybackContext.Player;
             _trackPlayer.PropertyChanged += TrackPlayerOnPropertyChanged;
 
-            // HasNext and HasPrevious are set only from the iterator's change notifications. The
-            // constructor doesn't copy their current values, so both stay false until the first
-            // change.
+            // HasNext and HasPrevious start from the iterator's current values and follow its
+            // change notifications.
             _trackPlayer.PlaylistIterator.PropertyChanged += OnPlaylistIteratorPropertyChanged;
+            HasNext = _trackPlayer.PlaylistIterator.HasNextTrack;
+            HasPrevious = _trackPlayer.PlaylistIterator.HasPreviousTrack;
             // Assigned through the property so the saved level is clamped, passed to the player
             // and written back to settings.
             Volume = _applicationContext.GlobalContext.UserSettings.VolumeLevel;
@@ -336,6 +337,10 @@ namespace taltarex.Downloader.UI.ViewModels
             else if (propertyChangedEventArgs.PropertyName == "IsPlayed")
             {
                 IsPlayed = player.IsPlayed;
+            }
+            else if (propertyChangedEventArgs.PropertyName == "Duration")
+            {
+                Duration = player.Duration;
             }
             else if (propertyChangedEventArgs.PropertyName == "Position")
             {

@@ -121,7 +121,7 @@ namespace taltarex.Downloader.UI.ViewModels
 				if (value == this._fileSize)
 					return;
 				this._fileSize = value;
-				this.NotifyPropertyChanged("Filesize");
+				this.NotifyPropertyChanged("FileSize");
 			}
 		}
 
