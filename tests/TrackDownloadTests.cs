@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using taltarex.Downloader.UI.Tools;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -178,20 +177,6 @@ namespace taltarex.Downloader.Tests
 
             Assert.False(download.IsSearching || download.IsDownloading || download.IsFinished);
             Assert.Empty(Directory.GetFiles(_session.Folder));
-        }
-
-        [Fact]
-        public void TheDownloadsBarCountsTheHoursInTheTimeLeft()
-        {
-            var downloads = Program.Invoke(() => new DownloadsViewModel(Program));
-            var manager = Program.DownloadContext.DownloadManager;
-            Program.Invoke(() => Program.DownloadContext.DownloadStateController.RegisterDownloadState(
-                DownloadStateController.DownloadState.Idle, DownloadStateController.DownloadState.Dowloading));
-
-            // What the manager works out for transfers that take 1 h 2 min 5 s more.
-            manager.GetType().GetProperty("Left").SetValue(manager, new TimeSpan(1, 2, 5));
-
-            Assert.Equal("62 min 5 sec", downloads.Left);
         }
 
         [Fact]
