@@ -1,8 +1,10 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using taltarex.Downloader.InfoSearch.Models;
+using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.UI.History;
 using taltarex.Downloader.UI.Search;
 using taltarex.Downloader.UI.Search.Requests;
@@ -96,6 +98,89 @@ namespace taltarex.Downloader.Tests
         }
 
         /// <summary>
+        /// A history bound to no file keeps its tracks in memory; a bound one saves a track without
+        /// artist so that it loads back with the entries after it, and saves the removal of its last
+        /// track.
+        /// </summary>
+        [Fact]
+        public void TheHistoryFileKeepsATrackWithoutArtistAndTheRemovalOfTheLastTrack()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "taltarex-history-save-test");
+            var file = Path.Combine(folder, "DownloadsHistory.xml");
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            var unbound = new HistoryStorage();
+            var tracks = Downloaded(unbound, folder);
+            Assert.Equal(3, unbound.Tracks.Count);
+
+            var storage = new HistoryStorage();
+            storage.BindToFile(file);
+            storage.Add(new Track { AlbumName = "Harbour", TrackName = "Untitled", Duration = TimeSpan.FromSeconds(6) }, null, Path.Combine(folder, "Harbour Lights.mp3"));
+            storage.Add(tracks[2], null, Path.Combine(folder, "Glass River.mp3"));
+            var reloaded = new HistoryStorage();
+            Assert.True(reloaded.BindToFile(file));
+            Assert.Equal(new[] { "Untitled", "Glass River" }, reloaded.Tracks.Select(t => t.TrackName));
+
+            reloaded.Remove(reloaded.Tracks[0]);
+            reloaded.Remove(reloaded.Tracks[0]);
+            var emptied = new HistoryStorage();
+            Assert.True(emptied.BindToFile(file));
+            Assert.Empty(emptied.Tracks);
+        }
+
+        /// <summary>A history whose tracks a search reaches only once the test opens the gate.</summary>
+        private class GatedStorage : IHistoryStorage
+        {
+            private readonly ObservableCollection<ITrack> _tracks = new ObservableCollection<ITrack>
+            {
+                new Track { ArtistName = "Mara Lind", AlbumName = "Northern Lights", TrackName = "Glass River" }
+            };
+            public readonly ManualResetEventSlim Reached = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+
+            public ObservableCollection<ITrack> Tracks
+            {
+                get
+                {
+                    Reached.Set();
+                    Gate.Wait();
+                    return _tracks;
+                }
+            }
+
+            public LocalContentInfo Find(ITrack track)
+            {
+                return null;
+            }
+
+            public void Add(ITrack track, IContentInfo contentInfo, string path)
+            {
+            }
+        }
+
+        [Fact]
+        public void AStoppedHistorySearchNeitherCompletesNorFillsTheNextResult()
+        {
+            var storage = new GatedStorage();
+            var searcher = new HistoryInfoSearcher(storage);
+            bool completed = false;
+            searcher.Completed += (s, e) => completed = true;
+            var stopped = searcher.Initialize("", null);
+            searcher.Start();
+            Assert.True(storage.Reached.Wait(5000));
+
+            searcher.Stop();
+            var next = searcher.Initialize("", null);
+            storage.Gate.Set();
+
+            Assert.True(SpinWait.SpinUntil(() => stopped.Results.Count == 1, 5000));
+            Assert.Empty(next.Results);
+            Assert.False(SpinWait.SpinUntil(() => completed, 500));
+        }
+
+        /// <summary>
         /// A history query keeps the tracks whose artist, album or title holds any of its words, in
         /// any case and inside longer words, as the history context's search controller runs it.
         /// </summary>
@@ -103,6 +188,7 @@ namespace taltarex.Downloader.Tests
         [InlineData("LANTERN glass", "Harbour: Harbour Lights, Seventh Wave|Northern Lights: Glass River")]
         [InlineData("lights", "Harbour: Harbour Lights|Northern Lights: Glass River")]
         [InlineData("paper moon", "")]
+        [InlineData("   ", "")]
         public void AHistoryQueryFindsTheTracksHoldingAnyOfItsWords(string query, string expected)
         {
             var folder = Path.Combine(Path.GetTempPath(), "taltarex-history-query-test");

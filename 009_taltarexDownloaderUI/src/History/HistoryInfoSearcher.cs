@@ -89,8 +89,10 @@ namespace taltarex.Downloader.UI.History
  
         public void Start()
         {
-            // Each run gets its own token source, so Stop cancels only the current run.
-            _cancellationTokenSource = new CancellationTokenSource();
+            // Each run gets its own token source and result, so Stop cancels only the current run
+            // and a stopped run never fills the result of a later Initialize.
+            var cancellationTokenSource = _cancellationTokenSource = new CancellationTokenSource();
+            var searchResult = _searchResult;
             
             // Set before the task is queued, so IsSearching is already true when Start returns.
             IsSearching = true;
@@ -98,7 +100,10 @@ namespace taltarex.Downloader.UI.History
             Task.Factory.StartNew(() => {
             try
             {               
-                Search();
+                Search(searchResult);
+                // Stop has already reported this run as cancelled.
+                if (cancellationTokenSource.IsCancellationRequested)
+                    return;
                 IsSearching = false;
                 NotifySearchCompleted();
             }
@@ -106,7 +111,7 @@ namespace taltarex.Downloader.UI.History
             {
                 // Search does not watch the token. A failure after Stop is reported as Cancelled
                 // rather than as an error.
-                if (_cancellationTokenSource.IsCancellationRequested)
+                if (cancellationTokenSource.IsCancellationRequested)
                 {
                     IsSearching = false;
                     NotifyCancelled();
@@ -156,7 +161,7 @@ namespace taltarex.Downloader.UI.History
 
         #region Search
 
-        private void Search()
+        private void Search(HistorySearchResult searchResult)
         {
             // With no query, every history track is returned.
             if (!string.IsNullOrEmpty(_query))
@@ -199,21 +204,21 @@ namespace taltarex.Downloader.UI.History
                     // count too. For example, the keyword "love" against the title "Lovesong"
                     // gives 1, so the track is kept.
                     if (coincidences > 0)
-                        _searchResult.Results.Add(track);
+                        searchResult.Results.Add(track);
                 }
             }
             else
             {
                 foreach (ITrack track in _historyStorage.Tracks)
                 {
-                    _searchResult.Results.Add(track);
+                    searchResult.Results.Add(track);
                 }
             }
         }
 
         /// <summary>
-        /// Splits on runs of whitespace, so "  blue   moon " gives "blue" and "moon". Returns null,
-        /// not an empty list, when the input holds no non-whitespace character.
+        /// Splits on runs of whitespace, so "  blue   moon " gives "blue" and "moon". Returns an
+        /// empty list when the input holds no non-whitespace character.
         /// </summary>
         private List<String> SplitKeywordStringByWords(string input)
         {
@@ -229,7 +234,7 @@ namespace taltarex.Downloader.UI.History
                 return list;
             }
 
-            return null;
+            return new List<String>();
         }
 
         #endregion

@@ -125,8 +125,9 @@ namespace taltarex.Downloader.UI.History
         {
             lock (_thisLock)
             {
+                // A storage that was never bound keeps its tracks in memory only.
                 if (!IsBinded())
-                    throw new InvalidOperationException("Must be binded to file");
+                    return;
 
                 CheckPathAndCreateDirectory();
 
@@ -136,6 +137,7 @@ namespace taltarex.Downloader.UI.History
                 {
                     var xmldoc = new XmlDocument();
                     var rootNode = xmldoc.CreateElement("HistoryStorage");
+                    xmldoc.AppendChild(rootNode);
 
                     foreach (HistoryTrack node in Tracks)
                     {
@@ -145,8 +147,6 @@ namespace taltarex.Downloader.UI.History
                         // Tracks whose file is gone from disk are left out of the saved file.
                         if (File.Exists(node.Path))
                         {
-                            xmldoc.AppendChild(rootNode);
-
                             node.SaveToXml(rootNode);
                         }
                     }
@@ -220,13 +220,13 @@ namespace taltarex.Downloader.UI.History
         {
             var directoryPath = Path.GetDirectoryName(_historyStoragePath);
             var fileName = Path.GetFileName(_historyStoragePath);
-            var pathInvalidChars = Path.GetInvalidPathChars().ToString();
-            var fileNameInvalidChars = Path.GetInvalidFileNameChars().ToString();
+            var pathInvalidChars = Path.GetInvalidPathChars();
+            var fileNameInvalidChars = Path.GetInvalidFileNameChars();
 
             // A bare file name such as "h.xml" gives an empty directory and is rejected here.
             if (string.IsNullOrEmpty(fileName) || directoryPath == string.Empty ||
-                ((directoryPath != null && directoryPath.Contains(pathInvalidChars)) || 
-                fileName.Contains(fileNameInvalidChars)))
+                ((directoryPath != null && directoryPath.IndexOfAny(pathInvalidChars) >= 0) || 
+                fileName.IndexOfAny(fileNameInvalidChars) >= 0))
             {
                 throw new InvalidOperationException("Path is invalid");
             }
@@ -255,9 +255,8 @@ namespace taltarex.Downloader.UI.History
             }
             
             var historyTracks = sender as ObservableCollection<ITrack>;
-            // No save happens while loading or for _tracksFromFile. None happens either when the
-            // collection is now empty, so removing the last track leaves the file unchanged.
-            if (historyTracks == null || historyTracks.Count == 0
+            // No save happens while loading or for _tracksFromFile.
+            if (historyTracks == null
                 || historyTracks == _tracksFromFile || _isLoading)
 		        return;
 

@@ -38,14 +38,16 @@ namespace taltarex.Downloader.UI.History
         }
 
         /// <summary>
-        /// Every attribute except AlbumYear is required. A missing or empty one throws IOException
-        /// from GetXmlAttriute.
+        /// Every attribute except TrackName, ArtistName and AlbumYear is required. A missing or
+        /// empty one throws IOException from GetXmlAttriute.
         /// </summary>
         internal HistoryTrack(XmlElement childElement)
         {
-            TrackName = GetXmlAttriute(childElement, "TrackName");
+            // Read directly because SaveToXml writes an empty string for a track or artist name
+            // that is null or empty.
+            TrackName = childElement.GetAttribute("TrackName");
             AlbumName = GetXmlAttriute(childElement, "AlbumName");
-            ArtistName = GetXmlAttriute(childElement, "ArtistName");
+            ArtistName = childElement.GetAttribute("ArtistName");
             // AlbumYear is read directly because SaveToXml writes an empty string for an unknown
             // year. Empty maps back to null, and any other non-numeric text throws
             // FormatException.
