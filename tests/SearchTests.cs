@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -148,6 +149,18 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal(TimeSpan.FromSeconds(6), program.Invoke(() => result.Albums[0].Tracks[0].Duration));
                 Assert.Contains("track.getinfo", _stub.Received("ws.audioscrobbler.com"));
             }
+        }
+
+        [Fact]
+        public void TracksWithAnAlbumButNoArtistShareTheirAlbum()
+        {
+            var result = new UI.Models.SearchResult();
+            result.AppendTrack(new Track { AlbumName = "Harbour", TrackName = "Harbour Lights" });
+            result.AppendTrack(new Track { AlbumName = "Harbour", TrackName = "Seventh Wave" });
+            result.AppendTrack(new Track { TrackName = "Glass River" });
+
+            Assert.Equal(new[] { "Harbour: Harbour Lights, Seventh Wave", "Unknown Album: Glass River" },
+                result.Albums.Select(a => a.Name + ": " + string.Join(", ", a.Tracks.Select(t => t.Name))));
         }
     }
 }

@@ -96,7 +96,7 @@ namespace taltarex.Downloader.UI.Models
             }
             else if (string.IsNullOrEmpty(nativeTrack.ArtistName))
             {
-                result = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == _unknowAlbumName);
+                result = Albums.FirstOrDefault(x => x.ArtistName == _unknownArtistName && x.Name == nativeTrack.AlbumName);
             }
             else
             {
