@@ -149,9 +149,12 @@ namespace taltarex.Downloader.UI.Tools
             {
                 this._searchResult.Albums.CollectionChanged -=
                     this.OnSearchResultAlbumsCollectionChanged;
-                foreach (var album in this._albumsQueue)
+                lock (this._albumsQueue)
                 {
-                    album.PropertyChanged -= this.AlbumPropertyChanged;
+                    foreach (var album in this._albumsQueue)
+                    {
+                        album.PropertyChanged -= this.AlbumPropertyChanged;
+                    }
                 }
             }
             this._isCancellation = true;
@@ -183,9 +186,13 @@ namespace taltarex.Downloader.UI.Tools
                 if (i == 1)
                 {
                     // Work from a snapshot, so albums queued during the loop wait for the next
-                    // pass.
-                    var albumQueue = this._albumsQueue.ToArray();
-                    this._albumsQueue.Clear();
+                    // pass. The queue is locked, as albums are queued on the UI thread.
+                    Album[] albumQueue;
+                    lock (this._albumsQueue)
+                    {
+                        albumQueue = this._albumsQueue.ToArray();
+                        this._albumsQueue.Clear();
+                    }
 
                     foreach (var album in albumQueue)
                     {
@@ -221,9 +228,10 @@ namespace taltarex.Downloader.UI.Tools
                             controllerExit.Set();
                         };
 
+                        // Only a request that a newer one replaced is cancelled, that is an earlier
+                        // album's that timed out, so its notice does not end this album's wait.
                         GenericEventHandler coverDownloadedCanceledHandler = () =>
                         {
-                            controllerExit.Set();
                         };
                         #endregion
 
@@ -281,10 +289,13 @@ namespace taltarex.Downloader.UI.Tools
                     bool add = false;
                     foreach (Album album in e.NewItems)
                     {
-                        if (!this._albumsQueue.Contains(album))
+                        lock (this._albumsQueue)
                         {
-                            this._albumsQueue.Add(album);
-                            add = true;
+                            if (!this._albumsQueue.Contains(album))
+                            {
+                                this._albumsQueue.Add(album);
+                                add = true;
+                            }
                         }
                         // Every added album is watched for Name changes, even one that was already
                         // queued.
@@ -299,10 +310,13 @@ namespace taltarex.Downloader.UI.Tools
                     foreach (Album album in e.OldItems)
                     {
                         // Only albums still waiting in the queue are unsubscribed here.
-                        if (this._albumsQueue.Contains(album))
+                        lock (this._albumsQueue)
                         {
-                            this._albumsQueue.Remove(album);
-                            album.PropertyChanged -= this.AlbumPropertyChanged;
+                            if (this._albumsQueue.Contains(album))
+                            {
+                                this._albumsQueue.Remove(album);
+                                album.PropertyChanged -= this.AlbumPropertyChanged;
+                            }
                         }
                     }
                     break;
@@ -315,11 +329,14 @@ namespace taltarex.Downloader.UI.Tools
             var album = sender as Album;
             // Re-queues on a change to a non-empty Name. The worker still skips any album that
             // already has a cover.
-            if (album != null && e.PropertyName == "Name" && album.Name != string.Empty
-                && !this._albumsQueue.Contains(album))
+            lock (this._albumsQueue)
             {
-                this._albumsQueue.Add(album);
-                this._released.Set();
+                if (album != null && e.PropertyName == "Name" && album.Name != string.Empty
+                    && !this._albumsQueue.Contains(album))
+                {
+                    this._albumsQueue.Add(album);
+                    this._released.Set();
+                }
             }
         }
 
