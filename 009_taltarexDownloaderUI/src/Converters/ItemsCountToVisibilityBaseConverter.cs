@@ -15,10 +15,9 @@ namespace taltarex.Downloader.UI.Converters
 
         public override object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            // If any of the first three values is missing, or the expanding flag is unset, the
-            // element collapses.
-            if (values[0] == null || values[1] == null || values[2] == null || 
-                values[2] == DependencyProperty.UnsetValue)
+            // If any of the four values is missing or not yet resolved, the element collapses.
+            if (!(values[0] is int) || !(values[1] is int) || !(values[2] is bool) || 
+                !(values[3] is bool))
             {
                 return Visibility.Collapsed;
             }

@@ -242,7 +242,8 @@ namespace taltarex.Downloader.UI.Settings
                 {
                     lock (_locker)
                     {
-                        reg.SetValue(key, value);
+                        // A null switch is stored as an empty string, which loads back as null.
+                        reg.SetValue(key, value ?? string.Empty);
                         reg.Close();
                     }
                 }

@@ -218,7 +218,7 @@ namespace taltarex.Downloader.UI.Tools
 
         /// <summary>
         /// Does nothing unless a transfer is downloading. IsPausing stays true until
-        /// RegisterDownloadState finds no downloading transfers and at least one paused one.
+        /// RegisterDownloadState finds no downloading transfers.
         /// </summary>
         public void NotifyPauseAll()
         {
@@ -305,6 +305,7 @@ namespace taltarex.Downloader.UI.Tools
                 }
                 else
                 {
+                    this.IsPausing = false;
                     this.IsDownloading = false;
                     this.IsCancellation = false;
                     this.IsPaused = false;

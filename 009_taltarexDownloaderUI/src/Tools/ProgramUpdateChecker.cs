@@ -102,24 +102,27 @@ namespace taltarex.Downloader.UI.Tools
                 // Bypasses any cache so the answer reflects the server's current version.
                 request.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
 
-                WebResponse response = request.GetResponse();
-                if (response == null)
-                    throw new WebException("Responce is null");
-
-                Stream data = response.GetResponseStream();
-                if (data == null)
-                    throw new WebException("Responce stream is null");
-
-                StreamReader sr = new StreamReader(data);
-
-                version = sr.ReadToEnd().Trim();
-
-                Version onlineVersion;
-                // An unparsable or not-newer value leaves HasUpdate as it was. Example: "2.1.0"
-                // against 2.0.5 sets it to true, and "2.0.5" against 2.0.5 does not.
-                if (Version.TryParse(version, out onlineVersion) && onlineVersion > this._currentVersion)
+                // Closing the response also closes its stream, and so frees the connection.
+                using (WebResponse response = request.GetResponse())
                 {
-                    this.HasUpdate = true;
+                    if (response == null)
+                        throw new WebException("Responce is null");
+
+                    Stream data = response.GetResponseStream();
+                    if (data == null)
+                        throw new WebException("Responce stream is null");
+
+                    StreamReader sr = new StreamReader(data);
+
+                    version = sr.ReadToEnd().Trim();
+
+                    Version onlineVersion;
+                    // An unparsable or not-newer value leaves HasUpdate as it was. Example: "2.1.0"
+                    // against 2.0.5 sets it to true, and "2.0.5" against 2.0.5 does not.
+                    if (Version.TryParse(version, out onlineVersion) && onlineVersion > this._currentVersion)
+                    {
+                        this.HasUpdate = true;
+                    }
                 }
             }
             catch (Exception)

@@ -41,8 +41,11 @@ namespace taltarex.Downloader.UI.Tools
             }
             // NextDouble returns a value from 0 up to but not including 1. So 0 never enables, 1
             // always enables, and 0.25 enables about a quarter of calls. Each call draws again, so
-            // repeated calls can differ.
-            return _random.NextDouble() < d;
+            // repeated calls can differ. Random is not thread-safe, and the async calls share it.
+            lock (_random)
+            {
+                return _random.NextDouble() < d;
+            }
 
         }
         /// <summary>

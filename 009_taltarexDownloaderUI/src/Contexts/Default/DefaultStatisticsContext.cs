@@ -168,6 +168,7 @@ namespace taltarex.Downloader.UI.Contexts.Default
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
+                using (eServiceSyncEvent)
                 using (Process proc = Process.Start(processStartInfo))
                 {
                     // If the service exits before signalling, Exited sets the event so that
