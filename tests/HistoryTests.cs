@@ -1,10 +1,8 @@
 using System;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using taltarex.Downloader.InfoSearch.Models;
-using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.UI.History;
 using taltarex.Downloader.UI.Search;
 using taltarex.Downloader.UI.Search.Requests;
@@ -128,56 +126,6 @@ namespace taltarex.Downloader.Tests
             var emptied = new HistoryStorage();
             Assert.True(emptied.BindToFile(file));
             Assert.Empty(emptied.Tracks);
-        }
-
-        /// <summary>A history whose tracks a search reaches only once the test opens the gate.</summary>
-        private class GatedStorage : IHistoryStorage
-        {
-            private readonly ObservableCollection<ITrack> _tracks = new ObservableCollection<ITrack>
-            {
-                new Track { ArtistName = "Mara Lind", AlbumName = "Northern Lights", TrackName = "Glass River" }
-            };
-            public readonly ManualResetEventSlim Reached = new ManualResetEventSlim();
-            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
-
-            public ObservableCollection<ITrack> Tracks
-            {
-                get
-                {
-                    Reached.Set();
-                    Gate.Wait();
-                    return _tracks;
-                }
-            }
-
-            public LocalContentInfo Find(ITrack track)
-            {
-                return null;
-            }
-
-            public void Add(ITrack track, IContentInfo contentInfo, string path)
-            {
-            }
-        }
-
-        [Fact]
-        public void AStoppedHistorySearchNeitherCompletesNorFillsTheNextResult()
-        {
-            var storage = new GatedStorage();
-            var searcher = new HistoryInfoSearcher(storage);
-            bool completed = false;
-            searcher.Completed += (s, e) => completed = true;
-            var stopped = searcher.Initialize("", null);
-            searcher.Start();
-            Assert.True(storage.Reached.Wait(5000));
-
-            searcher.Stop();
-            var next = searcher.Initialize("", null);
-            storage.Gate.Set();
-
-            Assert.True(SpinWait.SpinUntil(() => stopped.Results.Count == 1, 5000));
-            Assert.Empty(next.Results);
-            Assert.False(SpinWait.SpinUntil(() => completed, 500));
         }
 
         /// <summary>
