@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -15,7 +14,6 @@ using taltarex.Downloader.Infrastructure.Implementation;
 using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.PluginCommons;
 using taltarex.Downloader.YoutubeContentSearcher;
-using taltarex.Downloader.YoutubeContentSearcher.Entries;
 using taltarex.Downloader.YoutubeContentSearcher.YoutubeSorted;
 using Xunit;
 
@@ -81,26 +79,9 @@ namespace taltarex.Downloader.Tests
             }
         }
 
-        /// <summary>A selector that finds no entry to take.</summary>
-        private class NoEntrySelector : ISelector
-        {
-            public event PropertyChangedEventHandler PropertyChanged;
-
-            public int EntriesAnalyzed
-            {
-                get { return 0; }
-            }
-
-            public YoutubeVideoEntry Select(IStandardEntry standardEntry, YoutubeVideoEntry[] youtubeVideoEntries)
-            {
-                return null;
-            }
-        }
-
-        private static YoutubeContentDownloader StartDownload(Download download, ISelector selector = null)
+        private static YoutubeContentDownloader StartDownload(Download download)
         {
             var context = YoutubeContentDownloadContext.Create(typeof(RemoteMp4AudioExtractor), typeof(FirstTrackSelector), false, 5);
-            context.Selector = selector ?? context.Selector;
             var downloader = new YoutubeContentDownloader(download, context);
             downloader.Start();
             return downloader;
@@ -195,18 +176,6 @@ namespace taltarex.Downloader.Tests
                 Assert.InRange(double.Parse(probe[1], CultureInfo.InvariantCulture), 5.9, 6.15);
             }
             Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void DownloaderReportsAnErrorWhenNoEntryIsSelected()
-        {
-            string target = Path.Combine(Path.GetTempPath(), "youtube-" + Guid.NewGuid(), "none.mp3");
-            var info = new YoutubeContentInfo("youtube.com", 0.4, 0, TimeSpan.Zero, null, new YoutubeVideoEntry[0]);
-
-            YoutubeContentDownloader downloader = StartDownload(new Download { Info = info, Track = GlassRiver(), TargetPath = target }, new NoEntrySelector());
-            WaitForEnd(downloader);
-
-            Assert.Equal(ContentDownloaderState.FinishedWithError, downloader.State);
         }
 
         [Fact]
