@@ -1,6 +1,7 @@
 """Service stub: the iTunes Search API (songs) and the preview files its results link to.
-A search lists the catalog tracks that share words with the term, most shared first; the preview
-of every track is stubs/media/track.mp4."""
+A search lists the catalog tracks that share words with the term (in the artist and title, or only
+in the field that attribute=artistTerm or albumTerm names), most shared first; the preview of every
+track is stubs/media/track.mp4."""
 import os, re
 
 MEDIA = os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), "media", "track.mp4")
@@ -17,13 +18,15 @@ def search(req, catalog):
     term = words(req.query.get("term", ""))
     found = []
     for album in catalog["albums"]:
-        for track in album["tracks"]:
-            shared = len(term & words(album["artist"] + " " + track["title"]))
+        for number, track in enumerate(album["tracks"], 1):
+            field = {"artistTerm": album["artist"], "albumTerm": album["title"]}.get(
+                req.query.get("attribute"), album["artist"] + " " + track["title"])
+            shared = len(term & words(field))
             if shared:
                 found.append((shared, {
                     "wrapperType": "track", "kind": "song", "trackId": track["id"], "collectionId": album["id"],
                     "artistName": album["artist"], "collectionName": album["title"], "trackName": track["title"],
-                    "trackTimeMillis": track["duration"] * 1000,
+                    "trackNumber": number, "trackTimeMillis": track["duration"] * 1000,
                     "previewUrl": "http://%s/preview/%d.m4a" % (PREVIEW_HOST, track["id"])}))
     found.sort(key=lambda f: -f[0])
     req.json({"resultCount": len(found), "results": [r for _, r in found]})
