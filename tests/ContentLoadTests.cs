@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.PluginCommons;
+using taltarex.Downloader.UI.Search;
+using taltarex.Tools;
 using Xunit;
 
 namespace taltarex.Downloader.Tests
@@ -73,6 +75,81 @@ namespace taltarex.Downloader.Tests
                 Assert.Empty(loaded[unknown]);
                 Assert.NotEmpty(loaded[known]);
             }
+        }
+
+        /// <summary>
+        /// The urgent track (the one to play) is taken out by hand, and the next one to play comes.
+        /// </summary>
+        [Fact]
+        public void AnUrgentTrackTakenOutLeavesTheQueueToTheNextOne()
+        {
+            var controller = new ContentLoadController(new ContentSearcherDelegatedFactory(() => null), 1) { KeepSingleHighestPriorityTrack = true };
+            var queued = new Track { TrackName = "Night Bus" };
+            var played = new Track { TrackName = "Paper Moon" };
+            var next = new Track { TrackName = "Slow Tide" };
+
+            controller.Enqueue(queued);
+            controller.Enqueue(played, true);
+            controller.Remove(played);
+            controller.Enqueue(next, true);
+
+            Assert.Equal(new ITrack[] { next, queued }, controller.TracksQueue);
+        }
+
+        private class HeldSearcher : IContentSearcher
+        {
+            public bool IsSearching { get; private set; }
+
+            public event GenericEventHandler<IContentSearcher, ITrack, IEnumerable<IContentInfo>> Completed;
+            public event EventHandler Cancelled;
+            public event GenericEventHandler<IContentSearcher, Exception, ITrack> ErrorOccured;
+
+            public void Start(ITrack track) { IsSearching = true; }
+
+            public void Stop()
+            {
+                IsSearching = false;
+                Cancelled(this, EventArgs.Empty);
+            }
+
+            public void Find(ITrack track)
+            {
+                IsSearching = false;
+                Completed(this, track, new IContentInfo[0]);
+            }
+
+            public void Fail(ITrack track)
+            {
+                IsSearching = false;
+                ErrorOccured(this, new Exception("failed"), track);
+            }
+        }
+
+        /// <summary>
+        /// One aggregator from the factory takes a search where one source fails, then a stopped
+        /// search, then another.
+        /// </summary>
+        [Fact]
+        public void AnAggregatorTellsEachSearchsEndAndTakesTheNext()
+        {
+            var vk = new HeldSearcher();
+            var youtube = new HeldSearcher();
+            var aggregator = new ContentSearcherAggregatorFactory(new[] { vk, youtube }).Create();
+            var told = new List<string>();
+            aggregator.Completed += (s, t, found) => told.Add("completed");
+            aggregator.ErrorOccured += (s, e, t) => told.Add("failed");
+            aggregator.Cancelled += (s, e) => told.Add("cancelled");
+            var track = new Track { ArtistName = "Mara Lind", TrackName = "Paper Moon" };
+
+            aggregator.Start(track);
+            youtube.Find(track);
+            vk.Fail(track);
+            aggregator.Start(track);
+            aggregator.Stop();
+            aggregator.Start(track);
+
+            Assert.Equal(new[] { "completed", "cancelled" }, told);
+            Assert.True(vk.IsSearching && youtube.IsSearching);
         }
     }
 }

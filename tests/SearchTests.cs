@@ -1,6 +1,14 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using taltarex.Downloader.PluginCommons;
+using taltarex.Downloader.UI.Search;
+using taltarex.Downloader.UI.Search.Apple;
+using taltarex.Downloader.UI.Search.Requests;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -147,6 +155,179 @@ namespace taltarex.Downloader.Tests
                 Assert.Equal("Northern Lights: Paper Moon", Albums(program, result)[0]);
                 Assert.Equal(TimeSpan.FromSeconds(6), program.Invoke(() => result.Albums[0].Tracks[0].Duration));
                 Assert.Contains("track.getinfo", _stub.Received("ws.audioscrobbler.com"));
+            }
+        }
+
+        /// <summary>How a searcher's search ended, in the order the searcher told.</summary>
+        private static BlockingCollection<string> Ends(IInfoSearcher searcher)
+        {
+            var ends = new BlockingCollection<string>();
+            searcher.Completed += (s, e) => ends.Add(e.HasMoreResults ? "completed, more" : "completed");
+            searcher.Cancelled += (s, e) => ends.Add("cancelled");
+            searcher.ErrorOccurred += (s, e) => ends.Add(e.Exception.Message);
+            return ends;
+        }
+
+        private static string Next(BlockingCollection<string> ends)
+        {
+            string end;
+            Assert.True(ends.TryTake(out end, 60000), "the search did not end");
+            return end;
+        }
+
+        /// <summary>
+        /// A Completed handler starts an album search, as the searcher invites; then a stopped
+        /// search, and one more on the same searcher.
+        /// </summary>
+        [Fact]
+        public void TheDeezerSearcherTakesOneSearchAfterAnother()
+        {
+            var searcher = new DeezerInfoSearcher();
+            var ends = Ends(searcher);
+            ISearchResult album = null;
+            EventHandler<InfoSearcherCompletedEventArgs> next = null;
+            next = (s, e) =>
+            {
+                searcher.Completed -= next;
+                album = searcher.Initialize("Mara Lind", "Northern Lights", null);
+                searcher.Start();
+            };
+            searcher.Completed += next;
+
+            searcher.Initialize("Aster Quartet");
+            searcher.Start();
+            Assert.Equal("completed, more", Next(ends));
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(new[] { "Glass River", "Paper Moon", "Slow Tide" }, album.Results.Select(t => t.TrackName));
+
+            searcher.Initialize("Glass River");
+            searcher.Start();
+            searcher.Stop();
+            Assert.Equal("cancelled", Next(ends));
+            var found = searcher.Initialize("Glass River");
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(2, found.Results.Count);
+        }
+
+        /// <summary>
+        /// The store searcher with no application context: a search, an album search from its
+        /// tracks, each passed back when it has ended, and a stopped search passed back.
+        /// </summary>
+        [Fact]
+        public void TheStoreSearcherTakesOneSearchAfterAnother()
+        {
+            var searcher = new AppleTunesInfoSearcher(null);
+            var ends = Ends(searcher);
+            var found = searcher.Initialize("Mara Lind");
+            searcher.Start();
+            Assert.Equal("completed, more", Next(ends));
+
+            // The store's other albums of that name are left out.
+            var album = searcher.Initialize("Mara Lind", "Northern Lights", found.Results);
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(new[] { "Mara Lind: Northern Lights" }, album.Results.Select(t => t.ArtistName + ": " + t.AlbumName).Distinct());
+            searcher.Initialize(null, album);
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+
+            var stopped = searcher.Initialize("Mara Lind");
+            searcher.Start();
+            searcher.Stop();
+            Assert.Equal("cancelled", Next(ends));
+            searcher.Initialize(null, stopped);
+            searcher.Start();
+            Assert.Equal("cancelled", Next(ends));
+            Assert.False(searcher.IsSearching);
+        }
+
+        private class HeldSearcher : IInfoSearcher
+        {
+            public event EventHandler<InfoSearcherCompletedEventArgs> Completed;
+            public event EventHandler Cancelled;
+            public event EventHandler<ErrorOccurredEventArgs> ErrorOccurred;
+
+            public bool IsSearching { get { return true; } }
+
+            public ISearchResult Initialize(string query, ISearchResult previous = null)
+            {
+                return new InfoSearch.SearchResult();
+            }
+
+            public ISearchResult Initialize(string artist, string album, IEnumerable<ITrack> tracks)
+            {
+                return new InfoSearch.SearchResult();
+            }
+
+            public void Start()
+            {
+            }
+
+            public void Stop()
+            {
+            }
+
+            public void Complete() { Completed(this, new InfoSearcherCompletedEventArgs(false)); }
+
+            public void Cancel() { Cancelled(this, EventArgs.Empty); }
+
+            public void Fail() { ErrorOccurred(this, new ErrorOccurredEventArgs(new Exception("failed"))); }
+        }
+
+        private class HeldSearchers : List<HeldSearcher>, IInfoSearcherFactory
+        {
+            public IInfoSearcher Create()
+            {
+                Add(new HeldSearcher());
+                return this[Count - 1];
+            }
+        }
+
+        /// <summary>
+        /// Five searches run at once: each that ends hands its place to a waiting album request,
+        /// and its own request is told how it ended.
+        /// </summary>
+        [Fact]
+        public void EachEndedSearchIsToldToItsOwnRequest()
+        {
+            var searchers = new HeldSearchers();
+            var controller = new InfoSearchController(searchers);
+            controller.Initialize(new UI.Models.SearchResult());
+            controller.Enqueue(new GeneralSearchRequest { Query = "Mara Lind" });
+            var told = new List<string>();
+            foreach (var name in new[] { "A1", "A2", "A3", "A4", "A5", "A6", "A7" })
+            {
+                var request = new AlbumSearchRequest { Album = name };
+                request.Completed += (r, more) => told.Add(name + " completed");
+                request.Cancelled += r => told.Add(name + " cancelled");
+                request.ErrorOccurred += (r, e) => told.Add(name + " failed");
+                controller.Enqueue(request);
+            }
+
+            searchers[1].Complete();
+            searchers[2].Cancel();
+            searchers[3].Fail();
+
+            Assert.Equal(new[] { "A1 completed", "A2 cancelled", "A3 failed" }, told);
+        }
+
+        /// <summary>
+        /// A reader that takes the text block by block, each into the buffer after the last.
+        /// </summary>
+        [Fact]
+        public void TheFixingReaderFixesEachBlockThatIsRead()
+        {
+            var xml = "<Name>Last\u0001Track</Name>";
+            using (var reader = new XmlFixerStreamReader(new MemoryStream(Encoding.UTF8.GetBytes(xml))))
+            {
+                var text = new char[xml.Length];
+                int read = 0, n;
+                while ((n = reader.Read(text, read, Math.Min(8, text.Length - read))) > 0)
+                {
+                    read += n;
+                }
+                Assert.Equal("<name>Last Track</name>", new string(text));
             }
         }
     }

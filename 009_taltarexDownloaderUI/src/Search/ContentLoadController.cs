@@ -109,6 +109,11 @@ namespace taltarex.Downloader.UI.Search
                 throw new ArgumentNullException("track");
             }
 
+            ITrack droppedTrack = null;
+            // The removal lock is taken before the highest-priority one, in the order that
+            // StartNextTasks takes them.
+            lock (_trackRemoveLock)
+            {
                 if (highestPriority == false)
                 {
                     _tracksQueue.Add(track);
@@ -121,13 +126,19 @@ namespace taltarex.Downloader.UI.Search
                         {
                             // The flag means the front track was enqueued as highest priority and
                             // not yet taken, so removing the first item drops that earlier urgent
-                            // track. Remove raises TrackDequeued for it.
-                            Remove(_tracksQueue.First());
+                            // track. TrackDequeued is raised for it once the locks are released.
+                            droppedTrack = _tracksQueue.First();
+                            _tracksQueue.RemoveAt(0);
                         }
                         _tracksQueue.Insert(0, track);
                         _hasHighestPriorityItem = true;
                     }
                 }
+            }
+            if (droppedTrack != null)
+            {
+                EventsHelper.Raise(TrackDequeued, droppedTrack);
+            }
           // This returns at once when the controller is disabled or no slot is free.
           StartNextTasks();
         }
@@ -145,6 +156,11 @@ namespace taltarex.Downloader.UI.Search
 
             lock (_trackRemoveLock)
             {
+                // Removing the front track removes the waiting highest-priority track, if any.
+                if (_tracksQueue.FirstOrDefault() == track)
+                {
+                    _hasHighestPriorityItem = false;
+                }
                 _tracksQueue.Remove(track);
             }
 
@@ -180,8 +196,11 @@ namespace taltarex.Downloader.UI.Search
         /// </summary>
         public void CancellAll()
         {
-            _tracksQueue.Clear();
-            _hasHighestPriorityItem = false;
+            lock (_trackRemoveLock)
+            {
+                _tracksQueue.Clear();
+                _hasHighestPriorityItem = false;
+            }
 
             lock (_startNextTaskLock)
             {

@@ -177,6 +177,7 @@ namespace taltarex.Downloader.UI.Search
                     preparedResult = PrepareResult();
                     _lastSearchResult = null;
                     _isSearching = false;
+                    _cancellationPending = false;
                 }
             }
 
@@ -211,12 +212,16 @@ namespace taltarex.Downloader.UI.Search
                     if (_errorOccuredCount == _totalSearcherCount)
                     {
                         _isSearching = false;
+                        _cancellationPending = false;
                         _lastSearchResult = null;
                         notifyOnError = true;
                     }
                     else
                     {
                         result = PrepareResult();
+                        _lastSearchResult = null;
+                        _isSearching = false;
+                        _cancellationPending = false;
                         if (result != null)
                         {
                             notifyOnCompleted = true;
@@ -251,16 +256,19 @@ namespace taltarex.Downloader.UI.Search
 
                 if (_activeSearcherCount == 0)
                 {
+                    // Results that searchers found before the stop are still reported; with none,
+                    // the search counts as cancelled.
                     result = PrepareResult();
-                    if (result != null)
+                    _lastSearchResult = null;
+                    _isSearching = false;
+                    _cancellationPending = false;
+                    if (result.Any())
                     {
                         notifyCompleted = true;
                     }
                     else
                     {
                         notifyCancelled = true;
-                        _lastSearchResult = null;
-                        _isSearching = false;
                     }
                 }
             }

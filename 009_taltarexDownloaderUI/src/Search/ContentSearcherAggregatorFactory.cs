@@ -18,10 +18,10 @@ namespace taltarex.Downloader.UI.Search {
         }
 
         /// <summary>
-        /// Each call builds a new searcher, so callers never share one instance.
+        /// Each call builds a new aggregator over the given searchers.
         /// </summary>
         public IContentSearcher Create() {
-            return new taltarex.Downloader.ContentSearch.VkContentSearcher();
+            return new ContentSearchAggregator(_contentSearchers);
         }
     }
 }

@@ -45,11 +45,9 @@ namespace taltarex.Downloader.UI.Search
         const int WaitingTimeout = 10000;
 
         /// <summary>
-        /// This source is created once and never replaced. After Stop, every later Initialize
-        /// receives an already cancelled token, so every later search on this instance reports
-        /// Cancelled.
+        /// Each Initialize takes a new source, so a Stop ends only the search it was called for.
         /// </summary>
-        readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         readonly object _thisLock = new object();
 
@@ -95,6 +93,7 @@ namespace taltarex.Downloader.UI.Search
             _previousSearchResult = previousSearchResult as SearchResult;
             // Continues paging from the previous result. A first search starts at 0.
             _index = _previousSearchResult == null ? 0 : _previousSearchResult.NextSearchIndex;
+            _cancellationTokenSource = new CancellationTokenSource();
             _cancellationToken = _cancellationTokenSource.Token;
 
             _albumYears = new Dictionary<string, int>();
@@ -105,14 +104,15 @@ namespace taltarex.Downloader.UI.Search
         }
 
         /// <summary>
-        /// No _query is set here. Clean cleared it after the last search, so DoSearchAction takes
-        /// the album branch.
+        /// No _query is set here. Clean cleared it when the last search ended, so DoSearchAction
+        /// takes the album branch.
         /// </summary>
         public ISearchResult Initialize(string artist, string album,
             IEnumerable<ITrack> currentAlbumTracks)
         {
             _album = album;
             _artist = artist;
+            _cancellationTokenSource = new CancellationTokenSource();
             _cancellationToken = _cancellationTokenSource.Token;
 
             _previousSearchResult = null;
@@ -148,6 +148,8 @@ namespace taltarex.Downloader.UI.Search
 
         private void DoSearchAction()
         {
+            // Only a query search that reads its page sets the next index.
+            _nextIndex = null;
             if (!string.IsNullOrEmpty(_query))
             {
                 // _index can only reach 150 when a previous result supplied it, so
@@ -169,6 +171,7 @@ namespace taltarex.Downloader.UI.Search
             }
 
             // Cleared before the events are raised, so handlers can start another search.
+            Clean();
             lock (_thisLock)
             {
                 IsSearching = false;
@@ -184,8 +187,6 @@ namespace taltarex.Downloader.UI.Search
                 _searchResult.NextSearchIndex = _nextIndex ?? -1;
                 Completed.Raise(this, new InfoSearcherCompletedEventArgs(_nextIndex.HasValue));
             }
-
-            Clean();
         }
 
         private void Clean()
@@ -314,7 +315,8 @@ namespace taltarex.Downloader.UI.Search
 
         private void GetTracksFromResponse(JSONArray responseArray)
         {
-            for (int i = 0; i < responseArray.Length; i++)
+            // A Stop ends the page here, before the next track's album request.
+            for (int i = 0; i < responseArray.Length && !_cancellationToken.IsCancellationRequested; i++)
             {
                 JSONObject responseTrackObject = responseArray.Get(i) as JSONObject;
 
@@ -400,16 +402,16 @@ namespace taltarex.Downloader.UI.Search
 
         private string GetResponse(string requestUrl)
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUrl);
-            httpWebRequest.Timeout = WaitingTimeout;
-            // Makes up to 5 attempts, pausing 50 ms between them. After the last failure it raises
-            // ErrorOccurred and returns null.
+            // Makes up to 5 attempts, each with a request of its own, pausing 50 ms between them.
+            // After the last failure it raises ErrorOccurred and returns null.
             int tryCount = WebRequestMaxTries;
             string responseData = null;
             while (tryCount > 0)
             {
                 try
                 {
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUrl);
+                    httpWebRequest.Timeout = WaitingTimeout;
                     using (HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse)
                     {
                         using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))

@@ -489,6 +489,7 @@ namespace taltarex.Downloader.UI.Search
 		{
 			Exception exception = null;
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			bool lockTaken = false;
 			try
 			{
@@ -506,6 +507,8 @@ namespace taltarex.Downloader.UI.Search
 					// Album searches do not change whether a continue search is allowed.
 					_hasMoreResults = eventArgs.HasMoreResults;
 				}
+				// The request is kept first: finalizing may hand this slot to a waiting request.
+				request = context.Request;
 				exception = FinalizeSearchRequestProcessing(context);
 			}
 			finally
@@ -517,7 +520,7 @@ namespace taltarex.Downloader.UI.Search
 			}
 			// Request listeners are notified after the lock is released, so they do not run while
 			// other searcher events wait on it.
-			context.Request.NotifyOnCompleted(eventArgs.HasMoreResults);
+			request.NotifyOnCompleted(eventArgs.HasMoreResults);
 			if (exception != null)
 			{
 				_logger.Debug(string.Format("Error {0}", exception.Message));
@@ -532,6 +535,7 @@ namespace taltarex.Downloader.UI.Search
 		{
 			Exception exception = null;
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			bool lockTaken = false;
 			try
 			{
@@ -543,6 +547,8 @@ namespace taltarex.Downloader.UI.Search
 					return;
 				}
 				_logger.Debug(string.Format("OnSearcherCancelled {0}", context.Id));
+				// The request is kept first: finalizing may hand this slot to a waiting request.
+				request = context.Request;
 				exception = FinalizeSearchRequestProcessing(context);
 			}
 			finally
@@ -552,7 +558,7 @@ namespace taltarex.Downloader.UI.Search
 					Monitor.Exit(_thisLock);
 				}
 			}
-			context.Request.NotifyOnCancelled();
+			request.NotifyOnCancelled();
 			if (exception != null)
 			{
 				_logger.Debug(string.Format("Error {0}", exception.Message));
@@ -567,6 +573,7 @@ namespace taltarex.Downloader.UI.Search
 		{
 			Exception exception = null;
 			InfoSearcherContext context = null;
+			SearchRequest request = null;
 			bool lockTaken = false;
 			try
 			{
@@ -578,6 +585,8 @@ namespace taltarex.Downloader.UI.Search
 					return;
 				}
 				_logger.Debug(string.Format("OnSearcherErrorOccurred {0}; Exception: \"{1}\"", context.Id, args.Exception));
+				// The request is kept first: finalizing may hand this slot to a waiting request.
+				request = context.Request;
 				exception = FinalizeSearchRequestProcessing(context);
 			}
 			finally
@@ -587,7 +596,7 @@ namespace taltarex.Downloader.UI.Search
 					Monitor.Exit(_thisLock);
 				}
 			}
-			context.Request.NotifyOnErrorOccurred(args.Exception);
+			request.NotifyOnErrorOccurred(args.Exception);
 			if (exception != null)
 			{
 				_logger.Debug(string.Format("Error {0}", exception.Message));

@@ -183,7 +183,7 @@ namespace taltarex.Downloader.UI.Search
 			int n = base.Read(buffer, index, count);
 
 			for (int i = 0; i < n; i++)
-				FixLetter(ref buffer[i], true);
+				FixLetter(ref buffer[index + i], true);
 
 			return n;
 		}

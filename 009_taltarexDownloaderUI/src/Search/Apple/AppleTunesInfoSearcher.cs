@@ -58,8 +58,8 @@ namespace taltarex.Downloader.UI.Search.Apple
 
         public AppleTunesInfoSearcher(IApplicationContext applicationContext, int onePageResultsCount = 20)
         {
-            // Without an application context the store country defaults to "US".
-            _jamLanguage= applicationContext == null ? "US" : applicationContext.GlobalContext.UserSettings.Culture;
+            // Without an application context the store country defaults to "US", by its culture.
+            _jamLanguage= applicationContext == null ? "en-US" : applicationContext.GlobalContext.UserSettings.Culture;
             _onePageResultsCount = onePageResultsCount;
             _cancellationSource = null;
             _webContext = null;
@@ -141,9 +141,9 @@ namespace taltarex.Downloader.UI.Search.Apple
                 throw new Exception("Search is still in progress");
             }
             _isSearching = true;
-            // The token is also handed to the task, so a source that is already cancelled keeps
-            // DoSearch from running at all.
-            _task = Task.Factory.StartNew(DoSearch, _cancellationSource.Token);
+            // The token is not handed to the task: DoSearch runs even for a stopped search, so it
+            // still reports Cancelled.
+            _task = Task.Factory.StartNew(DoSearch);
         }
 
         public void Stop()
@@ -216,6 +216,8 @@ namespace taltarex.Downloader.UI.Search.Apple
                         }
                     }
                 }
+                // Cleared before the events, so their handlers can call Initialize and Start again.
+                _isSearching = false;
                 // Cancellation is checked first, so a request that arrives after the last track
                 // still reports Cancelled instead of Completed.
                 if (_cancellationSource.IsCancellationRequested)
@@ -229,7 +231,7 @@ namespace taltarex.Downloader.UI.Search.Apple
             }
             catch (Exception ex)
             {
-                // On an error IsSearching is cleared, so Initialize and Start can be called again.
+                // On an error IsSearching is cleared too, so Initialize and Start can be called again.
                 _isSearching = false;
                 EventsHelper.Raise(ErrorOccurred, this, new ErrorOccurredEventArgs(ex));
             }

@@ -463,8 +463,8 @@ namespace taltarex.Downloader.UI.Search.Apple
             // Cancels any running search first. It does not wait for that search's task to finish.
             Reset();
 
-            // Must be assigned before StartNew, because DoBackgroundSearch reads this field rather
-            // than taking the context as a parameter.
+            // DoBackgroundSearch takes this context as its state, so a later Initialize or Reset
+            // cannot hand it another one.
             _backgroundSearchContext = new BackgroundSearchContext();
 
             // Query parameters
@@ -506,8 +506,8 @@ namespace taltarex.Downloader.UI.Search.Apple
             _backgroundSearchContext.SearchContexts = album == null
                                                           ? CreateSearchContextsForQuery(filteredCountries, query)
                                                           : CreateSearchContextsForAlbum(filteredCountries, album);
-            var backgroundSearchActionObj = new Action(DoBackgroundSearch);
-            _backgroundSearchContext.SearchTask = System.Threading.Tasks.Task.Factory.StartNew(backgroundSearchActionObj, cancellationToken);
+            var backgroundSearchActionObj = new Action<object>(DoBackgroundSearch);
+            _backgroundSearchContext.SearchTask = System.Threading.Tasks.Task.Factory.StartNew(backgroundSearchActionObj, _backgroundSearchContext, cancellationToken);
         }
 
         private void WebContextCancellationCallback(object state, bool timedOut)
@@ -525,9 +525,9 @@ namespace taltarex.Downloader.UI.Search.Apple
             } // [mp3jam] Don't let anything crash us 
         }
 
-        private void DoBackgroundSearch()
+        private void DoBackgroundSearch(object state)
         {
-            var context = _backgroundSearchContext;
+            var context = (BackgroundSearchContext)state;
             try
             {
                 // Get cancellation token
@@ -768,7 +768,7 @@ namespace taltarex.Downloader.UI.Search.Apple
 
                 // Filter by artist + album if needed
                 if (_backgroundSearchContext.Artist != null && _backgroundSearchContext.Album != null &&
-                    _backgroundSearchContext.Artist != resultObj.ArtistName && _backgroundSearchContext.Album != resultObj.AlbumName)
+                    (_backgroundSearchContext.Artist != resultObj.ArtistName || _backgroundSearchContext.Album != resultObj.AlbumName))
                     return null;
                 
                 resultObj.TrackName = jsonObj.GetString("trackName");
