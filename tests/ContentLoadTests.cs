@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using taltarex.Downloader.InfoSearch.Models;
 using taltarex.Downloader.PluginCommons;
+using taltarex.Downloader.UI.Search;
 using Xunit;
 
 namespace taltarex.Downloader.Tests
@@ -73,6 +74,25 @@ namespace taltarex.Downloader.Tests
                 Assert.Empty(loaded[unknown]);
                 Assert.NotEmpty(loaded[known]);
             }
+        }
+
+        /// <summary>
+        /// The urgent track (the one to play) is taken out by hand, and the next one to play comes.
+        /// </summary>
+        [Fact]
+        public void AnUrgentTrackTakenOutLeavesTheQueueToTheNextOne()
+        {
+            var controller = new ContentLoadController(new ContentSearcherDelegatedFactory(() => null), 1) { KeepSingleHighestPriorityTrack = true };
+            var queued = new Track { TrackName = "Night Bus" };
+            var played = new Track { TrackName = "Paper Moon" };
+            var next = new Track { TrackName = "Slow Tide" };
+
+            controller.Enqueue(queued);
+            controller.Enqueue(played, true);
+            controller.Remove(played);
+            controller.Enqueue(next, true);
+
+            Assert.Equal(new ITrack[] { next, queued }, controller.TracksQueue);
         }
     }
 }

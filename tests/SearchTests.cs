@@ -1,8 +1,15 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using taltarex.Downloader.InfoSearch.Models;
+using taltarex.Downloader.PluginCommons;
+using taltarex.Downloader.UI.Search;
+using taltarex.Downloader.UI.Search.Apple;
+using taltarex.Downloader.UI.Search.Requests;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -184,6 +191,139 @@ namespace taltarex.Downloader.Tests
 
             Assert.Equal(new[] { "Harbour: Harbour Lights, Seventh Wave", "Unknown Album: Glass River" },
                 result.Albums.Select(a => a.Name + ": " + string.Join(", ", a.Tracks.Select(t => t.Name))));
+        }
+
+        /// <summary>How a searcher's search ended, in the order the searcher told.</summary>
+        private static BlockingCollection<string> Ends(IInfoSearcher searcher)
+        {
+            var ends = new BlockingCollection<string>();
+            searcher.Completed += (s, e) => ends.Add(e.HasMoreResults ? "completed, more" : "completed");
+            searcher.Cancelled += (s, e) => ends.Add("cancelled");
+            searcher.ErrorOccurred += (s, e) => ends.Add(e.Exception.Message);
+            return ends;
+        }
+
+        private static string Next(BlockingCollection<string> ends)
+        {
+            string end;
+            Assert.True(ends.TryTake(out end, 60000), "the search did not end");
+            return end;
+        }
+
+        /// <summary>
+        /// A Completed handler starts an album search, as the searcher invites; then a stopped
+        /// search, and one more on the same searcher.
+        /// </summary>
+        [Fact]
+        public void TheDeezerSearcherTakesOneSearchAfterAnother()
+        {
+            var searcher = new DeezerInfoSearcher();
+            var ends = Ends(searcher);
+            ISearchResult album = null;
+            EventHandler<InfoSearcherCompletedEventArgs> next = null;
+            next = (s, e) =>
+            {
+                searcher.Completed -= next;
+                album = searcher.Initialize("Mara Lind", "Northern Lights", null);
+                searcher.Start();
+            };
+            searcher.Completed += next;
+
+            searcher.Initialize("Aster Quartet");
+            searcher.Start();
+            Assert.Equal("completed, more", Next(ends));
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(new[] { "Glass River", "Paper Moon", "Slow Tide" }, album.Results.Select(t => t.TrackName));
+
+            searcher.Initialize("Glass River");
+            searcher.Start();
+            searcher.Stop();
+            Assert.Equal("cancelled", Next(ends));
+            var found = searcher.Initialize("Glass River");
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(2, found.Results.Count);
+        }
+
+        /// <summary>
+        /// The store searcher with no application context: a search, an album search from its
+        /// tracks, each passed back when it has ended, and a stopped search passed back.
+        /// </summary>
+        [Fact]
+        public void TheStoreSearcherTakesOneSearchAfterAnother()
+        {
+            var searcher = new AppleTunesInfoSearcher(null);
+            var ends = Ends(searcher);
+            var found = searcher.Initialize("Mara Lind");
+            searcher.Start();
+            Assert.Equal("completed, more", Next(ends));
+
+            // The store's other albums of that name are left out.
+            var album = searcher.Initialize("Mara Lind", "Northern Lights", found.Results);
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+            Assert.Equal(new[] { "Mara Lind: Northern Lights" }, album.Results.Select(t => t.ArtistName + ": " + t.AlbumName).Distinct());
+            searcher.Initialize(null, album);
+            searcher.Start();
+            Assert.Equal("completed", Next(ends));
+
+            var stopped = searcher.Initialize("Mara Lind");
+            searcher.Start();
+            searcher.Stop();
+            Assert.Equal("cancelled", Next(ends));
+            searcher.Initialize(null, stopped);
+            searcher.Start();
+            Assert.Equal("cancelled", Next(ends));
+            Assert.False(searcher.IsSearching);
+        }
+
+        /// <summary>
+        /// The program's search controller with a general request and more album requests than
+        /// its five searchers: each that ends hands its place to a waiting one, and each request is
+        /// told once how its own search ended.
+        /// </summary>
+        [Fact]
+        public void EachEndedSearchIsToldToItsOwnRequest()
+        {
+            using (var program = new ProgramThread())
+            {
+                var controller = program.SearchContext.InfoSearchController;
+                controller.Initialize(new UI.Models.SearchResult());
+                var names = new[] { "Mara Lind", "Northern Lights", "City Hours", "Harbour", "Encores", "Album 5", "Album 6", "Album 7" };
+                var told = new ConcurrentQueue<string>();
+                foreach (var name in names)
+                {
+                    SearchRequest request = name == names[0] ? (SearchRequest)new GeneralSearchRequest { Query = name }
+                        : new AlbumSearchRequest { Artist = names[0], Album = name };
+                    request.Completed += (r, more) => told.Enqueue(name);
+                    request.Cancelled += r => told.Enqueue(name);
+                    request.ErrorOccurred += (r, e) => told.Enqueue(name);
+                    controller.Enqueue(request);
+                }
+
+                Assert.True(SpinWait.SpinUntil(() => told.Count >= names.Length, 60000));
+                Thread.Sleep(500);
+                Assert.Equal(names.OrderBy(n => n), told.OrderBy(n => n));
+            }
+        }
+
+        /// <summary>
+        /// A reader that takes the text block by block, each into the buffer after the last.
+        /// </summary>
+        [Fact]
+        public void TheFixingReaderFixesEachBlockThatIsRead()
+        {
+            var xml = "<Name>Last\u0001Track</Name>";
+            using (var reader = new XmlFixerStreamReader(new MemoryStream(Encoding.UTF8.GetBytes(xml))))
+            {
+                var text = new char[xml.Length];
+                int read = 0, n;
+                while ((n = reader.Read(text, read, Math.Min(8, text.Length - read))) > 0)
+                {
+                    read += n;
+                }
+                Assert.Equal("<name>Last Track</name>", new string(text));
+            }
         }
     }
 }
