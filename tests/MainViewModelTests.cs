@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Web.Script.Serialization;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -23,8 +21,7 @@ namespace taltarex.Downloader.Tests
 
         private int NothingFoundEvents()
         {
-            return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("stats.tunesite.example"))
-                .Count(h => (string)((Dictionary<string, object>)h["query"])["event"] == "SearchNothingFound");
+            return _stub.Queries("stats.tunesite.example").Count(q => (string)q["event"] == "SearchNothingFound");
         }
 
         [Fact]

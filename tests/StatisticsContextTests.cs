@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using taltarex.Downloader.SCollector;
 using taltarex.Downloader.UI.Contexts.Default;
@@ -81,9 +80,7 @@ namespace taltarex.Downloader.Tests
             while (hits.Count < 2 && watch.ElapsedMilliseconds < 30000)
             {
                 Thread.Sleep(100);
-                hits = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("stats.tunesite.example"))
-                    .Select(h => (Dictionary<string, object>)h["query"])
-                    .Where(q => (string)q["user_id"] == user).ToList();
+                hits = _stub.Queries("stats.tunesite.example").Where(q => (string)q["user_id"] == user).ToList();
             }
             Assert.Equal(new[] { "SessionBegin", "SessionBegin" }, hits.Select(h => h["event"]));
             // Each start has its own collector, so the two may arrive in either order.

@@ -8,7 +8,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using taltarex.Downloader.SCollector;
 using taltarex.Downloader.SCollector.Properties;
@@ -37,9 +36,7 @@ namespace taltarex.Downloader.Tests
             var watch = Stopwatch.StartNew();
             while (true)
             {
-                var hits = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received(host))
-                    .Select(h => (Dictionary<string, object>)h["query"])
-                    .Where(q => q.ContainsKey(userField) && (string)q[userField] == user.ToString()).ToList();
+                var hits = _stub.Queries(host).Where(q => q.ContainsKey(userField) && (string)q[userField] == user.ToString()).ToList();
                 if (hits.Count >= count || watch.ElapsedMilliseconds > 30000)
                 {
                     return hits;

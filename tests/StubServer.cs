@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace taltarex.Downloader.Tests
@@ -49,6 +52,13 @@ namespace taltarex.Downloader.Tests
             {
                 return client.DownloadString("http://127.0.0.1:" + Port + "/__received?host=" + host);
             }
+        }
+
+        /// <summary>The query of each request that the stub received for a host, in order.</summary>
+        public List<Dictionary<string, object>> Queries(string host)
+        {
+            return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(Received(host))
+                .Select(r => (Dictionary<string, object>)r["query"]).ToList();
         }
 
         public void Dispose()

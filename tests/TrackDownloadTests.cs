@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
 using taltarex.Downloader.UI.ViewModels;
 using Xunit;
 
@@ -68,9 +66,7 @@ namespace taltarex.Downloader.Tests
         /// <summary>The statistics data of Glass River's finished downloads from a video.</summary>
         private string[] VideoDownloadsReported()
         {
-            return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("stats.tunesite.example"))
-                .Select(h => (Dictionary<string, object>)h["query"])
-                .Where(q => (string)q["event"] == "DownloadTrackOk").Select(q => (string)q["data"])
+            return _stub.Queries("stats.tunesite.example").Where(q => (string)q["event"] == "DownloadTrackOk").Select(q => (string)q["data"])
                 .Where(data => Regex.IsMatch(data, @"^adat=\w+,.*&artist=Mara Lind&track=Glass River$")).ToArray();
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using taltarex.Downloader.ContentSearch;
 using taltarex.Downloader.InfoSearch.Models;
 using Xunit;
@@ -73,9 +72,7 @@ namespace taltarex.Downloader.Tests
             // search completes with nothing.
             Assert.Null(error);
             Assert.Empty(sources);
-            var searches = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("api.vk.com"))
-                .Select(r => (Dictionary<string, object>)r["query"])
-                .Where(q => (string)q["q"] == "Nobody Nothing Here").ToList();
+            var searches = _stub.Queries("api.vk.com").Where(q => (string)q["q"] == "Nobody Nothing Here").ToList();
             // Five searches with keys from the player parameters, then six with the key server's.
             Assert.Equal(11, searches.Count);
             Assert.Equal(11, searches.Select(q => q["access_token"]).Distinct().Count());
@@ -103,8 +100,8 @@ namespace taltarex.Downloader.Tests
 
             // The stub has no service for the site: the search fails after its first request.
             Assert.True(failed.Task.Wait(30000));
-            var request = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("m.zaycev.net")).Single();
-            Assert.Equal("Salt & Cedar Low Road", ((Dictionary<string, object>)request["query"])["query_search"]);
+            var request = _stub.Queries("m.zaycev.net").Single();
+            Assert.Equal("Salt & Cedar Low Road", request["query_search"]);
         }
     }
 }

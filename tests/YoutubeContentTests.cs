@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using MyDownloader.Core;
 using taltarex.Downloader.AudioExtractor;
 using taltarex.Downloader.Infrastructure.Implementation;
@@ -145,8 +144,7 @@ namespace taltarex.Downloader.Tests
             new ItunesStandardEntryProvider(infrastructure).GetEntry(track);
             new ItunesStandardEntriesProvider(infrastructure).GetEntry(track);
 
-            var terms = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(_stub.Received("itunes.apple.com"))
-                .Select(r => (string)((Dictionary<string, object>)r["query"])["term"]).ToList();
+            var terms = _stub.Queries("itunes.apple.com").Select(q => (string)q["term"]).ToList();
             Assert.Equal(new[] { "Swift Current Night & Day", "Swift Current Night & Day" }, terms.Skip(terms.Count - 2));
         }
 
