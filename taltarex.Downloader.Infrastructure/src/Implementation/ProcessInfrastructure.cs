@@ -13,8 +13,7 @@ namespace taltarex.Downloader.Infrastructure.Implementation
         {
             // System.Diagnostics.Process.Start can return null when no new process is started. The
             // wrapper then holds null and its members throw.
-            Process process = new Process(System.Diagnostics.Process.Start(startInfo));
-            return process;
+            return new Process(System.Diagnostics.Process.Start(startInfo));
         }
     }
 
