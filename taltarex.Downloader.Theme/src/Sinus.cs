@@ -130,9 +130,9 @@ namespace taltarex.Downloader.Theme.Tools
 			// One full wave spans height / Frequency horizontally, so the wave count is relative
 			// to the height, not the width. For example, height 100 and Frequency 2 give a 50 wide
 			// cycle, with halves of 25 and quarters of 12.5.
-			double quarterFreq = (height / freq);
-			double halfFreq = quarterFreq / 2;
-			double quartFreq = quarterFreq / 4;
+			double fullFreq = (height / freq);
+			double halfFreq = fullFreq / 2;
+			double quartFreq = fullFreq / 4;
 			// BezierFactor places each inner control point as a fraction of a quarter cycle from
 			// its end point, which sets how rounded the peaks look.
 			double quartBez = quartFreq * bezFactor;
@@ -140,7 +140,7 @@ namespace taltarex.Downloader.Theme.Tools
 
 			// The extra cycle covers the gap left when a positive Phase moves the start left of
 			// zero. For example, width 120 and a 50 wide cycle give 3 + 1 = 4 cycles.
-			int iterations = (int)Math.Ceiling((width) / (quarterFreq)) + 1;
+			int iterations = (int)Math.Ceiling((width) / (fullFreq)) + 1;
 
 			//sin(x)
 			//amp * sin(x + phaseShift)
@@ -148,7 +148,7 @@ namespace taltarex.Downloader.Theme.Tools
 			//so when you want to move it left to right you want to add to the phase and when you want to increase it's vertical height increase the amplitude...
 
 			//simple function to add phase shift :
-			double startX = -w * quarterFreq;
+			double startX = -w * fullFreq;
 
 			//let's calculate our y offsets...
 			double yAmp = amp * height;
@@ -193,7 +193,7 @@ namespace taltarex.Downloader.Theme.Tools
 					geometryContext.BezierTo(p1, p2, p3, true, true);
 
 					p1 = new Point(cx, yMid);
-					cx = sx + quarterFreq;
+					cx = sx + fullFreq;
 					p2 = new Point(cx - quartBez, ctrlAmpDown);
 					p3 = new Point(cx, yOffsetDown);
 
