@@ -97,9 +97,7 @@ namespace taltarex.Downloader.Theme.Tools
 
 		protected override Size MeasureOverride(Size constraint)
 		{
-			Size sz = base.MeasureOverride(constraint);
-
-			return sz;
+			return base.MeasureOverride(constraint);
 		}
 
 		protected override Size ArrangeOverride(Size finalSize)
