@@ -92,15 +92,13 @@ namespace taltarex.Downloader.SCollector
             }
             catch (System.Net.WebException e)
             {
-                string statusMessage = String.Format("exception={0}", e.Status);
-                return statusMessage;
+                return String.Format("exception={0}", e.Status);
             }
             catch (Exception)
             {
             }
 
-            string message = String.Format("rc={0}&rt={1}&ct={2}", rc, rt, ct);
-            return message;
+            return String.Format("rc={0}&rt={1}&ct={2}", rc, rt, ct);
         }
     }
 }
