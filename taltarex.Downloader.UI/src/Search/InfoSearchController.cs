@@ -19,11 +19,11 @@ namespace taltarex.Downloader.UI.Search
 	{
 		#region Private Fields
 
+		private static Logger _logger = LogManager.GetCurrentClassLogger();
 		/// <summary>
 		/// At most this many searchers run at once; any further requests wait in _requestsQueue
 		/// until a slot frees up.
 		/// </summary>
-		private static Logger _logger = LogManager.GetCurrentClassLogger();
 		private const int InfoSearchersPoolSize = 5;
 		private IInfoSearcherFactory _infoSearcherFactory;
 		/// <summary>
