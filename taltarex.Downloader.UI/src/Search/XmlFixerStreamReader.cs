@@ -13,7 +13,7 @@ namespace taltarex.Downloader.UI.Search
 	class XmlFixerStreamReader : StreamReader
 	{
 		/// <summary>
-		/// The regimen equipment (beside the stream reader) by which potentially 
+		/// The modes (beside the plain stream reader) by which potentially 
 		/// wrong xml tags can be corrected.
 		/// </summary>
 		[Flags]
@@ -145,7 +145,7 @@ namespace taltarex.Downloader.UI.Search
 
 		/// <summary>
 		/// Peeks the only next char of xml file and tries to alter
-		/// it under stress by state machine rules.
+		/// it if needed by state machine rules.
 		/// </summary>
 		/// <returns>The next char in a stream or -1 if stream is ended.</returns>
 		[SecuritySafeCritical]
@@ -163,7 +163,7 @@ namespace taltarex.Downloader.UI.Search
 
 		/// <summary>
 		/// Reads the only next char of xml file and tries to alter
-		/// it under stress by state machine rules.
+		/// it if needed by state machine rules.
 		/// </summary>
 		/// <returns></returns>
 		[SecuritySafeCritical]
@@ -361,7 +361,7 @@ namespace taltarex.Downloader.UI.Search
 		/// Uses char fixing rules to adjust the char. In some cases char is not 
 		/// fixed, what means that it is correct already, as far as fixer thinks..
 		/// </summary>
-		/// <param name="ch">The discredited char is to be fixed if it fits fix conditions.</param>
+		/// <param name="ch">The suspect char is to be fixed if it fits fix conditions.</param>
 		/// <param name="consume">
 		/// If this mode is on, letter is fixed as if it had been read. When 
 		/// denying consuming, fixer is simulating the Peek method. This is to 
