@@ -821,9 +821,9 @@ namespace taltarex.Downloader.UI.ViewModels
 		{
 			var messageFormat = (string)_applicationContext.GlobalContext.TranslationManager.Translate("msgTwitterShareText");
 			var message = string.Format(messageFormat, CheckLengthMessageTwitter());
-			const string url = "FreeTuneSite";
-			const string via = "tunesite.example";
-			Process.Start(string.Format(_twitterUrlShare, via, message, url));
+			const string url = "tunesite.example";
+			const string via = "FreeTuneSite";
+			Process.Start(string.Format(_twitterUrlShare, url, message, via));
 		}
 
 		/// <summary>
