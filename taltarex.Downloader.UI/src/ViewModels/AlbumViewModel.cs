@@ -848,7 +848,7 @@ namespace taltarex.Downloader.UI.ViewModels
 			// RemoveIncorrectCharactersUrl.
 			if (nameLink.Length == 65)
 			{
-				return nameLink = albumName.Remove(albumName.Length - 3) + matchArtistName + ArtistName;
+				return albumName.Remove(albumName.Length - 3) + matchArtistName + ArtistName;
 			}
 			var addYear = false;
 			while (nameLink.Length > 65)
@@ -859,18 +859,17 @@ namespace taltarex.Downloader.UI.ViewModels
 					addYear = true;
 					if (nameLink.Length == 65)
 					{
-						return nameLink = albumName.Remove(albumName.Length - 3) + matchArtistName + ArtistName;
+						return albumName.Remove(albumName.Length - 3) + matchArtistName + ArtistName;
 					}
 				}
 				albumName = albumName.Remove(albumName.Length - 1);
 				nameLink = albumName + matchArtistName + ArtistName;
 				if (nameLink.Length == 65)
 				{
-					return nameLink = albumName.Remove(albumName.Length - 3) + "..." + matchArtistName + ArtistName;
+					return albumName.Remove(albumName.Length - 3) + "..." + matchArtistName + ArtistName;
 				}
 			}
-			var message = RemoveIncorrectCharactersUrl(nameLink);
-			return message;
+			return RemoveIncorrectCharactersUrl(nameLink);
 		}
 
 		/// <summary>
