@@ -450,8 +450,7 @@ namespace taltarex.Downloader.UI.ViewModels
                         _currentSearchResultViewModel = WebSearchViewModel.SearchResultViewModel;
                         _currentSearchResultViewModel.Albums.CollectionChanged += OnAlbumsCollectionChanged;
 
-                        var hasSearchResult = WebSearchViewModel.SearchResultViewModel.Albums.Count > 0;
-                        HasSearchResult = hasSearchResult;
+                        HasSearchResult = WebSearchViewModel.SearchResultViewModel.Albums.Count > 0;
                         if (!WebSearchViewModel.IsSearching && (!String.IsNullOrEmpty(WebSearchViewModel.SearchText)))
                         {
                             IsSearchRequestNotNull = true;
