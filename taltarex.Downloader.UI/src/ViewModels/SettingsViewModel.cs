@@ -351,16 +351,16 @@ namespace taltarex.Downloader.UI.ViewModels
         /// </summary>
         private void OnProgramUpdateCheckerPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            var painter = sender as ProgramUpdateChecker;
-            if (painter != null)
+            var programUpdateChecker = sender as ProgramUpdateChecker;
+            if (programUpdateChecker != null)
             {
                 if (e.PropertyName == "IsChecking")
                 {
-                    IsUpdateChecking = painter.IsChecking;
+                    IsUpdateChecking = programUpdateChecker.IsChecking;
                 }
                 else if (e.PropertyName == "HasUpdate")
                 {
-                    HasUpdate = painter.HasUpdate;
+                    HasUpdate = programUpdateChecker.HasUpdate;
                 }
             }
         }
