@@ -285,8 +285,7 @@ namespace taltarex.Downloader.UI.ViewModels
         {
             get
             {
-                var retVal = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                return retVal;
+                return Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
         }
 
@@ -419,9 +418,9 @@ namespace taltarex.Downloader.UI.ViewModels
         private static void RestartApplicationCommandExecute()
         {
 
-            var stringt = Assembly.GetEntryAssembly().Location;
-            if (stringt != null)
-                Process.Start(stringt);
+            var location = Assembly.GetEntryAssembly().Location;
+            if (location != null)
+                Process.Start(location);
             System.Windows.Application.Current.Shutdown();
         }
 
@@ -472,9 +471,8 @@ namespace taltarex.Downloader.UI.ViewModels
         /// </summary>
         private void GetNewVersion()
         {
-           var translate = _applicationContext.GlobalContext.TranslationManager.Translate("GetUpdateUrl");
-           var stringt = (string) translate;
-           Process.Start(stringt);
+           var url = (string)_applicationContext.GlobalContext.TranslationManager.Translate("GetUpdateUrl");
+           Process.Start(url);
 
         }
 
