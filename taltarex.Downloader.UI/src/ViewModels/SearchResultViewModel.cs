@@ -207,7 +207,7 @@ namespace taltarex.Downloader.UI.ViewModels
                 {
                     // SelectedTrack is set before the other albums are cleared. Each clear raises
                     // this handler again with a null selection, which the check above ignores.
-                    SelectedTrack = (sender as AlbumViewModel).SelectedTrack;
+                    SelectedTrack = albumView.SelectedTrack;
                     // reset selection of other albums
                     foreach (AlbumViewModel album in Albums)
                     {
