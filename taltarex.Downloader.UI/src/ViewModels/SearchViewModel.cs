@@ -133,7 +133,7 @@ namespace taltarex.Downloader.UI.ViewModels
         private const double  SimilarityTreshold = 0.79;
         private static NLog.Logger _logger               = NLog.LogManager.GetCurrentClassLogger();
 
-        private LastfmSuggestor                 _suggestor               = new LastfmSuggestor((string)null);
+        private LastfmSuggestor                 _suggestor               = new LastfmSuggestor(null);
         private AbstractStringMetric _levensteinMetric;
 
         private SearchQueryHistory              _searchQueryHistory;
