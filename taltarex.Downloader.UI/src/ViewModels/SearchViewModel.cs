@@ -814,7 +814,7 @@ namespace taltarex.Downloader.UI.ViewModels
         private List<taltarex.Interface.Common> FilterSuggestions(List<taltarex.Interface.Common> suggestions, string query)
         {
             List<taltarex.Interface.Common> listToReturn = new List<taltarex.Interface.Common>();
-            List<taltarex.Interface.Common> listToRecover = new List<taltarex.Interface.Common>();
+            List<taltarex.Interface.Common> uniqueTracks = new List<taltarex.Interface.Common>();
 
             if (query.Length > 3)
             {
@@ -907,7 +907,7 @@ namespace taltarex.Downloader.UI.ViewModels
             // A track is dropped when both its artist and its title are more similar than the
             // threshold to an already kept track. The comparison is case-sensitive. "Dancing
             // Queen" and "Dancing Queen!" differ by one edit over 14 characters, giving 1 - 1/14 ≈
-            // 0.93, so they count as duplicates. The cast of x is sound because listToRecover
+            // 0.93, so they count as duplicates. The cast of x is sound because uniqueTracks
             // holds only tracks.
             foreach (taltarex.Interface.Common sugg in suggestions)
             {
@@ -916,10 +916,10 @@ namespace taltarex.Downloader.UI.ViewModels
                     if (sugg is taltarex.Interface.Track)
                     {
                         var trc = sugg as taltarex.Interface.Track;
-                        if (listToRecover.Any(x => _levensteinMetric.GetSimilarity((x as taltarex.Interface.Track).RelatedArtist.ArtistName, trc.RelatedArtist.ArtistName) > SimilarityTreshold &&
+                        if (uniqueTracks.Any(x => _levensteinMetric.GetSimilarity((x as taltarex.Interface.Track).RelatedArtist.ArtistName, trc.RelatedArtist.ArtistName) > SimilarityTreshold &&
                             _levensteinMetric.GetSimilarity((x as taltarex.Interface.Track).TrackName, trc.TrackName) > SimilarityTreshold) == false)
                         {
-                            listToRecover.Add(sugg);
+                            uniqueTracks.Add(sugg);
                         }
                     }
                     else
@@ -929,7 +929,7 @@ namespace taltarex.Downloader.UI.ViewModels
                 }
             }
 
-            listToReturn.AddRange(listToRecover);
+            listToReturn.AddRange(uniqueTracks);
 
             // Tracks are appended after the other items, so they are the ones cut off by the limit
             // of 10.
