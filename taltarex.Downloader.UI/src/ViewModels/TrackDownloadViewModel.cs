@@ -327,7 +327,7 @@ namespace taltarex.Downloader.UI.ViewModels {
 
         public void CopyResultToFolder(String folder) {
             if (IsFinished) {
-                TryMoveTrackToFolder(folder);
+                TryCopyTrackToFolder(folder);
             }
         }
 
@@ -852,7 +852,7 @@ namespace taltarex.Downloader.UI.ViewModels {
         /// The file is copied, not moved. Without a known path, the first content info is used if
         /// it is local, otherwise the history entry.
         /// </summary>
-        private void TryMoveTrackToFolder(String folder) {
+        private void TryCopyTrackToFolder(String folder) {
             String path = DownloadingFilePath;
 
             if (String.IsNullOrEmpty(path)) {
