@@ -10,10 +10,10 @@ namespace taltarex.Downloader.UI.Settings
         /// Returns the member's [Description] text, or ToString() if it has none. Combined flags or
         /// undefined values have no single member, so they fall back to ToString().
         /// </summary>
-        public static string GetDescription(this Enum enumerable)
+        public static string GetDescription(this Enum value)
         {
-            Type genericEnumType = enumerable.GetType();
-            MemberInfo[] memberInfo = genericEnumType.GetMember(enumerable.ToString());
+            Type genericEnumType = value.GetType();
+            MemberInfo[] memberInfo = genericEnumType.GetMember(value.ToString());
             if ((memberInfo != null && memberInfo.Length > 0))
             {
                 var _attribs = memberInfo[0].GetCustomAttributes(typeof(DescriptionAttribute), false);
@@ -22,7 +22,7 @@ namespace taltarex.Downloader.UI.Settings
                     return ((DescriptionAttribute)_attribs[0]).Description;
                 }
             }
-            return enumerable.ToString();
+            return value.ToString();
         }
     }
 }

@@ -54,9 +54,9 @@ namespace taltarex.Downloader.UI.Settings
         /// <summary>
         /// The argument is the registry key path under HKEY_CURRENT_USER, not a folder.
         /// </summary>
-        public UserSettings(string DefaultSaveToFolderUserSettings)
+        public UserSettings(string pathUserSettings)
         {
-            _pathUserSettings = DefaultSaveToFolderUserSettings;
+            _pathUserSettings = pathUserSettings;
             LoadSettings();
         }
 
@@ -226,7 +226,7 @@ namespace taltarex.Downloader.UI.Settings
         {
             // My Music is the fallback save folder both when the key is missing and when only
             // SaveToFolder is absent.
-            string defaultPath = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic).ToString();
+            string defaultPath = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
             RegistryKey Regedit = Registry.CurrentUser.OpenSubKey(_pathUserSettings, false);
 
             if (null == Regedit)
@@ -237,7 +237,7 @@ namespace taltarex.Downloader.UI.Settings
                     _isSaveToFolderAutomatically = Convert.ToBoolean(DefaultIsSaveToFolderAutomatically);
                     _IsCreateDirectoryStructureForAlbum = Convert.ToBoolean(DefaultIsCreateDirectoryStructureForAlbum);
                     _limitOfFilesDownload = DefaultLimitOfFilesDownload;
-                    _limitOfSpeedDownload = Convert.ToInt32(DefaultLimitOfSpeedDownload);
+                    _limitOfSpeedDownload = DefaultLimitOfSpeedDownload;
                     _isRepeat = DefaultIsRepeat;
                     _isShuffle = DefaultIsShuffle;
                     _volume = DefaultVolumeLevel;
