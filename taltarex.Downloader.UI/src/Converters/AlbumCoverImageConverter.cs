@@ -42,7 +42,7 @@ namespace taltarex.Downloader.UI.Converters
                     // GetHbitmap creates a GDI object that the garbage collector never frees. The
                     // finally block releases it on success and failure alike, once
                     // CreateBitmapSourceFromHBitmap has copied the pixels.
-                    hBitmap = ((Bitmap) value).GetHbitmap();
+                    hBitmap = bmp.GetHbitmap();
                     var emptyOptions = BitmapSizeOptions.FromEmptyOptions();
 
                     BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
