@@ -134,8 +134,7 @@ namespace taltarex.Downloader.UI.Tools
 
             this._cancelled.Reset();
 
-            var beginCancellationTaskHandler = new ThreadStart(this.BeginValidationTaskHandler);
-            this._newThread = new Thread(beginCancellationTaskHandler);
+            this._newThread = new Thread(this.BeginValidationTaskHandler);
             this._newThread.Start();
         }
 

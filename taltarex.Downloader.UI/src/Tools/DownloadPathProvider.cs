@@ -139,11 +139,9 @@ namespace taltarex.Downloader.UI.Tools
             string trackName;
             ValidateNames(out artistName, out albumName, out trackName, trackModel);
 
-            string extension = FileExtension;
-
             var defaultName = new StringBuilder();
             defaultName.Append(trackName)
-                       .Append(extension);
+                       .Append(FileExtension);
 
             return defaultName.ToString().ValidateFileName();
         }
@@ -157,17 +155,15 @@ namespace taltarex.Downloader.UI.Tools
             string albumName;
             ValidateNames(out artistName, out albumName, albumModel);
 
-            string separator = Separator;
-
             var sbDefaultName = new StringBuilder();
             // The year is added only when present, so "A - 2001 B" versus "A - B".
             if (albumModel != null && albumModel.Year.HasValue)
             {
-                sbDefaultName.Append(artistName).Append(separator).Append(albumModel.Year).Append(" ").Append(albumName);
+                sbDefaultName.Append(artistName).Append(Separator).Append(albumModel.Year).Append(" ").Append(albumName);
             }
             else
             {
-                sbDefaultName.Append(artistName).Append(separator).Append(albumName);
+                sbDefaultName.Append(artistName).Append(Separator).Append(albumName);
             }
 
             return sbDefaultName.ToString().ValidateFileName();
