@@ -66,8 +66,8 @@ namespace taltarex.Downloader.UI.Views
 			var sv = sender as ScrollViewer;
 			// This is the distance left below the viewport. E.g. ScrollableHeight 1000 and offset
 			// 960 give 40, which is under 50, so loading continues.
-			double viewportHeight = sv.ScrollableHeight - sv.VerticalOffset;
-			if (sv != null && viewportHeight < 50)
+			double heightBelowViewport = sv.ScrollableHeight - sv.VerticalOffset;
+			if (sv != null && heightBelowViewport < 50)
 				this.SetCurrentValue(IsNeedContinueSearchingProperty, true);
 			else
 				this.SetCurrentValue(IsNeedContinueSearchingProperty, false);
@@ -84,8 +84,7 @@ namespace taltarex.Downloader.UI.Views
 			var eventArg = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
 			eventArg.RoutedEvent = MouseWheelEvent;
 			eventArg.Source = sender;
-			ScrollViewer scroll = this.ScrollContainer;
-			scroll.RaiseEvent(eventArg);
+			this.ScrollContainer.RaiseEvent(eventArg);
 		}
 
 		#endregion

@@ -26,9 +26,7 @@ namespace taltarex.Downloader.UI.Views
       public SettingsView()
       {
          InitializeComponent();
-         var s = TryFindResource("PopupWindowStyle") as Style;
-
-         Style = s;
+         Style = TryFindResource("PopupWindowStyle") as Style;
          ShowInTaskbar = false;
          HasDialogOpened = false;
       }
