@@ -48,9 +48,8 @@ namespace taltarex.Downloader.UI.Playback
             // One player may serve several providers, so each is watched once.
             foreach (IContentPlayer player in players.Values.Distinct())
             {
-                IContentPlayer contentPlayer = player;
-                contentPlayer.PropertyChanged += OnContentPlayerPropertyChanged;
-                contentPlayer.ErrorOccured += exception => OnContentPlayerErrorOccured(contentPlayer, exception);
+                player.PropertyChanged += OnContentPlayerPropertyChanged;
+                player.ErrorOccured += exception => OnContentPlayerErrorOccured(player, exception);
             }
         }
 
