@@ -192,7 +192,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 					// Ranges run on parallel tasks, so each chunk adds its share under the lock.
 					lock (_progressLock)
 					{
-						Progress += 1.0 / (double)chunksMap.Length;
+						Progress += 1.0 / chunksMap.Length;
 					}
 				}
 			}

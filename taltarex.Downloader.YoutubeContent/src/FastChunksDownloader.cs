@@ -133,7 +133,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher
         private static ConcurrentQueue<string> GetDirectLinksForVideoId(string videoId, int linksCount)
         {
             ConcurrentQueue<string> links = new ConcurrentQueue<string>();
-            YoutubeParser parser = new YoutubeParser((WebHelper.WebContext)null);
+            YoutubeParser parser = new YoutubeParser(null);
             var exceptions = new ConcurrentQueue<Exception>();
 
             // Failed attempts are tolerated; this throws, with all collected errors, only when no

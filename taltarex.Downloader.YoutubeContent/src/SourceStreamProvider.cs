@@ -1,6 +1,5 @@
 using System.IO;
 using taltarex.Downloader.AudioExtractor;
-using static taltarex.Downloader.AudioExtractor.WebHelper;
 
 namespace taltarex.Downloader.YoutubeContentSearcher
 {
@@ -12,10 +11,10 @@ namespace taltarex.Downloader.YoutubeContentSearcher
         /// </summary>
         public Stream Create(string sourceUri)
         {            
-            YoutubeParser parser = new YoutubeParser((WebContext)null);
+            YoutubeParser parser = new YoutubeParser(null);
 
             string link = parser.GetVideoLink(sourceUri);
-            WebFileStream stream = new WebFileStream(link, (WebContext)null, 200000);
+            WebFileStream stream = new WebFileStream(link, null, 200000);
             return stream;
         }
     }

@@ -129,12 +129,11 @@ namespace taltarex.Downloader.YoutubeContentSearcher
                 context.FingerprintsComparer, context.DownloadProcessingContext);
             }
 
-            // Only these two components take part in caching; the as-casts give null for either
-            // one that does not implement ICacheble.
+            // Only these two components take part in caching.
             context.CacheController = new CacheController(new System.Collections.Generic.List<ICacheble>() 
             { 
-                context.FingerprintsProvider as ICacheble, 
-                youtubeTrackProvider as ICacheble 
+                context.FingerprintsProvider, 
+                youtubeTrackProvider 
             });
 
 
