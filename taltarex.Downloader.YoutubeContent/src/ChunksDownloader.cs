@@ -63,14 +63,14 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
-		public ChunksDownloader(IProcessingContext processingContext, int maxChunks = 10)
+		public ChunksDownloader(IProcessingContext processingContext, int maxTasks = 10)
 		{
 			_paralleloptions = new ParallelOptions
 			{
 				MaxDegreeOfParallelism = _maxTasks
 			};
 			_processingContext = processingContext;
-			_maxTasks = maxChunks;
+			_maxTasks = maxTasks;
 		}
 
 		public void Download(string uri, Chunk[] chunksMap, Stream destinationStream)
@@ -81,10 +81,10 @@ namespace taltarex.Downloader.YoutubeContentSearcher
 			// Chunks per task; the last task also takes the remainder. Example: 25 chunks and 10
 			// tasks give 2 each to tasks 0–8 and 7 to task 9. With fewer chunks than tasks this is
 			// 0 and the last task takes all.
-			int maxTasks = chunksMap.Length / _maxTasks;
+			int grain = chunksMap.Length / _maxTasks;
 			try
 			{
-				ProcessDownloadInParallel(uri, chunksMap, maxChunkSize, maxTasks, buffer);
+				ProcessDownloadInParallel(uri, chunksMap, maxChunkSize, grain, buffer);
 			}
 			catch (AggregateException ex)
 			{
