@@ -22,8 +22,7 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Entries
         public bool CanBuyContent { get; set; }
 
         /// <summary>
-        /// Presumably on the same 0 to 1 scale as the similarity metric, though the shown code does
-        /// not set it.
+        /// On the 0 to 1 scale of the similarity metric; set by the sorted provider.
         /// </summary>
         public double TitleSimilarity { get; set; }
 

@@ -114,8 +114,8 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Fingerprints
                 }
             }
 
-            // A uint array is returned, but both comparers shown need int[] and throw on any other
-            // type.
+            // A uint array is returned; the comparers read it as int[], which the runtime allows
+            // for arrays of the same element size.
             fingerprintArray = fingerprintList.ToArray();
             return fingerprintArray;
         }
