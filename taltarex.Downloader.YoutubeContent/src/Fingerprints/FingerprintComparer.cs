@@ -59,15 +59,15 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Fingerprints
         */ 
         private Tuple<int[], int[]> FindMaxLengthSimilarityBlocks(int shortLength, int[][] map)
         {
-            int currentMisGlue = 0;
-            int maxCoweldLength = 0;
+            int currentMisses = 0;
+            int maxMatchedLength = 0;
 
             // Each start index i restarts the chain search; the longest chain over all starts is
             // kept.
             for (int i = 0; i < shortLength; i++)
             {
-                int currentCoweldLength = 0;
-                int lastCoweldIndex = -1;
+                int currentMatchedLength = 0;
+                int lastMatchedIndex = -1;
                 bool firstValueSetted = false;
 
                 for (int j = i; j < shortLength; j++)
@@ -83,23 +83,23 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Fingerprints
                         {
                             // The first value of a new chain must lie after the previous chain's
                             // end in the long fingerprint.
-                            if (lastCoweldIndex >= map[j][k])
+                            if (lastMatchedIndex >= map[j][k])
                             {
                                 continue;
                             }
 
-                            lastCoweldIndex = map[j][k];
-                            currentCoweldLength++;
+                            lastMatchedIndex = map[j][k];
+                            currentMatchedLength++;
                             firstValueSetted = true;
                             break;
                         }
                     }
                     else
                     {
-                        if (map[j].Contains(lastCoweldIndex + 1))
+                        if (map[j].Contains(lastMatchedIndex + 1))
                         {
-                            lastCoweldIndex++;
-                            currentCoweldLength++;
+                            lastMatchedIndex++;
+                            currentMatchedLength++;
                         }
                         else
                         {
@@ -111,22 +111,22 @@ namespace taltarex.Downloader.YoutubeContentSearcher.Fingerprints
                     }
                 }
 
-                if (currentCoweldLength > maxCoweldLength)
+                if (currentMatchedLength > maxMatchedLength)
                 {
-                    maxCoweldLength = currentCoweldLength;
+                    maxMatchedLength = currentMatchedLength;
                 }
             }
 
             // Only the first element of each returned array is used.
-            currentMisGlue = shortLength - maxCoweldLength;
+            currentMisses = shortLength - maxMatchedLength;
 
-            var performanceArray = new int[]
+            var lengths = new int[]
             {
-                maxCoweldLength
+                maxMatchedLength
             };
 
-            var misses = new int[] { currentMisGlue };
-            return Tuple.Create(performanceArray, misses);
+            var misses = new int[] { currentMisses };
+            return Tuple.Create(lengths, misses);
         }
 
         //O(n^2) complexity
