@@ -259,9 +259,9 @@ namespace taltarex.Downloader.ContentSearch
                 List<VkEntry> versions = new List<VkEntry>();
                 if (xContentList.FirstOrDefault() != null)
                 {
-                    foreach (var xStyle in xContentList)
+                    foreach (var xAudio in xContentList)
                     {
-                        AddVersion(versions, xStyle);
+                        AddVersion(versions, xAudio);
                     }
                 }
 
