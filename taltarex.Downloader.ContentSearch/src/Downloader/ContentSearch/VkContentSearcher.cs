@@ -328,10 +328,10 @@ namespace taltarex.Downloader.ContentSearch
             if (!(retValue))
                 {
                     // Second, an exact, case-sensitive match after stripping non-word characters.
-                    string trAr = RemoveNotWrite(_track.ArtistName);
-                    string trTr = RemoveNotWrite(_track.TrackName);
-                    string artistNameN = RemoveNotWrite(artistName);
-                    string trackNameN = RemoveNotWrite(trackName);
+                    string trAr = RemoveNotWord(_track.ArtistName);
+                    string trTr = RemoveNotWord(_track.TrackName);
+                    string artistNameN = RemoveNotWord(artistName);
+                    string trackNameN = RemoveNotWord(trackName);
 
                     if (trAr == artistNameN && trTr == trackNameN)
                     {
@@ -466,7 +466,7 @@ namespace taltarex.Downloader.ContentSearch
             return answer.Replace("\n", "");
         }
 
-        private static string RemoveNotWrite(string artist)
+        private static string RemoveNotWord(string artist)
         {
             // \W removes everything except letters, digits and underscores, spaces included, so
             // "AC/DC" becomes "ACDC".
