@@ -34,7 +34,7 @@ namespace taltarex.Downloader.ContentSearch
          // the same entry.
          _random = new System.Random();
 			// The upper bound is exclusive, so pos always falls inside the array.
-			int pos = _random.Next(0, System.Convert.ToInt32(UserAgent.Length));
+			int pos = _random.Next(0, UserAgent.Length);
 			return UserAgent[pos];
 			}
 
@@ -42,7 +42,7 @@ namespace taltarex.Downloader.ContentSearch
          {
          // Same clock-seeded Random as the desktop list, with the same repeat behaviour.
          _random = new System.Random();
-			int pos = _random.Next(0, System.Convert.ToInt32(UserAgentMobile.Length));
+			int pos = _random.Next(0, UserAgentMobile.Length);
 			return UserAgentMobile[pos];
 			}
    }
