@@ -14,7 +14,7 @@ namespace taltarex.Downloader.ContentSearch
     /// </summary>
     public class ZvukoffContentSearcher : IContentSearcher
     {
-        #region Implementation of IConcurrentSearcher
+        #region Implementation of IContentSearcher
 
         private const string MobileSearchUrlTemplate = "http://m.zaycev.net/mobile/tracks/search/?query_search={0}&place=&order=&tag=&utf8=true&page=1&items=9";
         private const string MobileSearchRootTemplate = "http://m.zaycev.net/search.html?query_search={0}&utf8=true";
